@@ -149,7 +149,7 @@ namespace VoidCrewFleet
                 {
                     if (_leftKey.WasPressedThisFrame())
                         PlayerListPanel.Toggle(_mode == Mode.Teams ? PlayerListPanel.Kind.Blue
-                            : PlayerListPanel.Kind.Players);
+                            : PlayerListPanel.Kind.Everyone);
                     else if (_rightKey.WasPressedThisFrame() && _mode == Mode.Teams)
                         PlayerListPanel.Toggle(PlayerListPanel.Kind.Red);
                 }

@@ -126,6 +126,9 @@ internal sealed class FleetPlan
     /// <summary>Per-hack humanium cost; overrides the host's config for the run.</summary>
     public int HackCost = 10;
 
+    /// <summary>Breaching-charge cost; read by BreachCharge, which nothing registers yet.</summary>
+    public int BreachCost = BreachCharge.DefaultCost;
+
     /// <summary>Derelict arena for this run ("auto", or an <see cref="ArenaType"/> id).</summary>
     public string Arena = "auto";
 

@@ -311,7 +311,7 @@ namespace VoidCrewFleet
             type == null ? null : Find("property " + type.FullName + "." + propertyName, "Game property " + type.FullName + "." + propertyName, () => AccessTools.Property(type, propertyName));
 
         /// <summary>Reads an instance field that may have changed shape.</summary>
-        public static T Read<T>(FieldInfo field, object instance, T fallback)
+        public static T Read<T>(FieldInfo field, object instance, T fallback = default)
         {
             // Returns the fallback when the field is missing, reading throws, or the value isn't a
             // T. A null value is never a T, so null also gives the fallback.

@@ -646,7 +646,7 @@ namespace VoidCrewFleet
 
             if (!PhotonNetwork.IsMasterClient || HubFleet.SavedRunChosen) return;
             // Team mode counts as one ship, so leaving it starts at two ships.
-            int current = HubFleet.PlannedMode == HubFleet.Mode.Teams ? 1 : HubFleet.PlannedShips;
+            int current = HubFleet.PlannedMode == FleetMode.PvP ? 1 : HubFleet.PlannedShips;
             // The host cycles 1 to 2 to 3 and back to 1. In a pilgrimage the minimum is two, so
             // from 3 it goes to 2.
             int next = current >= 3 ? 1 : current + 1;

@@ -135,7 +135,7 @@ namespace VoidCrewFleet
             return host != null && host.ActorNumber == sender;
         }
 
-        public static T Get<T>(object[] data, int index, T fallback)
+        public static T Get<T>(object[] data, int index, T fallback = default)
         {
             // A null element or one of another type returns the fallback; nothing is converted, so
             // an int where a long is asked for also gives the fallback.

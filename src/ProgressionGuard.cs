@@ -117,7 +117,7 @@ namespace VoidCrewFleet
         // as a player.
         private static bool ByTheRules()
         {
-            return FleetSession.Mode != FleetMode.Off || MoreThanSixPlay();
+            return FleetSession.Mode != FleetMode.OneShip || MoreThanSixPlay();
         }
 
         private static bool MoreThanSixPlay()

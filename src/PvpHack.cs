@@ -1279,7 +1279,7 @@ namespace VoidCrewFleet
             if (player == null || !Aim.Get(out eye, out aim)) return Step.None;
             int team = FleetShips.TeamOfActor(FleetShips.LocalActor);
             // The local player must be on a team and must be watching themselves.
-            if (team < 0 || Spectator.WatchState(FleetShips.LocalActor) != Spectator.Watching.Me) return Step.None;
+            if (team < 0 || Spectator.WatchState(FleetShips.LocalActor) != CrewState.Playing) return Step.None;
             CarryableObject held = player.Payload;
 
             // A terminal being pulled out of one of the team's own airlocks, with nothing in hand or
@@ -1627,7 +1627,7 @@ namespace VoidCrewFleet
                 // The sender must be watching themselves, be on the ship's team, and be within
                 // HostReach of the outside panel; otherwise the pull is dropped without a notice.
                 // A missing panel fails Near.
-                if (ship == null || Spectator.WatchState(sender) != Spectator.Watching.Me
+                if (ship == null || Spectator.WatchState(sender) != CrewState.Playing
                     || FleetShips.TeamOfActor(sender) != FleetShips.TeamOfSlot(FleetShips.Slot(ship)) || !Near(sender, panel, HostReach)) return;
                 Entries.Remove(key);
                 WriteRoom();

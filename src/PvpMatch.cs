@@ -347,7 +347,7 @@ namespace VoidCrewFleet
             try
             {
                 // Without fleet combat the game's own end runs untouched.
-                if (FleetSession.Mode == FleetCombat.None) return true;
+                if (FleetSession.Mode == FleetMode.OneShip) return true;
 
                 // Only this client or the host may end the mission; an end sent by
                 // anyone else, or by a player who has left, is ignored.
@@ -382,7 +382,7 @@ namespace VoidCrewFleet
             try
             {
                 // Only events with code 2 are inspected, and only in a fleet mode.
-                if (photonEvent == null || photonEvent.Code != 2 || FleetSession.Mode == FleetCombat.None) return true;
+                if (photonEvent == null || photonEvent.Code != 2 || FleetSession.Mode == FleetMode.OneShip) return true;
 
                 // A state change from a player in the room who isn't the host is ignored.
                 int sender = photonEvent.Sender;

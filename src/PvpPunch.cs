@@ -534,7 +534,7 @@ namespace VoidCrewFleet
 
             // Arguments, in the order Listen reads them: arm byte, target actor or -1, and the
             // claimed damage.
-            Net.ToOtherActors(attackers,Msg.Punch,(byte)arm,targetActor,targetActor>=0 ? Damage : 0f);
+            Net.ToOtherActors(attackers,Msg.FistSwing,(byte)arm,targetActor,targetActor>=0 ? Damage : 0f);
             Shake(0.15f);
             Log.Verbose("PvP: punched "+(target!=null ? NameOf(target) : "the air")
                        +" ("+(arm==0 ? "left" : "right")+").");
@@ -661,7 +661,7 @@ namespace VoidCrewFleet
         {
             // Every receiver plays the jab's pose; only the receiver named as target goes on to
             // judge and apply damage.
-            Net.On(Msg.Punch,(int sender,object[] data) =>
+            Net.On(Msg.FistSwing,(int sender,object[] data) =>
             {
                 if (!PvpCombat.Active)
                     return;

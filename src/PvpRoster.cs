@@ -154,7 +154,7 @@ internal static class PvpRoster
     {
         if (!PhotonNetwork.IsMasterClient || !PhotonNetwork.InRoom || GameSessionManager.InHub) return null;
         var plan = FleetSession.Current;
-        if (plan == null || plan.Mode == FleetMode.Off || FleetShips.All.Count == 0) return null;
+        if (plan == null || plan.Mode == FleetMode.OneShip || FleetShips.All.Count == 0) return null;
         if (plan.Mode == FleetMode.PvP && !PvpTeams.Locked) return null;
         return plan;
     }
@@ -202,7 +202,7 @@ internal static class PvpRoster
                 if (s.Away || Present.Contains(s.Id)) continue;
                 RosterRules.Leave(_seats, s.Id, now);
                 changed = true;
-                if (pvp && s.State == CrewState.Alive)
+                if (pvp && s.State == CrewState.Playing)
                     Notice.ShowAll(s.Name + " lost their connection: their place on the " + PvpTeams.TeamName(s.Team) + " team is held for " + (HoldMs / 60000) + " minutes.");
             }
 
@@ -240,7 +240,7 @@ internal static class PvpRoster
                     var seat = RosterRules.Arrive(_seats, id, p.ActorNumber, name, alive, pvp, now);
                     ById[id] = seat;
                     changed = true;
-                    if (pvp || seat.State != CrewState.Alive) Announce(p.ActorNumber, seat.Name, was, seat);
+                    if (pvp || seat.State != CrewState.Playing) Announce(p.ActorNumber, seat.Name, was, seat);
                 }
             }
 
@@ -295,7 +295,7 @@ internal static class PvpRoster
     private static bool PlayingOn(int slot)
     {
         foreach (var s in _seats)
-            if (s.Slot == slot && s.State == CrewState.Alive) return true;
+            if (s.Slot == slot && s.State == CrewState.Playing) return true;
         return false;
     }
 
@@ -314,7 +314,7 @@ internal static class PvpRoster
             if (!s.Away && s.State == CrewState.Waiting) WaitingBefore.Add(s.Clone());
         if (WaitingBefore.Count == 0 || !RosterRules.FillSeats(_seats, alive, now, pvp)) return false;
         foreach (var was in WaitingBefore)
-            if (ById.TryGetValue(was.Id, out var seat) && seat.State == CrewState.Alive)
+            if (ById.TryGetValue(was.Id, out var seat) && seat.State == CrewState.Playing)
                 Announce(seat.Actor, seat.Name, was, seat);
         return true;
     }

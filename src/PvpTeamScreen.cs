@@ -267,7 +267,7 @@ namespace VoidCrewFleet
                 // lands in the waiting list.
                 if (!Rows.TryGetValue(player.ActorNumber, out row)) Rows[player.ActorNumber] = row = MakeRow();
                 CrewEntry entry;
-                int slot = crews.TryGetValue(player.ActorNumber, out entry) && entry.State == PlayerState.Ingame
+                int slot = crews.TryGetValue(player.ActorNumber, out entry) && entry.State == CrewState.Playing
                     && entry.Slot >= 0 && entry.Slot < ships ? entry.Slot : -1;
                 WriteRow(row, player, slot, teams, ships, moves);
             }
@@ -1001,7 +1001,7 @@ namespace VoidCrewFleet
             CrewEntry mine;
             // The local player counts as placed when in game with a slot of zero or more; no upper
             // bound is checked here.
-            bool mineIn = crews.TryGetValue(local, out mine) && mine.State == PlayerState.Ingame && mine.Slot >= 0;
+            bool mineIn = crews.TryGetValue(local, out mine) && mine.State == CrewState.Playing && mine.Slot >= 0;
 
             _title.text = teams ? "FLEET BATTLE" : "FLEET CREWS";
             _subtitle.text = teams
@@ -1045,7 +1045,7 @@ namespace VoidCrewFleet
                     CrewEntry entry;
                     // Same membership test as UpdateRows; blocks exist only for slots below the
                     // count, so no range check is needed.
-                    if (crews.TryGetValue(player.ActorNumber, out entry) && entry.State == PlayerState.Ingame && entry.Slot == slot)
+                    if (crews.TryGetValue(player.ActorNumber, out entry) && entry.State == CrewState.Playing && entry.Slot == slot)
                         ListRows.Add(Rows[player.ActorNumber]);
                 }
                 Place(block.Crew, ListRows);
@@ -1080,7 +1080,7 @@ namespace VoidCrewFleet
                 {
                     // Skips a team whose label was never made.
                     if (TeamCounts[index] == null) continue;
-                    int members = CrewRules.TeamSize(crews, ids, index);
+                    int members = CrewRules.TeamSize(crews, ids, index, true);
                     // Three members against a cap of four read as "3 OF 4 PLAYERS"; a cap of one
                     // uses "PLAYER".
                     TeamCounts[index].text = (members + " of " + each + (each == 1 ? " player" : " players")).ToUpperInvariant();
@@ -1089,7 +1089,7 @@ namespace VoidCrewFleet
 
             // The opposite of block membership, so every player ends up in exactly one list,
             // including those holding a slot beyond the current count.
-            List<Player> waiting = players.Where(p => { CrewEntry entry; return !crews.TryGetValue(p.ActorNumber, out entry) || entry.State != PlayerState.Ingame || entry.Slot < 0 || entry.Slot >= ships; }).ToList();
+            List<Player> waiting = players.Where(p => { CrewEntry entry; return !crews.TryGetValue(p.ActorNumber, out entry) || entry.State != CrewState.Playing || entry.Slot < 0 || entry.Slot >= ships; }).ToList();
             ListRows.Clear();
             foreach (Player player in waiting) ListRows.Add(Rows[player.ActorNumber]);
             // In crew matches with three ships there is no waiting column, so the rows are

@@ -213,7 +213,7 @@ namespace VoidCrewFleet
         public static bool HubFleetPlanned
         {
             // Any exception from the hub lookups counts as no fleet planned.
-            get { try { return GameSessionManager.InHub && HubFleet.HostHasFleet && HubFleet.PlannedMode != HubFleet.FleetMode.OneShip; } catch { return false; } }
+            get { try { return GameSessionManager.InHub && HubFleet.HostHasFleet && HubFleet.PlannedMode != FleetMode.OneShip; } catch { return false; } }
         }
 
         /// <summary>The hub fleet's crews being chosen (planned, not locked).</summary>
@@ -312,7 +312,7 @@ namespace VoidCrewFleet
                 CrewEntry asked;
                 // A repeat request for the seat already held returns before any refusal or
                 // republish.
-                if (current.TryGetValue(sender, out asked) && asked.Slot == slot && asked.State == CrewState.Piloting)
+                if (current.TryGetValue(sender, out asked) && asked.Slot == slot && asked.State == CrewState.Playing)
                     return;
                 bool teams = FleetApi.IsTeamMatch;
                 List<int> room = PlayerActors();

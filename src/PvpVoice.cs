@@ -18,6 +18,7 @@ using Photon.Pun;
 using Photon.Realtime;
 using Unity.Services.Vivox;
 using UnityEngine;
+using Player = CG.Game.Player.Player;
 
 namespace VoidCrewFleet
 {

@@ -482,7 +482,7 @@ namespace VoidCrewFleet {
                     int share = alloy ? AlloyBonusOf(player) : BiomassBonusOf(manager, player);
                     toRoom += share;
                     if (crews.TryGetValue(player.ActorNumber, out CrewEntry e)
-                        && e.State == FleetState.Crewmate && e.Slot >= 0 && e.Slot < n) {
+                        && e.State == CrewState.Playing && e.Slot >= 0 && e.Slot < n) {
                         shares[e.Slot] += share;
                         inShare += share;
                     }

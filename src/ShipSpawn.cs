@@ -156,7 +156,7 @@ namespace VoidCrewFleet
                 FleetPlan plan = FleetSession.Current;
                 // Only the master client with a fleet of at least two ships moves ship 1.
                 // Otherwise the game places it as usual.
-                if (!PhotonNetwork.IsMasterClient || plan == null || plan.Mode == FleetMode.Off || plan.ShipCount < 2) return;
+                if (!PhotonNetwork.IsMasterClient || plan == null || plan.Mode == FleetMode.OneShip || plan.ShipCount < 2) return;
                 StartPoses(plan, out Vector3[] positions, out Quaternion[] rotations);
                 _positionA = positions[0];
                 _rotationA = rotations[0];
@@ -188,7 +188,7 @@ namespace VoidCrewFleet
             {
                 if (!PhotonNetwork.IsMasterClient) return;
                 plan = FleetSession.Current;
-                if (plan == null || plan.Mode == FleetMode.Off || plan.ShipCount < 2)
+                if (plan == null || plan.Mode == FleetMode.OneShip || plan.ShipCount < 2)
                 {
                     // Without a fleet, FleetShips.ClearRoom runs and no extra ships are spawned.
                     FleetShips.ClearRoom();

@@ -22,6 +22,7 @@ using Client.Utils;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
+using Player = CG.Game.Player.Player;
 namespace VoidCrewFleet
 {
     // ---------------------------------------------------------------

@@ -476,7 +476,7 @@ namespace VoidCrewFleet
         /// The key looked up in BepInEx's loaded plugin table; the link is found only under exactly
         /// this GUID.
         /// </summary>
-        public const string PluginGuid = "com.example.voidcrew.shipcustomizer";
+        public const string PluginGuid = "com.dalvevel.voidcrew.shipcustomizer";
         /// <summary>
         /// The full type name, searched first in the plugin's own assembly and then in every loaded
         /// one.

@@ -1,0 +1,49 @@
+// The host's part, and no more: does what BepInEx and the game do at start, on the stand-ins of
+// stubs/. It lays out a BepInEx folder (config, plugins, log) under the folder given on the
+// command line (or a new temporary one), loads the plug-in as the chainloader does, moves the
+// game from loading to its main menu, runs the frame loop for a few seconds of game time, and
+// has the game destroy the plug-in's runtime object once, as a scene change can.
+using System;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using CG.GameLoopStateMachine;
+using CG.GameLoopStateMachine.GameStates;
+using Photon.Pun;
+using UnityEngine;
+
+internal static class Program
+{
+    private static int Main(string[] args)
+    {
+        string root = args.Length > 0 ? Path.GetFullPath(args[0])
+            : Path.Combine(Path.GetTempPath(), "fleet-example-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+        Paths.SetRoot(root);
+        Console.WriteLine("Game folder: " + root);
+
+        // The game boots: its state machine starts out loading, and Photon connects.
+        GameStateMachine machine = new GameObject("GameStateMachine").AddComponent<GameStateMachine>();
+        machine.ChangeState<GSLoading>();
+        PhotonHost.Connect("Host");
+
+        // BepInEx loads the plug-in while the game is still loading.
+        Chainloader.LoadPlugin(typeof(VoidCrewFleet.Plugin));
+        EngineLoop.Run(1f);
+
+        // The game reaches its main menu; the plug-in becomes active.
+        machine.ChangeState<GSMainMenu>();
+        EngineLoop.Run(3f);
+
+        // The game destroys the plug-in's runtime object; the plug-in makes it again.
+        GameObject runtime = GameObject.Find("VoidCrewFleet");
+        if (runtime != null)
+        {
+            UnityEngine.Object.Destroy(runtime);
+            EngineLoop.Run(1f);
+        }
+
+        Console.WriteLine("Settings file: " + Path.Combine(Paths.ConfigPath, VoidCrewFleet.Plugin.Guid + ".cfg"));
+        Console.WriteLine("Log file: " + Paths.LogOutputPath);
+        return 0;
+    }
+}

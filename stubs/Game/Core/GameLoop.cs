@@ -1,0 +1,171 @@
+// Plain stand-in for the game's loop state machine (CG.GameLoopStateMachine.*), written from the plug-in's calls; not the game's code.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using CG.Game;
+using CG.GameLoopStateMachine.GameStates;
+using ToolClasses;
+using UnityEngine;
+
+namespace CG.GameLoopStateMachine
+{
+    public abstract class GameState
+    {
+        public GameStateMachine Machine { get; internal set; }
+
+        public virtual void OnEnter()
+        {
+        }
+
+        public virtual void OnExit()
+        {
+        }
+
+        public virtual void UpdateState()
+        {
+        }
+    }
+
+    // Moves only when told to (ChangeState); Update runs the current state's UpdateState.
+    public class GameStateMachine : Singleton<GameStateMachine>
+    {
+        readonly Dictionary<Type, GameState> states = new Dictionary<Type, GameState>();
+        GameState current;
+
+        public GameState CurrentState => current ??= GetState<GSNull>();
+
+        public T GetState<T>() where T : GameState, new()
+        {
+            if (!states.TryGetValue(typeof(T), out GameState state))
+            {
+                state = new T { Machine = this };
+                states[typeof(T)] = state;
+            }
+            return (T)state;
+        }
+
+        public void ChangeState<T>() where T : GameState, new() => ChangeState(GetState<T>());
+
+        public void ChangeState(GameState next)
+        {
+            if (next == null)
+            {
+                throw new ArgumentNullException(nameof(next));
+            }
+            // A state made outside the machine becomes the one kept for its type.
+            next.Machine = this;
+            states[next.GetType()] = next;
+            GameState previous = CurrentState;
+            previous.OnExit();
+            current = next;
+            next.OnEnter();
+        }
+
+        void Update()
+        {
+            current?.UpdateState();
+        }
+    }
+}
+
+namespace CG.GameLoopStateMachine.GameStates
+{
+    public class GSNull : GameState
+    {
+    }
+
+    public class GSLoading : GameState
+    {
+    }
+
+    public class GSMainMenu : GameState
+    {
+    }
+
+    public class GSLoadingGame : GameState
+    {
+    }
+
+    public class GSTallyScreen : GameState
+    {
+    }
+
+    public class GSQuitFromMenu : GameState
+    {
+    }
+
+    public class GSPhotonDisconnected : GameState
+    {
+    }
+
+    // Waits for the local character; gives up (back to the menu) after SpawnTimeout seconds.
+    // requestedSpawn is set by whoever asks SpawnSystem for a character.
+    public class GSSpawn : GameState
+    {
+        public const float SpawnTimeout = 60f;
+        public bool requestedSpawn;
+        private float timeout;
+
+        public override void OnEnter()
+        {
+            timeout = 0f;
+            requestedSpawn = false;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void UpdateState()
+        {
+            timeout += Time.deltaTime;
+            if (timeout > SpawnTimeout)
+            {
+                Machine.ChangeState<GSQuitFromMenu>();
+            }
+        }
+    }
+
+    public class GSIngame : GameState
+    {
+        public ClientGameState EndedWith { get; private set; }
+
+        // Makes the session the active one and enters play.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void TransitionTo(GameSession gameSession, PreservedGameSession preservedGameSession)
+        {
+            GameSessionManager.SetActiveSession(gameSession, preservedGameSession);
+            (Machine ?? Singleton<GameStateMachine>.Instance).ChangeState(this);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void OnEnter()
+        {
+            EndedWith = default;
+        }
+
+        // The end of a mission: the tally for a result, else back to the menu.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void OnGameEnded(ClientGameState state)
+        {
+            EndedWith = state;
+            if (ClientGame.Current != null)
+            {
+                ClientGame.Current.GameState = state;
+            }
+            if (state == ClientGameState.MissionResult)
+            {
+                GameSessionSuppliesManager supplies = GameSessionSuppliesManager.Instance;
+                if (supplies != null)
+                {
+                    supplies.TallyAlloys = supplies.AlloyAmount + supplies.GetTotalPlayerAlloyBonus();
+                    supplies.TallyBiomass = supplies.BiomassAmount + supplies.GetTotalPlayerBiomassBonus();
+                }
+                Machine?.ChangeState<GSTallyScreen>();
+            }
+            else
+            {
+                Machine?.ChangeState<GSQuitFromMenu>();
+            }
+        }
+
+        internal void EndGame(ClientGameState state) => OnGameEnded(state);
+    }
+}
