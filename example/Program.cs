@@ -23,6 +23,7 @@ internal static class Program
 
         // The game boots: its state machine starts out loading, and Photon connects.
         GameStateMachine machine = new GameObject("GameStateMachine").AddComponent<GameStateMachine>();
+        UnityEngine.Object.DontDestroyOnLoad(machine.gameObject);
         machine.ChangeState<GSLoading>();
         PhotonHost.Connect("Host");
 

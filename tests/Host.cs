@@ -9,8 +9,11 @@ using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using CG.GameLoopStateMachine;
 using CG.GameLoopStateMachine.GameStates;
+using ExitGames.Client.Photon;
 using Photon.Pun;
+using Photon.Realtime;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -49,6 +52,7 @@ namespace VoidCrewFleet.Tests
                 Root = Path.Combine(Path.GetTempPath(), "fleet-tests-" + Guid.NewGuid().ToString("N").Substring(0, 8));
                 Paths.SetRoot(Root);
                 Machine = new GameObject("GameStateMachine").AddComponent<GameStateMachine>();
+                UnityEngine.Object.DontDestroyOnLoad(Machine.gameObject);
                 Machine.ChangeState<GSLoading>();
                 PhotonHost.Connect("Host");
                 Chainloader.LoadPlugin(typeof(Plugin));
@@ -59,6 +63,29 @@ namespace VoidCrewFleet.Tests
         }
 
         public static void Run(float seconds) => EngineLoop.Run(seconds);
+
+        /// <summary>
+        /// Back to a known start for the next test: out of any room, the game at its main menu, the
+        /// scene's objects gone (a scene load keeps only what is kept across loads), nothing sent.
+        /// </summary>
+        public static void Reset()
+        {
+            Start();
+            if (PhotonNetwork.InRoom) PhotonHost.LeaveRoom();
+            if (!(Machine.CurrentState is GSMainMenu)) Machine.ChangeState<GSMainMenu>();
+            SceneManager.LoadScene("MainMenu");
+            EngineLoop.Run(0.5f);
+            PhotonHost.Outbox.Clear();
+        }
+
+        /// <summary>The local player hosts a room (actor 1, master) that the given other actors join.</summary>
+        public static Room HostRoom(params int[] others)
+        {
+            Room room = PhotonHost.CreateRoom("Fleet test", 24);
+            foreach (int actor in others) PhotonHost.AddPlayer(actor, "Player " + actor);
+            EngineLoop.Run(0.3f);
+            return room;
+        }
 
         /// <summary>How many lines are logged so far; pass it to Since to read only newer lines.</summary>
         public static int Mark
