@@ -1,5 +1,6 @@
 // J01: the plug-in starts as its host starts it: settings bound, every feature switch ready,
 // listeners and ticks registered, the runtime object made and its ticks running.
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -26,6 +27,40 @@ namespace VoidCrewFleet.Tests
             Assert.True(Host.Logged("The game has loaded; Void Crew Fleet is active."));
             // HackTerminal.EnsureRegistered is a Slow handler: its line shows the Slow tick ran.
             Assert.Contains(Host.Since(0), line => line.Contains("Hacking terminal") || line.Contains("Hacking Terminal"));
+        }
+
+        // The example program is the host's start; a settings file written before it runs decides
+        // whether the plug-in runs at all.
+        [Theory]
+        [InlineData("[General]\nEnabled = false\n", "is turned off in its config (General > Enabled).")]
+        [InlineData("[General]\nthis line is no setting\n", "could not read its settings file")]
+        public void TheSettingsFileCanStopThePlugin(string file, string expected)
+        {
+            string root = Path.Combine(Path.GetTempPath(), "fleet-start-" + System.Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(root, "BepInEx", "config", Plugin.Guid + ".cfg"), file);
+            string output = RunExample(root);
+            Assert.Contains(expected, output);
+            Assert.DoesNotContain("ready (", output);
+            Assert.DoesNotContain("The game has loaded", output);
+        }
+
+        private static string RunExample(string root)
+        {
+            // tests/bin/<configuration>/<framework>/ -> example/bin/<configuration>/<framework>/Example.dll
+            DirectoryInfo here = new DirectoryInfo(System.AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+            string framework = here.Name, configuration = here.Parent.Name;
+            string repo = here.Parent.Parent.Parent.Parent.FullName;
+            string example = Path.Combine(repo, "example", "bin", configuration, framework, "Example.dll");
+            ProcessStartInfo start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            start.ArgumentList.Add(example);
+            start.ArgumentList.Add(root);
+            using (Process process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                return output;
+            }
         }
     }
 }
