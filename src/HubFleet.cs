@@ -485,7 +485,7 @@ namespace VoidCrewFleet
 
         public static void RequestType(int slot, GUIDUnion type)
         {
-            Net.ToHost(Msg.HubShipType, slot, type.AsHex());
+            Net.ToHost(Msg.HubShipType, slot, type.IsNull ? "" : type.AsHex());
         }
 
         public static void RequestShipsPerTeam(int ships)

@@ -7,9 +7,11 @@ using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
+using CG.Client.Quests.Behaviours;
 using CG.GameLoopStateMachine;
 using CG.GameLoopStateMachine.GameStates;
 using ExitGames.Client.Photon;
+using Gameplay.Hub;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
@@ -99,5 +101,64 @@ namespace VoidCrewFleet.Tests
         }
 
         public static bool Logged(string text, int mark = 0) => Since(mark).Any(line => line.Contains(text));
+
+        #region The hub, entered the game's own way (shared by the hub and mission issues)
+
+        /// <summary>
+        /// The local player hosts a room through the game's PhotonService (a room of the game's six,
+        /// which the plug-in raises), the given actors join, and the game enters its hub as the host's
+        /// menu has it do: the lobby session becomes the next one, the state machine goes through
+        /// GSLoadingGame, the hub's scene comes up (terminals, ready room, the local character) and
+        /// play begins (GSIngame, GameSessionManager.InHub); the hub's Start hooks have run on return.
+        /// </summary>
+        public static Room EnterHubAsHost(params int[] others)
+        {
+            PhotonService.Instance.CreateRoom(false, true);
+            foreach (int actor in others) PhotonHost.AddPlayer(actor, "Player " + actor);
+            LoadHub();
+            return PhotonNetwork.CurrentRoom;
+        }
+
+        /// <summary>
+        /// The local player (localActor) joins, as a client, a room that hostActor hosts, with the
+        /// room's properties as the host left them, and the game enters the hub the same way.
+        /// </summary>
+        public static Room EnterHubAsClient(int hostActor, int localActor, Hashtable roomProperties = null, params int[] others)
+        {
+            PhotonHost.JoinRoomAsClient("Hub of player " + hostActor, 24, hostActor, "Player " + hostActor, localActor, roomProperties);
+            foreach (int actor in others) PhotonHost.AddPlayer(actor, "Player " + actor);
+            LoadHub();
+            return PhotonNetwork.CurrentRoom;
+        }
+
+        private static void LoadHub()
+        {
+            GameSessionManager.Instance.SetNextGameSession(GameSessionLoadPromise.LoadLobbyData());
+            Machine.ChangeState<GSLoadingGame>();
+            EngineLoop.Run(0.5f);
+        }
+
+        /// <summary>The local character sits down in one of the ready room's chairs (0-3).</summary>
+        public static void SitInReadyRoom(int chair = 0)
+        {
+            var seat = UnityEngine.Object.FindObjectOfType<QuestStartZone>().takeoverChairs[chair];
+            var sitting = CG.Game.Player.LocalPlayer.Instance.Locomotion.GetAbility<SittingInChair>();
+            sitting.chair = seat;
+            sitting.StartAbility();
+        }
+
+        /// <summary>
+        /// The host starts the hub's chosen mission as the ready room's countdown does (the
+        /// terminal's quest and start type), and the game loads it: GSIngame with the mission's
+        /// session on return.
+        /// </summary>
+        public static void LaunchMission()
+        {
+            var hub = HubQuestManager.Instance;
+            hub.StartQuest(hub.SelectedQuest, hub.QuestStartType, hub.QuestSeed, hub.ChallengeSeed);
+            EngineLoop.Run(0.2f);
+        }
+
+        #endregion
     }
 }

@@ -48,6 +48,44 @@ namespace CG.Client.Quests.Behaviours
     public class QuestStartZone : MonoBehaviour
     {
         public TakeoverChair[] takeoverChairs = new TakeoverChair[0];
+        private Gameplay.Quests.QuestStartProcess process;
+
+        private void Start()
+        {
+            process = GetComponent<Gameplay.Quests.QuestStartProcess>();
+            if (process != null)
+            {
+                process.CountdownFinished += StartQuest;
+            }
+        }
+
+        // Every frame the countdown hears how many players sit in the zone's chairs.
+        private void Update()
+        {
+            if (process == null)
+            {
+                return;
+            }
+            int playersInZoneCount = 0;
+            foreach (TakeoverChair chair in takeoverChairs ?? new TakeoverChair[0])
+            {
+                if (chair != null && chair.IsTaken)
+                {
+                    playersInZoneCount++;
+                }
+            }
+            process.UpdateQuestProcess(ref playersInZoneCount);
+        }
+
+        // The countdown ran out: the host starts the chosen quest.
+        private void StartQuest()
+        {
+            Gameplay.Hub.HubQuestManager hub = Gameplay.Hub.HubQuestManager.Instance;
+            if (PhotonNetwork.IsMasterClient && hub != null)
+            {
+                hub.StartQuest(hub.SelectedQuest, hub.QuestStartType, hub.QuestSeed, hub.ChallengeSeed);
+            }
+        }
     }
 }
 

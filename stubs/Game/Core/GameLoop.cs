@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using CG.Game;
+using CG.Game.Loading;
 using CG.GameLoopStateMachine.GameStates;
 using ToolClasses;
 using UnityEngine;
@@ -74,16 +75,54 @@ namespace CG.GameLoopStateMachine.GameStates
     {
     }
 
+    // The game boots: its lasting services come up and its content is registered.
     public class GSLoading : GameState
     {
+        public override void OnEnter()
+        {
+            GameLoading.Boot();
+        }
     }
 
+    // Back at the menu no session is active.
     public class GSMainMenu : GameState
     {
+        public override void OnEnter()
+        {
+            GameSessionManager.ActiveSession = null;
+        }
     }
 
+    // Loads the next session (GameSessionManager's): its scene is up on the next frame, then play begins.
     public class GSLoadingGame : GameState
     {
+        private GameSession session;
+        private PreservedGameSession preserved;
+
+        public override void OnEnter()
+        {
+            GameSessionManager manager = GameSessionManager.Instance;
+            session = manager != null ? manager.NextGameSession : null;
+            preserved = manager != null ? manager.NextPreservedSession : null;
+        }
+
+        public override void UpdateState()
+        {
+            GameSession loading = session;
+            session = null;
+            if (loading == null)
+            {
+                Machine.ChangeState<GSMainMenu>();
+                return;
+            }
+            GameLoading.LoadScene(loading);
+            Machine.GetState<GSIngame>().TransitionTo(loading, preserved);
+            // The host hands a mission's session to everyone.
+            if (!loading.IsHub && Photon.Pun.PhotonNetwork.IsMasterClient)
+            {
+                GameSessionManager.Instance?.DistributeSessionData();
+            }
+        }
     }
 
     public class GSTallyScreen : GameState

@@ -325,12 +325,16 @@ public class GameSessionLoadPromise
 {
     public GameSession Session { get; }
 
-    public GameSessionLoadPromise(GameSession session)
+    // The saved run it continues, if any.
+    public PreservedGameSession Preserved { get; }
+
+    public GameSessionLoadPromise(GameSession session, PreservedGameSession preserved = null)
     {
         Session = session;
+        Preserved = preserved;
     }
 
-    public static GameSessionLoadPromise LoadLobbyData() => new GameSessionLoadPromise(new GameSession { IsHub = true });
+    public static GameSessionLoadPromise LoadLobbyData() => new GameSessionLoadPromise(CG.Game.Loading.GameLoading.NewSession(true));
 }
 
 public class PlayerMetricTracker : MonoBehaviour
@@ -396,12 +400,13 @@ public class PhotonService : ToolClasses.PunSingleton<PhotonService>
 
     public const int GameRoomSize = 6;
 
-    // Creates a room of the game's six players; resolves once this client is in it.
+    // Creates a room of the game's six players under a new unique name (the name players see is set
+    // apart, SetCurrentRoomName); resolves once this client is in it.
     public IPromise CreateRoom(bool isPrivate, bool isVisible)
     {
         try
         {
-            Photon.Realtime.Room room = PhotonHost.CreateRoom("Room of " + PhotonNetwork.NickName, GameRoomSize);
+            Photon.Realtime.Room room = PhotonHost.CreateRoom(Guid.NewGuid().ToString("N"), GameRoomSize);
             room.IsVisible = isVisible && !isPrivate;
             return Promise.Resolved();
         }

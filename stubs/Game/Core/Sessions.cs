@@ -141,6 +141,7 @@ public class GameSessionManager : MonoBehaviourPun
     public static List<OrbitObject> ActiveOrbitObjects => ActiveSector != null ? ActiveSector.OrbitObjects : new List<OrbitObject>();
 
     public GameSession NextGameSession { get; private set; }
+    public PreservedGameSession NextPreservedSession { get; private set; }
 
     void Awake()
     {
@@ -159,6 +160,7 @@ public class GameSessionManager : MonoBehaviourPun
     public void SetNextGameSession(GameSessionLoadPromise promise)
     {
         NextGameSession = promise != null ? promise.Session : null;
+        NextPreservedSession = promise != null ? promise.Preserved : null;
     }
 
     // The master hands the session it starts to everyone.

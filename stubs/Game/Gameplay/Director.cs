@@ -65,6 +65,9 @@ namespace Gameplay.NPC.AI
     {
         public float TickSeconds = 1f;
 
+        // The mission's difficulty, read from the game's table.
+        public Gameplay.MissionDifficulty.DifficultyState Difficulty { get; set; }
+
         private readonly List<Spawner> spawners = new List<Spawner>();
         private float nextTick;
 

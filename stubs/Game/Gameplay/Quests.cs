@@ -3,6 +3,9 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using CG.Game.Loading;
+using CG.GameLoopStateMachine;
+using CG.GameLoopStateMachine.GameStates;
 using Gameplay.Quests;
 using Photon.Pun;
 using ResourceAssets;
@@ -38,10 +41,16 @@ public class HubShipManager : PunSingleton<HubShipManager>
 
     public event Action<ShipLoadoutDataDef> ShipSelected;
 
+    // The host's terminal starts on the default loadout.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
         Instance = this;
+        ShipLoadoutDataDef def = ShipLoadoutDataContainer.Instance.GetDefault();
+        if (PhotonNetwork.IsMasterClient && CurrentShipSelected == null && def != null)
+        {
+            SelectShip(def.AssetGuid.AsIntArray());
+        }
     }
 
     [PunRPC]
@@ -117,11 +126,15 @@ namespace Gameplay.Quests
 
         public float Remaining { get; private set; } = -1f;
 
+        // The count it last heard (what the ready room shows).
+        public int PlayersInZone { get; private set; }
+
         public event Action CountdownFinished;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void UpdateQuestProcess(ref int playersInZoneCount)
         {
+            PlayersInZone = playersInZoneCount;
             if (playersInZoneCount <= 0)
             {
                 Remaining = -1f;
@@ -196,9 +209,26 @@ namespace Gameplay.Hub
             QuestStartType = SessionStartType.SavedRun;
         }
 
+        // The host loads the mission: a saved run continues the preserved session, else a new session
+        // for the quest, flown with the terminal's loadout.
         public void StartQuest(QuestAssetDef quest, SessionStartType startType, int questSeed, int challengeSeed)
         {
             QuestStarted?.Invoke(quest, startType, questSeed, challengeSeed);
+            GameSessionManager manager = GameSessionManager.Instance;
+            if (!PhotonNetwork.IsMasterClient || manager == null)
+            {
+                return;
+            }
+            PreservedGameSession preserved = startType == SessionStartType.SavedRun ? GameSessionManager.PreservedSession : null;
+            HubShipManager ships = HubShipManager.Instance;
+            GameSession session = preserved != null ? preserved.Session
+                : quest != null ? GameLoading.NewMission(quest, ships != null ? ships.CurrentShipSelected : null) : null;
+            if (session == null)
+            {
+                return;
+            }
+            manager.SetNextGameSession(new GameSessionLoadPromise(session, preserved));
+            Singleton<GameStateMachine>.Instance.ChangeState<GSLoadingGame>();
         }
     }
 
