@@ -11,6 +11,8 @@ using Gameplay.Quests;
 using Opsive.UltimateCharacterController.Character.Abilities;
 using Photon.Pun;
 using ResourceAssets;
+using UI.MainHUD;
+using UI.ShipLoadoutTerminal;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -65,6 +67,10 @@ namespace CG.Game.Loading
             SceneManager.LoadScene(session.IsHub ? "Hub" : "Mission");
             WithView<ClientGame>("ClientGame", 10);
             new GameObject("TextChat").AddComponent<TextChat>();
+            new GameObject("MainHUD").AddComponent<MainHUDUI>();
+            var menus = new GameObject("Menus");
+            menus.AddComponent<MenuScreenController>();
+            menus.AddComponent<ToggleInGameMenu>();
             if (session.IsHub)
             {
                 BuildHub();
@@ -81,6 +87,9 @@ namespace CG.Game.Loading
             WithView<HubShipManager>("HubShipManager", 11);
             WithView<HubQuestManager>("HubQuestManager", 12);
             WithView<HubMutatorManager>("HubMutatorManager", 13);
+            new GameObject("Loadout terminal").AddComponent<ShipLoadoutTerminal>();
+            new GameObject("Mission panel").AddComponent<HUBFlowDisplay>();
+            new GameObject("Galaxy map").AddComponent<GalaxyMapUIController>();
             var readyRoom = new GameObject("Ready room");
             readyRoom.transform.position = new Vector3(0f, 0f, 20f);
             var chairs = new TakeoverChair[4];
@@ -98,6 +107,16 @@ namespace CG.Game.Loading
             body.transform.SetParent(character.transform, false);
             body.AddComponent<CustomCharacterLocomotion>().Abilities = new Ability[] { new SittingInChair() };
             character.AddComponent<LocalPlayer>();
+
+            // The other players' characters, each owned by its player.
+            foreach (Photon.Realtime.Player player in PhotonNetwork.PlayerListOthers)
+            {
+                var other = new GameObject("Player " + player.NickName);
+                var view = other.AddComponent<PhotonView>();
+                view.OwnerActorNr = player.ActorNumber;
+                view.ViewID = player.ActorNumber * 1000 + 1;
+                other.AddComponent<CG.Game.Player.Player>();
+            }
         }
 
         // A scene object with its fixed view id.

@@ -172,6 +172,7 @@ namespace Gameplay.Hub
         public int ChallengeSeed;
 
         public event Action<QuestAssetDef, SessionStartType, int, int> QuestStarted;
+        public event Action<QuestAssetDef> QuestSelected;
 
         private void Awake()
         {
@@ -200,6 +201,7 @@ namespace Gameplay.Hub
             GUIDUnion guid = questGuid != null && questGuid.Length == 4 ? new GUIDUnion(questGuid) : GUIDUnion.Empty();
             SelectedQuest = guid.IsNull ? null : QuestAssetContainer.Instance.GetItem(guid);
             QuestStartType = SessionStartType.NewRun;
+            QuestSelected?.Invoke(SelectedQuest);
         }
 
         [PunRPC]

@@ -419,14 +419,37 @@ public class CoopBuddyStatsSync : MonoBehaviour
 // The hub's panel that shows the chosen ship and mission.
 public class HUBFlowDisplay : MonoBehaviour
 {
-    private Label selectedShipLabel = new Label { name = "SelectedShip" };
-    private Label selectedQuestLabel = new Label { name = "SelectedQuest" };
+    // The panel's layout: the ship line and the mission line.
+    public static readonly VisualTreeAsset Template = UI.Core.ScreenDocuments.Template("HUBFlowDisplay", root =>
+    {
+        root.Add(new Label { name = "SelectedShip" });
+        root.Add(new Label { name = "SelectedQuest" });
+    });
 
+    private Label selectedShipLabel;
+    private Label selectedQuestLabel;
+
+    private void Awake()
+    {
+        VisualElement root = UI.Core.ScreenDocuments.Ensure(this, Template).rootVisualElement;
+        selectedShipLabel = root.Q<Label>("SelectedShip");
+        selectedQuestLabel = root.Q<Label>("SelectedQuest");
+    }
+
+    // Shows the terminals' choices as they are and follows them.
     private void Start()
     {
-        if (HubShipManager.Instance != null)
+        HubShipManager ships = HubShipManager.Instance;
+        if (ships != null)
         {
-            HubShipManager.Instance.ShipSelected += ShipSelected;
+            ships.ShipSelected += ShipSelected;
+            ShipSelected(ships.CurrentShipSelected);
+        }
+        HubQuestManager quests = HubQuestManager.Instance;
+        if (quests != null)
+        {
+            quests.QuestSelected += QuestSelected;
+            QuestSelected(quests.SelectedQuest);
         }
     }
 
@@ -435,6 +458,10 @@ public class HUBFlowDisplay : MonoBehaviour
         if (HubShipManager.Instance != null)
         {
             HubShipManager.Instance.ShipSelected -= ShipSelected;
+        }
+        if (HubQuestManager.Instance != null)
+        {
+            HubQuestManager.Instance.QuestSelected -= QuestSelected;
         }
     }
 
@@ -515,6 +542,7 @@ public class GalaxyMapUIController : MonoBehaviour
     {
         public GamemodeType GamemodeType;
         public ContextInfo Info;
+        public QuestAssetDef Quest;
         public Action OnShown;
         public Action OnActivate;
 
@@ -546,6 +574,7 @@ public class GalaxyMapUIController : MonoBehaviour
         QuestTable table = DataTable<QuestTable>.Instance;
         ContextInfo info = table != null && table.EndlessQuest != null ? table.EndlessQuest.ContextInfo : null;
         GameModeEntry endless = AddGamemodeEntry(GamemodeType.Endless, info);
+        endless.Quest = table != null ? table.EndlessQuest : null;
         endless.OnActivate = () =>
         {
             if (table != null && table.EndlessQuest != null)
@@ -594,10 +623,10 @@ public class GalaxyMapUIController : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void CheckSelectedGamemode(bool switchToActivated)
     {
-        if (_activatedGameModeEntry == null || !_entries.Contains(_activatedGameModeEntry))
-        {
-            _activatedGameModeEntry = _entries.Count > 0 ? _entries[0] : null;
-        }
+        // The activated entry is the one for the quest chosen at the mission terminal (the first while none is).
+        QuestAssetDef selected = HubQuestManager.Instance != null ? HubQuestManager.Instance.SelectedQuest : null;
+        GameModeEntry chosen = selected != null ? _entries.Find(e => e.Quest == selected) : null;
+        _activatedGameModeEntry = chosen ?? (_entries.Count > 0 ? _entries[0] : null);
         if (switchToActivated || _shownGameModeEntry == null)
         {
             _shownGameModeEntry = _activatedGameModeEntry;

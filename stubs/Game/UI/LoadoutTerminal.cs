@@ -135,12 +135,13 @@ namespace UI.ShipLoadoutTerminal
             loadoutList.LoadoutChosen += OnShipChosen;
         }
 
-        // The player walks up to the terminal: it shows the ship the crew flies.
+        // The player walks up to the terminal: it shows the ship the crew flies (the default one before any is chosen).
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnEnterUI()
         {
             HubShipManager manager = HubShipManager.Instance;
-            ShipLoadoutDataDef current = manager != null ? manager.CurrentShipSelected : null;
+            ShipLoadoutDataDef current = manager != null && manager.CurrentShipSelected != null
+                ? manager.CurrentShipSelected : ShipLoadoutDataContainer.Instance.GetDefault();
             if (current != null)
             {
                 Display(current);

@@ -190,6 +190,23 @@ namespace UI.MainHUD
         private Dictionary<GamePlayer, CoopBuddyView> view = new Dictionary<GamePlayer, CoopBuddyView>();
         private readonly Dictionary<GamePlayer, CoopBuddyController> controllers = new Dictionary<GamePlayer, CoopBuddyController>();
 
+        // A row for each character that has come into the game.
+        private void Update()
+        {
+            ClientGame game = ClientGame.Current;
+            if (game == null)
+            {
+                return;
+            }
+            foreach (GamePlayer player in game.Players.ToArray())
+            {
+                if (player != null && !view.ContainsKey(player))
+                {
+                    PlayerSpawned(player);
+                }
+            }
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void PlayerSpawned(GamePlayer player)
         {
