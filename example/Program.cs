@@ -1,8 +1,9 @@
 // The host's part, and no more: does what BepInEx and the game do at start, on the stand-ins of
 // stubs/. It lays out a BepInEx folder (config, plugins, log) under the folder given on the
 // command line (or a new temporary one), loads the plug-in as the chainloader does, moves the
-// game from loading to its main menu, runs the frame loop for a few seconds of game time, and
-// has the game destroy the plug-in's runtime object once, as a scene change can.
+// game from loading to its main menu, runs the frame loop there for a few seconds of game time (or
+// for the seconds given after the folder), and has the game destroy the plug-in's runtime object
+// once, as a scene change can.
 using System;
 using System.IO;
 using BepInEx;
@@ -31,9 +32,10 @@ internal static class Program
         Chainloader.LoadPlugin(typeof(VoidCrewFleet.Plugin));
         EngineLoop.Run(1f);
 
-        // The game reaches its main menu; the plug-in becomes active.
+        // The game reaches its main menu; the plug-in becomes active. It stays there for the seconds of
+        // game time given after the folder (3 by default).
         machine.ChangeState<GSMainMenu>();
-        EngineLoop.Run(3f);
+        EngineLoop.Run(args.Length > 1 ? float.Parse(args[1], System.Globalization.CultureInfo.InvariantCulture) : 3f);
 
         // The game destroys the plug-in's runtime object; the plug-in makes it again.
         GameObject runtime = GameObject.Find("VoidCrewFleet");

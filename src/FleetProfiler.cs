@@ -1,5 +1,5 @@
 /*
- * When the Profile setting is on, Install adds a Begin prefix and an End postfix to every hook
+ * When the Profile setting is on, Install adds a Begin prefix and an End finalizer to every hook
  * that Patcher reports. These push and pop a per-thread stack of start marks, so nested patched
  * calls are each timed on their own. Measure times periodic handlers by the same clock. Add totals
  * each method's ticks, calls, peak and bytes under one lock. Frame is called each frame and counts
@@ -68,7 +68,7 @@ namespace VoidCrewFleet
             {
                 // A hook that can't be patched is warned about and skipped; count only includes
                 // successes.
-                try { harmony.Patch(original, prefix: begin, postfix: end); ++count; }
+                try { harmony.Patch(original, prefix: begin, finalizer: end); ++count; }
                 catch (Exception exception)
                 { Log.Warn("Profiler: can't time " + original.DeclaringType.Name + "." + original.Name
                                 + ": " + exception.Message); }
@@ -92,7 +92,7 @@ namespace VoidCrewFleet
             {
                 MethodInfo probe = typeof(FleetProfiler).GetMethod(
                     "Probe", BindingFlags.Static | BindingFlags.NonPublic);
-                harmony.Patch(probe, prefix: begin, postfix: end);
+                harmony.Patch(probe, prefix: begin, finalizer: end);
                 for (int warmup = 0; warmup < WarmUp; warmup++) Probe();
                 lock (Gate)
                 {

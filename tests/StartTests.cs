@@ -45,7 +45,9 @@ namespace VoidCrewFleet.Tests
             Assert.DoesNotContain("The game has loaded", output);
         }
 
-        private static string RunExample(string root)
+        // Also used by the settings, profiler and self-test jobs (WholePluginJobs.cs), which keep the game at
+        // its main menu for longer.
+        internal static string RunExample(string root, string menuSeconds = null)
         {
             // tests/bin/<configuration>/<framework>/ -> example/bin/<configuration>/<framework>/Example.dll
             DirectoryInfo here = new DirectoryInfo(System.AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
@@ -55,6 +57,7 @@ namespace VoidCrewFleet.Tests
             ProcessStartInfo start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
             start.ArgumentList.Add(example);
             start.ArgumentList.Add(root);
+            if (menuSeconds != null) start.ArgumentList.Add(menuSeconds);
             using (Process process = Process.Start(start))
             {
                 string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();

@@ -299,6 +299,7 @@ public class GameSessionSuppliesManager : MonoBehaviourPunCallbacks
     static GameSessionSuppliesManager instance;
     public static GameSessionSuppliesManager Instance
     {
+        [MethodImpl(MethodImplOptions.NoInlining)]
         get => instance != null ? instance : null;
         set => instance = value;
     }
