@@ -7,11 +7,15 @@ using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
+using CG.Game;
+using CG.Game.Player;
 using CG.GameLoopStateMachine;
 using CG.GameLoopStateMachine.GameStates;
 using ExitGames.Client.Photon;
+using Newtonsoft.Json.Linq;
 using Photon.Pun;
 using Photon.Realtime;
+using ResourceAssets;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -99,5 +103,115 @@ namespace VoidCrewFleet.Tests
         }
 
         public static bool Logged(string text, int mark = 0) => Since(mark).Any(line => line.Contains(text));
+
+        #region Missions (issue 6): the stand-in game in a (fleet) mission, as the host or as a client
+
+        /// <summary>A co-op plan of the given ships, or a PvP plan (slot i on team i % 2); every ship
+        /// flies the game's default loadout.</summary>
+        public static FleetPlan Plan(FleetMode mode, int ships, bool scaleEnemies = false)
+        {
+            var plan = new FleetPlan { Mode = mode, ScaleEnemies = scaleEnemies };
+            for (int slot = 0; slot < ships; slot++)
+                plan.Ships.Add(new ShipPlan { Slot = slot, Team = mode == FleetMode.PvP ? slot % 2 : 0, Loadout = GameContent.LoadoutA, Name = "SHIP " + (slot + 1) });
+            return plan;
+        }
+
+        /// <summary>A new mission session (not the hub) that loads the game's default ship loadout and
+        /// lists the mods its host requires.</summary>
+        public static GameSession MissionSession()
+        {
+            ShipLoadoutDataDef ship = ShipLoadoutDataContainer.Instance.GetDefault();
+            var session = new GameSession { ToLoadShipGuid = ship.AssetGuid, ToLoadShipData = ShipLoadout.FromJObject(ship.Asset.ShipLoadout.AsJObject()) };
+            foreach (var mod in RuntimeAssetsRegister.Instance.GetRequiredExternalMods()) session.ExternalMods[mod.Key] = mod.Value;
+            return session;
+        }
+
+        /// <summary>
+        /// The local player (actor 1) hosts a room that the other actors join (or uses the room it
+        /// hosts already) and plays a mission with the given plan (null: one ship). The plan is what
+        /// the hub's launch would have attached: the session is made active and the plan attached
+        /// here, and the game enters GSIngame directly (not through GSIngame.TransitionTo, whose
+        /// HubFleet prefix would plan from the hub's choices instead). Entering play, the game's own
+        /// classes do the rest: the master loads ship 1 through GameSession.LoadShip (the plug-in
+        /// spawns the other ships and seats the crews there), the first sector is entered, the
+        /// session data goes out, and the local player asks for its clone tube. In PvP, pvpSlots
+        /// (actor to slot) are asked for through the team screen's requests and the host confirms
+        /// them. Then every other player asks for a clone tube and its character arrives in the tube
+        /// the host sent it to. session: the mission's session (default: MissionSession()).
+        /// </summary>
+        public static GameSession StartMission(FleetPlan plan, int[] others, IDictionary<int, int> pvpSlots = null, GameSession session = null)
+        {
+            if (!PhotonNetwork.InRoom) HostRoom(others);
+            // Every other player runs the plug-in too, which publishes its player id on its player.
+            foreach (int actor in others) PhotonHost.SetPlayerPropertiesAs(actor, new Hashtable { { "VCF_Pid", "id:player-" + actor } });
+            session = session ?? MissionSession();
+            GameSessionManager.SetActiveSession(session, null);
+            FleetSession.Attach(session, plan);
+            Machine.ChangeState<GSIngame>();
+            Run(0.5f);
+            if (pvpSlots != null)
+            {
+                foreach (var pick in pvpSlots)
+                {
+                    if (pick.Key == PhotonNetwork.LocalPlayer.ActorNumber) PvpTeams.Join(pick.Value);
+                    else PhotonHost.Deliver(pick.Key, Net.EventCode, new object[] { (byte)Msg.CrewRequest, pick.Value });
+                }
+                PvpTeams.ForceConfirm();
+                Run(1.2f);
+            }
+            foreach (int actor in others) SpawnOther(actor);
+            Run(0.3f);
+            return session;
+        }
+
+        public static GameSession StartMission(FleetPlan plan, params int[] others) => StartMission(plan, others, null);
+
+        /// <summary>Another player asks the host for a clone tube (the game's RPC); when the host
+        /// sends it one, that player's character arrives there. Returns the character, or null.</summary>
+        public static CG.Game.Player.Player SpawnOther(int actor)
+        {
+            int mark = PhotonHost.Outbox.Count;
+            PhotonHost.DeliverRpc(SpawnSystem.Instance.photonView, "RequestSpawnRpc", actor);
+            PhotonHost.Sent sent = PhotonHost.Outbox.Skip(mark).LastOrDefault(s => s.Method == "RespawnPlayer" && s.TargetActors != null && s.TargetActors.Contains(actor));
+            CloneTube tube = sent != null ? UnityEngine.Object.FindObjectsOfType<CloneTube>().FirstOrDefault(t => t.Index == (int)sent.Args[0]) : null;
+            return tube != null ? ArriveCharacter(actor, tube.transform) : null;
+        }
+
+        /// <summary>Another player's character arrives over the network (its view is owned by that
+        /// player), standing at the given place on the platform (ship) there.</summary>
+        public static CG.Game.Player.Player ArriveCharacter(int actor, Transform at)
+        {
+            var go = new GameObject("Player " + actor);
+            go.transform.position = at.position;
+            PhotonView view = go.AddComponent<PhotonView>();
+            view.ViewID = actor * 1000 + 1;
+            while (PhotonView.Find(view.ViewID) != view) view.ViewID++;
+            view.OwnerActorNr = actor;
+            view.CreatorActorNr = actor;
+            var character = go.AddComponent<CG.Game.Player.Player>();
+            character.State = CG.Ship.Object.LifeState.Alive;
+            character.Platform = at.GetComponentInParent<Gameplay.SpacePlatforms.SpacePlatform>();
+            character.ZonedPlatform = character.Platform;
+            return character;
+        }
+
+        /// <summary>
+        /// The local player joins actor master's room as actor local (with the others) and waits in
+        /// the hub; the master's session data arrives through the game's RPC to the session manager,
+        /// and this client enters play with that session. Returns the session it plays.
+        /// </summary>
+        public static GameSession JoinMissionAsClient(JObject sessionData, int local, int master, params int[] others)
+        {
+            PhotonHost.JoinRoomAsClient("Fleet test", 24, master, "Host", local);
+            foreach (int actor in others) PhotonHost.AddPlayer(actor, "Player " + actor);
+            Machine.GetState<GSIngame>().TransitionTo(GameSessionLoadPromise.LoadLobbyData().Session, null);
+            Run(0.3f);
+            PhotonHost.DeliverRpc(GameSessionManager.Instance.photonView, "ReceiveSessionData", master, sessionData.ToString());
+            Machine.GetState<GSIngame>().TransitionTo(GameSessionManager.ActiveSession, null);
+            Run(0.3f);
+            return GameSessionManager.ActiveSession;
+        }
+
+        #endregion
     }
 }

@@ -90,6 +90,16 @@ namespace CG.Client.Ship.Hull
         public bool LightsOn => Powered;
         public bool Red => Powered && (InDanger || Tracked);
 
+        private void Awake()
+        {
+            PlayerControlledShip.DangerStateChanged += OnPlayerShipDangerState;
+        }
+
+        private void OnDestroy()
+        {
+            PlayerControlledShip.DangerStateChanged -= OnPlayerShipDangerState;
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnPowerBreakerFlipped(bool powered)
         {

@@ -71,9 +71,23 @@ namespace CG.Game
         public readonly List<CG.Game.Player.Player> Players = new List<CG.Game.Player.Player>();
         public readonly List<int> PlayerID = new List<int>();
 
+        // The mission's loss condition: the player ship is destroyed.
+        public readonly CG.Game.Scenarios.Conditions.PlayerShipDestroyed ShipLoss = new CG.Game.Scenarios.Conditions.PlayerShipDestroyed();
+
         void Awake()
         {
             current = this;
+            PlayerControlledShip.ShipDeathInitiated += OnShipDeath;
+        }
+
+        // The master ends a mission whose loss condition is met.
+        private void OnShipDeath(PlayerControlledShip ship)
+        {
+            ShipLoss.PlayerShipDeath();
+            if (ShipLoss.Met && PhotonNetwork.IsMasterClient)
+            {
+                EndGame((byte)QuestResult.Defeat);
+            }
         }
 
         void OnEnable()
@@ -88,6 +102,7 @@ namespace CG.Game
 
         void OnDestroy()
         {
+            PlayerControlledShip.ShipDeathInitiated -= OnShipDeath;
             if (ReferenceEquals(current, this))
             {
                 current = null;

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using CG.Game;
+using CG.Game.Player;
 using CG.GameLoopStateMachine.GameStates;
 using ToolClasses;
 using UnityEngine;
@@ -74,12 +75,29 @@ namespace CG.GameLoopStateMachine.GameStates
     {
     }
 
+    // The game loads its content and starts its services.
     public class GSLoading : GameState
     {
+        public override void OnEnter()
+        {
+            GameContent.Load();
+            if (PhotonService.Instance == null)
+            {
+                var service = new GameObject("PhotonService");
+                UnityEngine.Object.DontDestroyOnLoad(service);
+                service.AddComponent<PhotonService>();
+            }
+        }
     }
 
+    // At the main menu no session is active.
     public class GSMainMenu : GameState
     {
+        public override void OnEnter()
+        {
+            GameSessionManager.ActiveSession = null;
+            GameSessionManager.ActiveSector = null;
+        }
     }
 
     public class GSLoadingGame : GameState
@@ -135,10 +153,26 @@ namespace CG.GameLoopStateMachine.GameStates
             (Machine ?? Singleton<GameStateMachine>.Instance).ChangeState(this);
         }
 
+        private bool spawnRequested;
+
+        // The session's scene loads: its managers, on the master the player ship, the first sector.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void OnEnter()
         {
             EndedWith = default;
+            spawnRequested = false;
+            InGameScene.Load(GameSessionManager.ActiveSession);
+        }
+
+        // Once the clone tubes are there, this client asks for its character.
+        public override void UpdateState()
+        {
+            SpawnSystem spawn = SpawnSystem.Instance;
+            if (!spawnRequested && spawn != null && spawn.HasCloneTubes && CG.Game.Player.LocalPlayer.Instance == null)
+            {
+                spawnRequested = true;
+                spawn.RequestSpawn();
+            }
         }
 
         // The end of a mission: the tally for a result, else back to the menu.

@@ -227,8 +227,12 @@ namespace CG.Game.Player
         private List<CloneTube> clonetubes = new List<CloneTube>();
         private Queue<Photon.Realtime.Player> playersQueuedToSpawn = new Queue<Photon.Realtime.Player>();
 
+        public bool HasCloneTubes => clonetubes != null && clonetubes.Count > 0;
+
         // Made for each character; the host's part may replace it with its own maker.
         public Func<Photon.Realtime.Player, CG.Game.Player.Player> CharacterFactory;
+
+        private float queueCheckAt;
 
         void Awake()
         {
@@ -240,6 +244,16 @@ namespace CG.Game.Player
             if (ReferenceEquals(instance, this))
             {
                 instance = null;
+            }
+        }
+
+        // The master serves the players still waiting once a second (a tube may have come free).
+        void Update()
+        {
+            if (playersQueuedToSpawn.Count > 0 && PhotonNetwork.IsMasterClient && Time.time >= queueCheckAt)
+            {
+                queueCheckAt = Time.time + 1f;
+                CheckSpawningFromQueue();
             }
         }
 
@@ -292,10 +306,11 @@ namespace CG.Game.Player
             CheckSpawningFromQueue();
         }
 
+        // Serves the player at the front of the queue, when a tube is free for them.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void CheckSpawningFromQueue()
         {
-            while (playersQueuedToSpawn.Count > 0)
+            if (playersQueuedToSpawn.Count > 0)
             {
                 CloneTube tube = GetNextFreeCloneTube();
                 if (tube == null)
@@ -354,7 +369,24 @@ namespace CG.Game.Player
             CG.Game.Player.Player character = CharacterFactory != null ? CharacterFactory(owner) : null;
             if (character == null)
             {
-                character = new GameObject("Player " + (owner != null ? owner.NickName : "?")).AddComponent<LocalPlayer>();
+                // The character: a network object of this player (its view in the player's id range),
+                // its locomotion, what it breathes, and the player.
+                var body = new GameObject("Player " + (owner != null ? owner.NickName : "?"));
+                if (owner != null && owner.ActorNumber > 0)
+                {
+                    PhotonView view = body.AddComponent<PhotonView>();
+                    int id = owner.ActorNumber * 1000 + 1;
+                    while (PhotonView.Find(id) != null)
+                    {
+                        id++;
+                    }
+                    view.ViewID = id;
+                    view.OwnerActorNr = owner.ActorNumber;
+                    view.CreatorActorNr = owner.ActorNumber;
+                }
+                body.AddComponent<CustomCharacterLocomotion>();
+                body.AddComponent<CharacterAtmosphericDataTracker>();
+                character = body.AddComponent<LocalPlayer>();
             }
             InitializeCharacter(character, tube.Index);
             LocalPlayer.Instance.PlayerEnteredRoom(owner, character.gameObject);
@@ -366,7 +398,10 @@ namespace CG.Game.Player
             CloneTube tube = clonetubes[clonetubeIndex];
             if (tube != null)
             {
+                // The character stands in the tube, on the platform of the ship the tube is in.
                 character.transform.position = tube.transform.position;
+                character.Platform = tube.GetComponentInParent<SpacePlatform>();
+                character.ZonedPlatform = character.Platform;
             }
             character.State = LifeState.Alive;
         }

@@ -28,11 +28,11 @@ public class GameSession
 
     public GameSessionSector ActiveSector => GameSessionManager.ActiveSession == this ? GameSessionManager.ActiveSector : null;
 
-    // The homunculus the ship starts with: the session's override, if any.
+    // The homunculus the ship starts with: the session's override, else the game's default one.
     public CarryableRef Homunculus
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        get => HomunculusOverride.IsNull ? null : new CarryableRef(HomunculusOverride);
+        get => HomunculusOverride.IsNull ? DataTable<DefaultAssetTable>.Instance.DefaultHomunculus : new CarryableRef(HomunculusOverride);
     }
 
     // Builds the player ship from ToLoadShipData and makes it the game's player ship.
@@ -480,6 +480,10 @@ public class ShipLoadout
     public CarryableRef HomunculusOverride;
     public JObject Data = new JObject();
 
+    public const int CloneTubesPerShip = 2;
+
+    // Every ship is built alike: a moving platform, a hull holding a clone tube module of two tubes,
+    // a homunculus socket and the interior lights, and the ship's death sequence.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public PlayerControlledShip InitializeShip(Vector3 Position, Quaternion Rotation)
     {
@@ -494,7 +498,26 @@ public class ShipLoadout
             id++;
         }
         view.ViewID = id;
-        return shipObject.AddComponent<PlayerControlledShip>();
+        PlayerControlledShip ship = shipObject.AddComponent<PlayerControlledShip>();
+        shipObject.AddComponent<Gameplay.SpacePlatforms.MovingSpacePlatform>();
+        ship.Hull = Part(shipObject, "Hull").AddComponent<CG.Ship.Hull.ShipHull>();
+        GameObject module = Part(ship.Hull.gameObject, "Clone tubes");
+        for (int i = 0; i < CloneTubesPerShip; i++)
+        {
+            Part(module, "Clone tube " + (i + 1)).AddComponent<CloneTube>();
+        }
+        module.AddComponent<CG.Ship.Modules.CloneTubeModule>();
+        Part(ship.Hull.gameObject, "Homunculus socket").AddComponent<CG.Ship.Hull.HomunculusAndBiomassSocket>();
+        Part(ship.Hull.gameObject, "Lights").AddComponent<CG.Client.Ship.Hull.LightSourceController>();
+        Part(shipObject, "Death sequence").AddComponent<PlayerShipDeathSequence>();
+        return ship;
+    }
+
+    private static GameObject Part(GameObject parent, string name)
+    {
+        var part = new GameObject(name);
+        part.transform.SetParent(parent.transform, false);
+        return part;
     }
 
     public JObject AsJObject()

@@ -42,6 +42,16 @@ public class CloneTube : MonoBehaviourPun
         _listeners.Add(() => PlayerControlledShip.ShipDeathInitiated -= died);
     }
 
+    // Each tube has a clone tube screen; the first tube that comes up draws it.
+    private void Start()
+    {
+        UI.Core.ScreenDocuments.Ensure(this, ClonetubeUIController.Template);
+        if (FindObjectOfType<ClonetubeUIController>() == null)
+        {
+            gameObject.AddComponent<ClonetubeUIController>();
+        }
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnDestroy()
     {

@@ -174,6 +174,9 @@ namespace CG.Space
         // Raised on every client when a player ship's death begins.
         public static event Action<PlayerControlledShip> ShipDeathInitiated;
 
+        // Raised when a player ship's danger state changes (its lights listen).
+        public static event Action<bool> DangerStateChanged;
+
         private ShipHull hull;
         private readonly List<CellModule> modules = new List<CellModule>();
 
@@ -307,7 +310,11 @@ namespace CG.Space
         public void UpdateDangerState()
         {
             bool danger = PlayerShipUtils.AnyShipShouldTriggerCombatFeedback();
-            InDanger = danger;
+            if (danger != InDanger)
+            {
+                InDanger = danger;
+                DangerStateChanged?.Invoke(danger);
+            }
         }
 
         // The owner (or the host) ends the ship: everyone is told its death began.
