@@ -444,14 +444,18 @@ namespace VoidCrewFleet.Tests
         }
 
         [Fact]
-        public void AnEntryThatIsNoLoadoutGuidIsNamedAndTheOthersGoOn()
+        public void WrongLoadoutsAndShipNumbersAreNamedOrDroppedAndTheTestGoesOn()
         {
-            using var game = new GameFolder("[Diagnostics]\nAutoTest = TwoShips\nAutoTestLoadouts = zzz\n");
-            string output = game.Start("40");
+            using var game = new GameFolder("[Diagnostics]\nAutoTest = TwoShips\nAutoTestLoadouts = zzz\nAutoTestDestroy = 0, 9, x, 3\n");
+            string output = game.Start("100");
             Assert.Contains("[autotest] Hosting a private test room.", output);
             Assert.Contains("[autotest] AutoTestLoadouts entry 2 is not a loadout GUID: zzz", output);
             Assert.Contains("[autotest] Planned: Coop, 2 ships: ", output);
             Assert.DoesNotContain("loadout was not taken", output);
+            // Of the ships to destroy only 1-6 are kept; the plan has no ship 3.
+            Assert.Contains("[autotest] Ship 3 isn't there to destroy.", output);
+            Assert.Contains("[autotest] ---- report (after destroying ship 3) ----", output);
+            Assert.DoesNotContain("[autotest] Destroying ship", output);
             // The self-test's own entries are written once it isn't Off.
             Assert.Equal("zzz", game.Value("AutoTestLoadouts"));
             Assert.Equal("true", game.Value("AutoTestJump"));
