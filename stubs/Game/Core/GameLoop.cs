@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using CG.Game;
 using CG.Game.Loading;
+using CG.Game.Player;
 using CG.GameLoopStateMachine.GameStates;
 using ToolClasses;
 using UnityEngine;
@@ -75,11 +76,12 @@ namespace CG.GameLoopStateMachine.GameStates
     {
     }
 
-    // The game boots: its lasting services come up and its content is registered.
+    // The game boots: its content is registered and its lasting services come up.
     public class GSLoading : GameState
     {
         public override void OnEnter()
         {
+            GameContent.Load();
             GameLoading.Boot();
         }
     }
@@ -90,6 +92,7 @@ namespace CG.GameLoopStateMachine.GameStates
         public override void OnEnter()
         {
             GameSessionManager.ActiveSession = null;
+            GameSessionManager.ActiveSector = null;
         }
     }
 
@@ -174,10 +177,26 @@ namespace CG.GameLoopStateMachine.GameStates
             (Machine ?? Singleton<GameStateMachine>.Instance).ChangeState(this);
         }
 
+        private bool spawnRequested;
+
+        // The session's scene loads: its managers, on the master the player ship, the first sector.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void OnEnter()
         {
             EndedWith = default;
+            spawnRequested = false;
+            InGameScene.Load(GameSessionManager.ActiveSession);
+        }
+
+        // Once the clone tubes are there, this client asks for its character.
+        public override void UpdateState()
+        {
+            SpawnSystem spawn = SpawnSystem.Instance;
+            if (!spawnRequested && spawn != null && spawn.HasCloneTubes && CG.Game.Player.LocalPlayer.Instance == null)
+            {
+                spawnRequested = true;
+                spawn.RequestSpawn();
+            }
         }
 
         // The end of a mission: the tally for a result, else back to the menu.

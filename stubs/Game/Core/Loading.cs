@@ -33,7 +33,7 @@ namespace CG.Game.Loading
             booted = true;
             UnityEngine.Object.DontDestroyOnLoad(new GameObject("PhotonService").AddComponent<PhotonService>().gameObject);
             UnityEngine.Object.DontDestroyOnLoad(WithView<GameSessionManager>("GameSessionManager", 2).gameObject);
-            GameContent.Register();
+            BuiltInContent.Register();
         }
 
         // A new session this client starts: it lists the mods the players need.
@@ -77,7 +77,7 @@ namespace CG.Game.Loading
             }
             else
             {
-                new GameObject("AIDirector").AddComponent<AIDirector>().Difficulty = new DifficultyState { Table = GameContent.DifficultyTable };
+                new GameObject("AIDirector").AddComponent<AIDirector>().Difficulty = new DifficultyState { Table = BuiltInContent.DifficultyTable };
             }
         }
 
@@ -130,7 +130,7 @@ namespace CG.Game.Loading
 
     // The game's built-in content, registered once at boot: ship types and their loadouts, quests, the
     // difficulty table.
-    public static class GameContent
+    public static class BuiltInContent
     {
         public static DifficultyPlayerCountTable DifficultyTable { get; private set; }
 
