@@ -66,6 +66,14 @@ namespace VoidCrewFleet.Tests
             list.Choose();
         }
 
+        // A co-op plan of two ships, each flying the Courier's standard loadout (as the hub's launch plans it).
+        private protected static FleetPlan CourierFleet()
+        {
+            FleetPlan plan = Host.Plan(FleetMode.Coop, 2);
+            foreach (ShipPlan ship in plan.Ships) ship.Loadout = Loadout("Courier").AssetGuid;
+            return plan;
+        }
+
         protected static List<object[]> SentToHost() => PhotonHost.Outbox
             .Where(s => s.Kind == PhotonHost.SentKind.Event && s.Code == Net.EventCode && s.Receivers == ReceiverGroup.MasterClient)
             .Select(s => (object[])s.Content).ToList();
@@ -144,9 +152,11 @@ namespace VoidCrewFleet.Tests
         public void AClientsPickForShip2GoesToTheHost()
         {
             string warden = Loadout("Warden").AssetGuid.AsHex();
-            Host.EnterHubAsClient(2, 5, new Hashtable { ["VCF_On"] = 6, ["VCF_Count"] = 2 });
+            // The client's crew flies SHIP 2: walking up to the terminal shows that ship.
+            Host.EnterHubAsClient(2, 5, new Hashtable { ["VCF_On"] = 6, ["VCF_Count"] = 2, ["VCF_Crew"] = new[] { 5, 0, 1, 0 } });
             Terminal.OnEnterUI();
-            ClickRow("SHIP 2");
+            Host.Run(0.2f);
+            Assert.Contains("Setting up SHIP 2: pick a ship and loadout, then SELECT. CREWS: who flies which ship.", Texts(Bar));
             Select(Loadout("Warden"));
             Assert.Contains(SentToHost(), c => (byte)c[0] == (byte)Msg.HubShipLoadout && (int)c[1] == 1 && (string)c[2] == warden);
             Assert.Null(HubShipManager.Instance.CurrentShipSelected);
@@ -287,6 +297,29 @@ namespace VoidCrewFleet.Tests
             InputSystem.StandInPress("<Keyboard>/leftBracket");
             Host.Run(0.1f);
             Assert.False(PlayerListPanel.IsOpen);
+        }
+
+        // With two ships, your own crew are listed and the other ship has a card: its name, type, crew and hull.
+        [Fact]
+        public void InAFleetMissionTheListShowsYourCrewAndACardForTheOtherShip()
+        {
+            Host.StartMission(CourierFleet(), 2, 3, 4);
+            Host.Run(0.5f);
+            Dictionary<int, CrewEntry> crews = FleetShips.Crews();
+            int mine = crews[1].Slot, other = 1 - mine;
+            Assert.Equal(crews.Values.Where(c => c.Slot == mine && c.Actor != 1).Select(c => "Player " + c.Actor), ShownNames(List));
+            VisualElement card = List.Q("FleetShipCards").Q("FleetShipCard1");
+            Assert.True(Shown(card));
+            Assert.Equal("<b>SHIP " + (other + 1) + "</b>  COURIER", card.Q<Label>("FleetShipCard1Name").text);
+            Assert.Equal(crews.Values.Count(c => c.Slot == other), card.Q("FleetShipCard1Crew").childCount);
+            Assert.Equal("100%", card.Q<Label>("FleetShipCard1Amount").text);
+            InputSystem.StandInPress("<Keyboard>/leftBracket");
+            Host.Run(0.1f);
+            Assert.False(PlayerListPanel.IsOpen);
+
+            FleetShips.BySlot(other).Kill();
+            Host.Run(0.5f);
+            Assert.Equal("LOST", card.Q<Label>("FleetShipCard1Amount").text);
         }
 
         [Fact]
@@ -470,6 +503,21 @@ namespace VoidCrewFleet.Tests
             Assert.Equal("TopPanel", Row.parent.name);
             Assert.Equal(new[] { "BLUE TEAM", "BLUE 1" }, Row.Q("FleetCrewPlate").Query<Label>().ToList().Select(l => l.text));
             Assert.Equal("COURIER", Row.Q<Label>("FleetCrewValue").text);
+        }
+
+        // In a fleet mission the row names your ship and its type, and LOST once it is destroyed.
+        [Fact]
+        public void InAFleetMissionTheRowNamesYourShip()
+        {
+            Host.StartMission(CourierFleet(), 2);
+            Host.Run(0.5f);
+            int mine = FleetShips.CrewSlot(1);
+            Assert.Equal("ShipInfo", Row.parent.name);
+            Assert.Equal(new[] { "SHIP " + (mine + 1) }, Row.Q("FleetCrewPlate").Query<Label>().ToList().Where(Shown).Select(l => l.text));
+            Assert.Equal("COURIER", Row.Q<Label>("FleetCrewValue").text);
+            FleetShips.BySlot(mine).Kill();
+            Host.Run(0.5f);
+            Assert.Equal("LOST", Row.Q<Label>("FleetCrewValue").text);
         }
 
         // Without a seat of their own the row stays away; so it does while a window is open.

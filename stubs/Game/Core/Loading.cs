@@ -11,7 +11,6 @@ using Gameplay.Quests;
 using Opsive.UltimateCharacterController.Character.Abilities;
 using Photon.Pun;
 using ResourceAssets;
-using UI.MainHUD;
 using UI.ShipLoadoutTerminal;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -67,10 +66,6 @@ namespace CG.Game.Loading
             SceneManager.LoadScene(session.IsHub ? "Hub" : "Mission");
             WithView<ClientGame>("ClientGame", 10);
             new GameObject("TextChat").AddComponent<TextChat>();
-            new GameObject("MainHUD").AddComponent<MainHUDUI>();
-            var menus = new GameObject("Menus");
-            menus.AddComponent<MenuScreenController>();
-            menus.AddComponent<ToggleInGameMenu>();
             if (session.IsHub)
             {
                 BuildHub();

@@ -27,6 +27,17 @@ namespace CG.Game
             {
                 new GameObject("GameSessionSectorManager").AddComponent<GameSessionSectorManager>();
             }
+            // The HUD and the menus (the menu key opens and closes them).
+            if (UI.MainHUD.MainHUDUI.Instance == null)
+            {
+                new GameObject("MainHUD").AddComponent<UI.MainHUD.MainHUDUI>();
+            }
+            if (MenuScreenController.Instance == null)
+            {
+                var menus = new GameObject("Menus");
+                menus.AddComponent<MenuScreenController>();
+                menus.AddComponent<ToggleInGameMenu>();
+            }
             if (session == null || session.IsHub)
             {
                 return;
