@@ -239,7 +239,8 @@ namespace VoidCrewFleet.Tests
         }
 
         /// <summary>Another player's character arrives over the network (its view is owned by that
-        /// player), standing at the given place on the platform (ship) there.</summary>
+        /// player, its hands and health come with it), standing at the given place on the platform
+        /// (ship) there.</summary>
         public static CG.Game.Player.Player ArriveCharacter(int actor, Transform at)
         {
             var go = new GameObject("Player " + actor);
@@ -250,6 +251,8 @@ namespace VoidCrewFleet.Tests
             view.OwnerActorNr = actor;
             view.CreatorActorNr = actor;
             var character = go.AddComponent<CG.Game.Player.Player>();
+            go.AddComponent<Gameplay.Carryables.Carrier>();
+            go.AddComponent<CustomCharacterHealth>();
             character.State = CG.Ship.Object.LifeState.Alive;
             character.Platform = at.GetComponentInParent<Gameplay.SpacePlatforms.SpacePlatform>();
             character.ZonedPlatform = character.Platform;

@@ -25,8 +25,11 @@ namespace VoidCrewFleet.Tests
             Assert.NotNull(runtime.GetComponent<FleetRuntime>());
             Assert.True(FleetRuntime.GameReady);
             Assert.True(Host.Logged("The game has loaded; Void Crew Fleet is active."));
-            // HackTerminal.EnsureRegistered is a Slow handler: its line shows the Slow tick ran.
-            Assert.Contains(Host.Since(0), line => line.Contains("Hacking terminal") || line.Contains("Hacking Terminal"));
+            // HackTerminal.EnsureRegistered is a Slow handler: its line shows the Slow tick ran, and
+            // the game's Data Shard was there to be cloned.
+            Assert.True(Host.Logged("The Airlock Hacking Terminal is ready (PvP fabricators offer it)."));
+            Assert.False(Host.Logged("Data Shard wasn't found"));
+            Assert.True(HackTerminal.Registered);
         }
 
         // The example program is the host's start; a settings file written before it runs decides

@@ -274,6 +274,6 @@ public class VivoxTapManager : MonoBehaviour
         GameObject tap = new GameObject("VoiceTap " + cloudId);
         tap.transform.SetParent(transform, false);
         Taps[cloudId] = tap;
-        FmodEvents[cloudId] = default(EventInstance);
+        FmodEvents[cloudId] = FMODUnity.RuntimeManager.CreateInstance("event:/Voice chat");
     }
 }

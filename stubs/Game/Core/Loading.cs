@@ -31,6 +31,13 @@ namespace CG.Game.Loading
             booted = true;
             UnityEngine.Object.DontDestroyOnLoad(new GameObject("PhotonService").AddComponent<PhotonService>().gameObject);
             UnityEngine.Object.DontDestroyOnLoad(WithView<GameSessionManager>("GameSessionManager", 2).gameObject);
+            // Voice chat: the voice service and the routing of each voice into the game's 3-D sound;
+            // the player's settings are read from here on.
+            var voice = new GameObject("Voice chat");
+            voice.AddComponent<VivoxAdapter>();
+            voice.AddComponent<VivoxTapManager>();
+            UnityEngine.Object.DontDestroyOnLoad(voice);
+            SettingsManager.IsRunning = true;
             BuiltInContent.Register();
         }
 

@@ -2,6 +2,7 @@
 // plug-in's calls; not the game's code.
 using System;
 using CG.Game.Player;
+using Gameplay.Quests;
 using Photon.Pun;
 using UnityEngine;
 
@@ -15,7 +16,7 @@ namespace CG.Game
         public const int SpawnSystemView = 3;
         public const int SuppliesView = 4;
 
-        // The scene's managers; then, for a mission (not the hub), the master loads the player ship,
+        // The scene's managers and its chat; then, for a mission (not the hub), the master loads the player ship,
         // everyone enters the first sector, and the master hands the session to the others.
         public static void Load(GameSession session)
         {
@@ -27,16 +28,23 @@ namespace CG.Game
             {
                 new GameObject("GameSessionSectorManager").AddComponent<GameSessionSectorManager>();
             }
+            if (Gameplay.Chat.TextChat.Instance == null)
+            {
+                new GameObject("TextChat").AddComponent<Gameplay.Chat.TextChat>();
+            }
             if (session == null || session.IsHub)
             {
                 return;
             }
+            // An endless run is played from its quest, built from the run's seed; it starts in the quest's first sector.
+            bool endless = session.SessionQuestAsset != null && session.SessionQuestAsset == DataTable<QuestTable>.Instance.EndlessQuest;
+            Quest quest = endless ? EndlessQuestGenerator.CreateEndlessQuest(session.QuestSeed) : null;
             if (PhotonNetwork.IsMasterClient)
             {
                 session.LoadShip();
             }
             GameSessionSectorManager sectors = GameSessionSectorManager.Instance;
-            sectors.DestinationSector = new GameSessionSector { Id = 0, Name = "Sector 1" };
+            sectors.DestinationSector = quest != null ? quest.StartSector : new GameSessionSector { Id = 0, Name = "Sector 1" };
             sectors.EnterSectorInternal();
             GameSessionManager.Instance.DistributeSessionData();
         }

@@ -370,7 +370,7 @@ namespace CG.Game.Player
             if (character == null)
             {
                 // The character: a network object of this player (its view in the player's id range),
-                // its locomotion, what it breathes, and the player.
+                // its locomotion, what it breathes, the player, its hands and its health.
                 var body = new GameObject("Player " + (owner != null ? owner.NickName : "?"));
                 if (owner != null && owner.ActorNumber > 0)
                 {
@@ -387,6 +387,8 @@ namespace CG.Game.Player
                 body.AddComponent<CustomCharacterLocomotion>();
                 body.AddComponent<CharacterAtmosphericDataTracker>();
                 character = body.AddComponent<LocalPlayer>();
+                body.AddComponent<Carrier>();
+                body.AddComponent<CustomCharacterHealth>();
             }
             InitializeCharacter(character, tube.Index);
             LocalPlayer.Instance.PlayerEnteredRoom(owner, character.gameObject);

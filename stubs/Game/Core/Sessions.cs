@@ -24,6 +24,7 @@ public class GameSession
     public GUIDUnion HomunculusOverride;
     public Dictionary<GUIDUnion, SessionModificationEffect> ExternalMods = new Dictionary<GUIDUnion, SessionModificationEffect>();
     public QuestAssetDef SessionQuestAsset;
+    public int QuestSeed;
     public GameSessionSector InterdictionSector;
 
     public GameSessionSector ActiveSector => GameSessionManager.ActiveSession == this ? GameSessionManager.ActiveSector : null;
@@ -511,8 +512,32 @@ public class ShipLoadout
         module.AddComponent<CG.Ship.Modules.CloneTubeModule>();
         Part(ship.Hull.gameObject, "Homunculus socket").AddComponent<CG.Ship.Hull.HomunculusAndBiomassSocket>();
         Part(ship.Hull.gameObject, "Lights").AddComponent<CG.Client.Ship.Hull.LightSourceController>();
+        AddAirlock(ship.Hull.gameObject);
         Part(shipObject, "Death sequence").AddComponent<PlayerShipDeathSequence>();
         return ship;
+    }
+
+    // The airlock at the back of the hull: its inner door, its outer door 2 m further out, a button
+    // panel inside and one outside beside the outer door.
+    private static void AddAirlock(GameObject hull)
+    {
+        GameObject place = Part(hull, "Airlock");
+        place.transform.localPosition = new Vector3(0f, 0f, -10f);
+        var inner = Part(place, "Inner door").AddComponent<CG.Ship.Hull.AirlockDoor>();
+        inner.airlockDoorType = CG.Ship.Hull.AirlockDoorType.InternalDoor;
+        inner.transform.localPosition = new Vector3(0f, 0f, 1f);
+        var outer = Part(place, "Outer door").AddComponent<CG.Ship.Hull.AirlockDoor>();
+        outer.airlockDoorType = CG.Ship.Hull.AirlockDoorType.ExternalDoor;
+        outer.transform.localPosition = new Vector3(0f, 0f, -1f);
+        var inside = Part(place, "Inside panel").AddComponent<CG.Client.Ship.AirlockButtonPanel>();
+        inside.transform.localPosition = new Vector3(1.2f, 0f, 1.5f);
+        var outside = Part(place, "Outside panel").AddComponent<CG.Client.Ship.AirlockButtonPanel>();
+        outside.transform.localPosition = new Vector3(1.2f, 0f, -1.8f);
+        var airlock = place.AddComponent<CG.Client.Ship.Airlock>();
+        airlock.airlockDoors.Add(inner);
+        airlock.airlockDoors.Add(outer);
+        airlock.ButtonPanels.Add(inside);
+        airlock.ButtonPanels.Add(outside);
     }
 
     private static GameObject Part(GameObject parent, string name)

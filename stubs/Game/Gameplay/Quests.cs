@@ -18,17 +18,21 @@ public class GameSessionSection
     public ScriptableObject SolarSystem;
 }
 
-// Builds the endless run's quest from a seed.
+// Builds the endless run's quest from a seed: its first section lies in one of the solar systems,
+// and the run starts in the empty sector.
 public static class EndlessQuestGenerator
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static Quest CreateEndlessQuest(int randomSeed)
     {
-        return new EndlessQuest
+        ScriptableObject[] systems = CG.Game.GameContent.SolarSystems;
+        var quest = new EndlessQuest
         {
             Seed = randomSeed,
-            StartSector = new GameSessionSector { Name = "Start" },
+            StartSector = new GameSessionSector { Name = "Start", SectorAsset = ScriptableObjectContainer.Instance.GetAssetDefById(CG.Game.GameContent.EmptySector, false)?.Asset as CG.Space.Sector },
         };
+        quest.Context.CurrentSection = new GameSessionSection { SolarSystem = systems[new System.Random(randomSeed).Next(systems.Length)] };
+        return quest;
     }
 }
 
@@ -226,6 +230,10 @@ namespace Gameplay.Hub
             if (session == null)
             {
                 return;
+            }
+            if (preserved == null)
+            {
+                session.QuestSeed = questSeed;
             }
             manager.SetNextGameSession(new GameSessionLoadPromise(session, preserved));
             Singleton<GameStateMachine>.Instance.ChangeState<GSLoadingGame>();

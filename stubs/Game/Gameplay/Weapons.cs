@@ -186,6 +186,25 @@ namespace Gameplay.CompositeWeapons
         {
             PivotToggled = toggle ? !PivotToggled : PivotToggled;
         }
+
+        private float nextShot;
+
+        // While its shoot input is held, a powered gun fires its barrels at its fire rate.
+        private void FixedUpdate()
+        {
+            if (!Shooting || !IsPowered || Time.time < nextShot)
+            {
+                return;
+            }
+            nextShot = Time.time + 1f / Mathf.Max(0.01f, FireRate.Value);
+            foreach (WeaponBarrelBase barrel in ActiveOutsideElementCollection.Barrels)
+            {
+                if (barrel != null)
+                {
+                    barrel.Shoot();
+                }
+            }
+        }
     }
 
     // A shot in flight.
