@@ -444,7 +444,8 @@ public class CameraShakeEffectTrigger : MonoBehaviour
         {
             ClientGame game = ClientGame.Current;
             PlayerControlledShip ship = game != null ? game.PlayerShip : null;
-            if (ship == null)
+            CG.Game.Player.LocalPlayer local = CG.Game.Player.LocalPlayer.Instance;
+            if (ship == null || local == null || !local.IsOnPlayerShip())
             {
                 return;
             }

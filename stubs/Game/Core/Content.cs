@@ -27,6 +27,16 @@ namespace CG.Game
             AddLoadout(LoadoutB, "STAND-IN SHIP B", HomunculusB);
             ShipLoadoutDataContainer.Instance.DefaultGuid = LoadoutA;
             DataTable<DefaultAssetTable>.Instance.DefaultHomunculus = new CarryableRef(HomunculusA);
+            // The starting alloys a player's rank unlocks: 10 more at each of ranks 1 to 5.
+            for (int rank = 1; rank <= 5; rank++)
+            {
+                var reward = UnityEngine.ScriptableObject.CreateInstance<AlloyReward>();
+                reward.Alloys = 10;
+                var id = new GUIDUnion(0x41520000, rank, 0, 0);
+                AlloyRewardContainer.Instance.Add(id, reward);
+                UnlockContainer.Instance.Add(new UnlockItemDef { AssetGuid = id, Asset = reward,
+                    UnlockOptions = new CG.Client.UserData.UnlockOptions { UnlockCriteria = CG.Client.UserData.UnlockCriteriaType.PlayerRank, RankRequirement = rank } });
+            }
         }
 
         private static void AddLoadout(GUIDUnion guid, string name, GUIDUnion homunculus)

@@ -14,6 +14,7 @@ namespace CG.Game
         public const int SessionManagerView = 2;
         public const int SpawnSystemView = 3;
         public const int SuppliesView = 4;
+        public const int PingsView = 5;
 
         // The scene's managers; then, for a mission (not the hub), the master loads the player ship,
         // everyone enters the first sector, and the master hands the session to the others.
@@ -31,9 +32,28 @@ namespace CG.Game
             {
                 return;
             }
+            // The mission's screens: the HUD (its power-recovery hint, quick warnings, camera shakes),
+            // the menus, the crew's pings; and the enemy director.
+            var hud = new GameObject("HUD");
+            hud.AddComponent<UI.ObjectMarker.UrgencyMarkerProvider>();
+            hud.AddComponent<HUD_QuickWarning>();
+            hud.AddComponent<CameraShakeEffectController>();
+            hud.AddComponent<UI.ObjectMarker.ObjectMarkerViewer>();
+            hud.AddComponent<UI.MainHUD.ShipInfoHUD>();
+            new GameObject("Menus").AddComponent<MenuScreenController>();
+            Ensure(null, "Pings", PingsView, go => go.AddComponent<UI.Ping.PingComponent>());
+            if (Gameplay.NPC.AI.AIDirector.Instance == null)
+            {
+                new GameObject("AIDirector").AddComponent<Gameplay.NPC.AI.AIDirector>().Difficulty =
+                    new Gameplay.MissionDifficulty.DifficultyState { Table = Loading.BuiltInContent.DifficultyTable };
+            }
             if (PhotonNetwork.IsMasterClient)
             {
                 session.LoadShip();
+                // A new run starts with what the players' ranks bring.
+                GameSessionSuppliesManager supplies = GameSessionSuppliesManager.Instance;
+                supplies.SetAlloyAmountNoNotification(supplies.GetTotalPlayerAlloyBonus(), ResourceChangeAlloy.PlayerBonus);
+                supplies.SetBiomassAmountNoNotification(supplies.GetTotalPlayerBiomassBonus(), ResourceChangeBiomass.AtMissionStart);
             }
             GameSessionSectorManager sectors = GameSessionSectorManager.Instance;
             sectors.DestinationSector = new GameSessionSector { Id = 0, Name = "Sector 1" };

@@ -384,7 +384,8 @@ namespace CG.Game.Player
                     view.OwnerActorNr = owner.ActorNumber;
                     view.CreatorActorNr = owner.ActorNumber;
                 }
-                body.AddComponent<CustomCharacterLocomotion>();
+                // What the character can do aboard: fly a helm, look out through a periscope, ask a tube for a clone.
+                body.AddComponent<CustomCharacterLocomotion>().Abilities = new Ability[] { new ControllingHelm(), new LookOutsideShip(), new ClonetubeRespawn() };
                 body.AddComponent<CharacterAtmosphericDataTracker>();
                 character = body.AddComponent<LocalPlayer>();
             }

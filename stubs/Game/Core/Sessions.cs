@@ -254,7 +254,24 @@ public class GameSessionSectorManager : MonoBehaviourPun
         set => instance = value;
     }
 
-    public GameSessionSector DestinationSector { get; set; }
+    private GameSessionSector destinationSector;
+
+    // Raised when a destination is chosen (the ships' astral maps and jump systems listen).
+    public event Action<GameSessionSector> DestinationChanged;
+
+    public GameSessionSector DestinationSector
+    {
+        get => destinationSector;
+        set
+        {
+            if (destinationSector == value)
+            {
+                return;
+            }
+            destinationSector = value;
+            DestinationChanged?.Invoke(value);
+        }
+    }
 
     void Awake()
     {
@@ -512,7 +529,42 @@ public class ShipLoadout
         Part(ship.Hull.gameObject, "Homunculus socket").AddComponent<CG.Ship.Hull.HomunculusAndBiomassSocket>();
         Part(ship.Hull.gameObject, "Lights").AddComponent<CG.Client.Ship.Hull.LightSourceController>();
         Part(shipObject, "Death sequence").AddComponent<PlayerShipDeathSequence>();
+        // Its hull's damage; its stations: the core, the helm with its outside camera and pilot HUD,
+        // the void drive and the jump system (each networked by a view of its own), the astral map,
+        // the fabricator; the computer's voice telling of hull damage; and the effects of a hit.
+        ship.Hull.gameObject.AddComponent<HullDamageController>();
+        GameObject core = Part(ship.Hull.gameObject, "Core");
+        core.AddComponent<CG.Ship.Modules.CentralShipComputerModule>();
+        core.AddComponent<UI.ObjectMarker.UrgencyMarkerTarget>().TargetSourceType = UI.ObjectMarker.EUrgencyMarkerTargetSource.ShipCore;
+        GameObject helm = Part(shipObject, "Helm");
+        helm.AddComponent<CG.Ship.Modules.Helm>();
+        Part(helm, "External camera").AddComponent<Gameplay.Helm.ShipExternalCamera>();
+        Part(helm, "Pilot HUD").AddComponent<UI.PilotHUD.PilotHUD>();
+        Networked(Part(shipObject, "Void drive")).AddComponent<CG.Ship.Modules.VoidDriveModule>();
+        Networked(Part(shipObject, "Void jump")).AddComponent<Gameplay.Ship.VoidJump.VoidJumpSystem>();
+        GameObject map = Part(shipObject, "Astral map");
+        map.AddComponent<Gameplay.AstralMap.AstralMapPUN>();
+        map.AddComponent<UI.AstralMap.AstralMapController>();
+        Part(shipObject, "Fabricator").AddComponent<CG.Ship.Modules.FabricatorModule>();
+        GameObject hits = Part(shipObject, "Hit effects");
+        hits.AddComponent<VFX.PlayerShipHitEffectObserver>();
+        hits.AddComponent<CameraShakeEffectTrigger>().localPlayerMustBeInShip = true;
+        Part(shipObject, "Status voice").AddComponent<CG.Ship.Status.ShipStatusNotificationController>().statusEvents
+            .Add(ScriptableObject.CreateInstance<CG.Ship.Status.ShipHullEvent>());
         return ship;
+    }
+
+    // A part with a network view of its own (a room object: the master runs it).
+    private static GameObject Networked(GameObject part)
+    {
+        PhotonView view = part.AddComponent<PhotonView>();
+        int id = 1001;
+        while (PhotonView.Find(id) != null)
+        {
+            id++;
+        }
+        view.ViewID = id;
+        return part;
     }
 
     private static GameObject Part(GameObject parent, string name)

@@ -51,12 +51,22 @@ namespace Gameplay.NPC.AI
             }
         }
 
-        // Lets go of units that are gone and counts the budget the rest use.
+        // Lets go of units that are gone (their share of the budget comes back), then sends new units
+        // to the spawn handle while the budget has room for them.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void DirectorTick()
         {
-            trackedUnits.RemoveAll(unit => unit == null || unit.IsDestroyed || unit.DestroyRequested);
-            currentIntensity = trackedUnits.Count * (Profile != null ? Profile.UnitIntensity : 1f);
+            float unit = Profile != null ? Profile.UnitIntensity : 1f;
+            int gone = trackedUnits.RemoveAll(u => u == null || u.IsDestroyed || u.DestroyRequested);
+            currentIntensity -= gone * unit;
+            while (SpawnHandle != null && unit > 0f && currentIntensity + unit <= TargetIntensity)
+            {
+                var spawned = new GameObject("Enemy").AddComponent<CG.Space.SpaceCraft>();
+                spawned.transform.position = SpawnHandle.Position;
+                SpawnHandle.Sector?.AddOrbitObject(spawned);
+                trackedUnits.Add(spawned);
+                currentIntensity += unit;
+            }
         }
     }
 

@@ -201,6 +201,18 @@ namespace Gameplay.AstralMap
             ClientGame game = ClientGame.Current;
             PlayerControlledShip ship = game != null ? game.PlayerShip : null;
             _voidJumpSystem = ship != null ? ship.GetComponentInChildren<VoidJumpSystem>() : null;
+            if (GameSessionSectorManager.Instance != null)
+            {
+                GameSessionSectorManager.Instance.DestinationChanged += DestinationSet;
+            }
+        }
+
+        private void OnDestroy()
+        {
+            if (GameSessionSectorManager.Instance != null)
+            {
+                GameSessionSectorManager.Instance.DestinationChanged -= DestinationSet;
+            }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -73,6 +73,7 @@ namespace CG.Ship.Modules
             ClientGame game = ClientGame.Current;
             Ship = game != null ? game.PlayerShip : null;
             IsOn = false;
+            CG.Client.ViewEventBus.Instance?.OnShowQuickWarning.Publish("THE SHIP'S CORE IS OUT: NO POWER");
         }
     }
 

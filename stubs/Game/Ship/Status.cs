@@ -34,6 +34,7 @@ namespace CG.Ship.Status
                 {
                     statusEvent.Controller = this;
                     activeEvents.Add(statusEvent);
+                    statusEvent.Listen(Ship);
                 }
             }
         }
@@ -62,6 +63,11 @@ namespace CG.Ship.Status
     public abstract class AbstractShipStatusEvent : ScriptableObject
     {
         public ShipStatusNotificationController Controller;
+
+        // Starts listening to what it tells of, on the player ship.
+        public virtual void Listen(PlayerControlledShip ship)
+        {
+        }
 
         protected void Fire()
         {
@@ -170,6 +176,14 @@ namespace CG.Ship.Status
 
     public class ShipHullEvent : AbstractShipStatusEvent
     {
+        public override void Listen(PlayerControlledShip ship)
+        {
+            if (ship != null)
+            {
+                ship.DamageReceived += (damage, point, attacker, type) => OnHitpointsChanged(ship);
+            }
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnHitpointsChanged(IDamageable affectedObject) => Fire();
     }

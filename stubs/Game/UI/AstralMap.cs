@@ -80,6 +80,18 @@ namespace UI.AstralMap
             VoidJumpSystem system = _ship != null ? _ship.GetComponentInChildren<VoidJumpSystem>() : null;
             _sectorDisplay = new ObjectiveDisplay(system);
             _mapReady = true;
+            if (GameSessionSectorManager.Instance != null)
+            {
+                GameSessionSectorManager.Instance.DestinationChanged += SectorSet;
+            }
+        }
+
+        private void OnDestroy()
+        {
+            if (GameSessionSectorManager.Instance != null)
+            {
+                GameSessionSectorManager.Instance.DestinationChanged -= SectorSet;
+            }
         }
 
         public void Toggle(bool open)

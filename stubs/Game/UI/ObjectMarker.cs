@@ -388,6 +388,11 @@ namespace UI.ObjectMarker
 
         public EUrgencyMarkerTargetSource? Pointing { get; private set; }
 
+        private void Start()
+        {
+            Init();
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Init()
         {

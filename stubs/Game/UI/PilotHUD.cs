@@ -21,6 +21,8 @@ namespace UI.PilotHUD
         {
             ClientGame game = ClientGame.Current;
             PlayerControlledShip ship = game != null ? game.PlayerShip : null;
+            // A HUD at a helm is that helm's; otherwise the player ship's.
+            helm = GetComponentInParent<Helm>();
             if (helm == null && ship != null)
             {
                 helm = ship.GetComponentInChildren<Helm>();
