@@ -15,6 +15,7 @@ namespace CG.Game
         public const int SessionManagerView = 2;
         public const int SpawnSystemView = 3;
         public const int SuppliesView = 4;
+        public const int PingsView = 5;
 
         // The scene's managers and its chat; then, for a mission (not the hub), the master loads the player ship,
         // everyone enters the first sector, and the master hands the session to the others.
@@ -36,12 +37,31 @@ namespace CG.Game
             {
                 return;
             }
+            // The mission's screens: the HUD (its power-recovery hint, quick warnings, camera shakes),
+            // the menus, the crew's pings; and the enemy director.
+            var hud = new GameObject("HUD");
+            hud.AddComponent<UI.ObjectMarker.UrgencyMarkerProvider>();
+            hud.AddComponent<HUD_QuickWarning>();
+            hud.AddComponent<CameraShakeEffectController>();
+            hud.AddComponent<UI.ObjectMarker.ObjectMarkerViewer>();
+            hud.AddComponent<UI.MainHUD.ShipInfoHUD>();
+            new GameObject("Menus").AddComponent<MenuScreenController>();
+            Ensure(null, "Pings", PingsView, go => go.AddComponent<UI.Ping.PingComponent>());
+            if (Gameplay.NPC.AI.AIDirector.Instance == null)
+            {
+                new GameObject("AIDirector").AddComponent<Gameplay.NPC.AI.AIDirector>().Difficulty =
+                    new Gameplay.MissionDifficulty.DifficultyState { Table = Loading.BuiltInContent.DifficultyTable };
+            }
             // An endless run is played from its quest, built from the run's seed; it starts in the quest's first sector.
             bool endless = session.SessionQuestAsset != null && session.SessionQuestAsset == DataTable<QuestTable>.Instance.EndlessQuest;
             Quest quest = endless ? EndlessQuestGenerator.CreateEndlessQuest(session.QuestSeed) : null;
             if (PhotonNetwork.IsMasterClient)
             {
                 session.LoadShip();
+                // A new run starts with what the players' ranks bring.
+                GameSessionSuppliesManager supplies = GameSessionSuppliesManager.Instance;
+                supplies.SetAlloyAmountNoNotification(supplies.GetTotalPlayerAlloyBonus(), ResourceChangeAlloy.PlayerBonus);
+                supplies.SetBiomassAmountNoNotification(supplies.GetTotalPlayerBiomassBonus(), ResourceChangeBiomass.AtMissionStart);
             }
             GameSessionSectorManager sectors = GameSessionSectorManager.Instance;
             sectors.DestinationSector = quest != null ? quest.StartSector : new GameSessionSector { Id = 0, Name = "Sector 1" };
