@@ -2,6 +2,7 @@
 // plug-in's calls; not the game's code.
 using System;
 using CG.Game.Player;
+using Gameplay.Quests;
 using Photon.Pun;
 using UnityEngine;
 
@@ -14,8 +15,9 @@ namespace CG.Game
         public const int SessionManagerView = 2;
         public const int SpawnSystemView = 3;
         public const int SuppliesView = 4;
+        public const int PingsView = 5;
 
-        // The scene's managers; then, for a mission (not the hub), the master loads the player ship,
+        // The scene's managers and its chat; then, for a mission (not the hub), the master loads the player ship,
         // everyone enters the first sector, and the master hands the session to the others.
         public static void Load(GameSession session)
         {
@@ -26,6 +28,10 @@ namespace CG.Game
             if (GameSessionSectorManager.Instance == null)
             {
                 new GameObject("GameSessionSectorManager").AddComponent<GameSessionSectorManager>();
+            }
+            if (Gameplay.Chat.TextChat.Instance == null)
+            {
+                new GameObject("TextChat").AddComponent<Gameplay.Chat.TextChat>();
             }
             // The HUD and the menus (the menu key opens and closes them).
             if (UI.MainHUD.MainHUDUI.Instance == null)
@@ -42,12 +48,33 @@ namespace CG.Game
             {
                 return;
             }
+            // The mission's screens: the HUD (its power-recovery hint, quick warnings, camera shakes),
+            // the crew's pings; and the enemy director.
+            var hud = new GameObject("HUD");
+            hud.AddComponent<UI.ObjectMarker.UrgencyMarkerProvider>();
+            hud.AddComponent<HUD_QuickWarning>();
+            hud.AddComponent<CameraShakeEffectController>();
+            hud.AddComponent<UI.ObjectMarker.ObjectMarkerViewer>();
+            hud.AddComponent<UI.MainHUD.ShipInfoHUD>();
+            Ensure(null, "Pings", PingsView, go => go.AddComponent<UI.Ping.PingComponent>());
+            if (Gameplay.NPC.AI.AIDirector.Instance == null)
+            {
+                new GameObject("AIDirector").AddComponent<Gameplay.NPC.AI.AIDirector>().Difficulty =
+                    new Gameplay.MissionDifficulty.DifficultyState { Table = Loading.BuiltInContent.DifficultyTable };
+            }
+            // An endless run is played from its quest, built from the run's seed; it starts in the quest's first sector.
+            bool endless = session.SessionQuestAsset != null && session.SessionQuestAsset == DataTable<QuestTable>.Instance.EndlessQuest;
+            Quest quest = endless ? EndlessQuestGenerator.CreateEndlessQuest(session.QuestSeed) : null;
             if (PhotonNetwork.IsMasterClient)
             {
                 session.LoadShip();
+                // A new run starts with what the players' ranks bring.
+                GameSessionSuppliesManager supplies = GameSessionSuppliesManager.Instance;
+                supplies.SetAlloyAmountNoNotification(supplies.GetTotalPlayerAlloyBonus(), ResourceChangeAlloy.PlayerBonus);
+                supplies.SetBiomassAmountNoNotification(supplies.GetTotalPlayerBiomassBonus(), ResourceChangeBiomass.AtMissionStart);
             }
             GameSessionSectorManager sectors = GameSessionSectorManager.Instance;
-            sectors.DestinationSector = new GameSessionSector { Id = 0, Name = "Sector 1" };
+            sectors.DestinationSector = quest != null ? quest.StartSector : new GameSessionSector { Id = 0, Name = "Sector 1" };
             sectors.EnterSectorInternal();
             GameSessionManager.Instance.DistributeSessionData();
         }

@@ -24,6 +24,7 @@ public class GameSession
     public GUIDUnion HomunculusOverride;
     public Dictionary<GUIDUnion, SessionModificationEffect> ExternalMods = new Dictionary<GUIDUnion, SessionModificationEffect>();
     public QuestAssetDef SessionQuestAsset;
+    public int QuestSeed;
     public GameSessionSector InterdictionSector;
 
     public GameSessionSector ActiveSector => GameSessionManager.ActiveSession == this ? GameSessionManager.ActiveSector : null;
@@ -254,7 +255,24 @@ public class GameSessionSectorManager : MonoBehaviourPun
         set => instance = value;
     }
 
-    public GameSessionSector DestinationSector { get; set; }
+    private GameSessionSector destinationSector;
+
+    // Raised when a destination is chosen (the ships' astral maps and jump systems listen).
+    public event Action<GameSessionSector> DestinationChanged;
+
+    public GameSessionSector DestinationSector
+    {
+        get => destinationSector;
+        set
+        {
+            if (destinationSector == value)
+            {
+                return;
+            }
+            destinationSector = value;
+            DestinationChanged?.Invoke(value);
+        }
+    }
 
     void Awake()
     {
@@ -512,8 +530,67 @@ public class ShipLoadout
         module.AddComponent<CG.Ship.Modules.CloneTubeModule>();
         Part(ship.Hull.gameObject, "Homunculus socket").AddComponent<CG.Ship.Hull.HomunculusAndBiomassSocket>();
         Part(ship.Hull.gameObject, "Lights").AddComponent<CG.Client.Ship.Hull.LightSourceController>();
+        AddAirlock(ship.Hull.gameObject);
         Part(shipObject, "Death sequence").AddComponent<PlayerShipDeathSequence>();
+        // Its hull's damage; its stations: the core, the helm with its outside camera and pilot HUD,
+        // the void drive and the jump system (each networked by a view of its own), the astral map,
+        // the fabricator; the computer's voice telling of hull damage; and the effects of a hit.
+        ship.Hull.gameObject.AddComponent<HullDamageController>();
+        GameObject core = Part(ship.Hull.gameObject, "Core");
+        core.AddComponent<CG.Ship.Modules.CentralShipComputerModule>();
+        core.AddComponent<UI.ObjectMarker.UrgencyMarkerTarget>().TargetSourceType = UI.ObjectMarker.EUrgencyMarkerTargetSource.ShipCore;
+        GameObject helm = Part(shipObject, "Helm");
+        helm.AddComponent<CG.Ship.Modules.Helm>();
+        Part(helm, "External camera").AddComponent<Gameplay.Helm.ShipExternalCamera>();
+        Part(helm, "Pilot HUD").AddComponent<UI.PilotHUD.PilotHUD>();
+        Networked(Part(shipObject, "Void drive")).AddComponent<CG.Ship.Modules.VoidDriveModule>();
+        Networked(Part(shipObject, "Void jump")).AddComponent<Gameplay.Ship.VoidJump.VoidJumpSystem>();
+        GameObject map = Part(shipObject, "Astral map");
+        map.AddComponent<Gameplay.AstralMap.AstralMapPUN>();
+        map.AddComponent<UI.AstralMap.AstralMapController>();
+        Part(shipObject, "Fabricator").AddComponent<CG.Ship.Modules.FabricatorModule>();
+        GameObject hits = Part(shipObject, "Hit effects");
+        hits.AddComponent<VFX.PlayerShipHitEffectObserver>();
+        hits.AddComponent<CameraShakeEffectTrigger>().localPlayerMustBeInShip = true;
+        Part(shipObject, "Status voice").AddComponent<CG.Ship.Status.ShipStatusNotificationController>().statusEvents
+            .Add(ScriptableObject.CreateInstance<CG.Ship.Status.ShipHullEvent>());
         return ship;
+    }
+
+    // The airlock at the back of the hull: its inner door, its outer door 2 m further out, a button
+    // panel inside and one outside beside the outer door.
+    private static void AddAirlock(GameObject hull)
+    {
+        GameObject place = Part(hull, "Airlock");
+        place.transform.localPosition = new Vector3(0f, 0f, -10f);
+        var inner = Part(place, "Inner door").AddComponent<CG.Ship.Hull.AirlockDoor>();
+        inner.airlockDoorType = CG.Ship.Hull.AirlockDoorType.InternalDoor;
+        inner.transform.localPosition = new Vector3(0f, 0f, 1f);
+        var outer = Part(place, "Outer door").AddComponent<CG.Ship.Hull.AirlockDoor>();
+        outer.airlockDoorType = CG.Ship.Hull.AirlockDoorType.ExternalDoor;
+        outer.transform.localPosition = new Vector3(0f, 0f, -1f);
+        var inside = Part(place, "Inside panel").AddComponent<CG.Client.Ship.AirlockButtonPanel>();
+        inside.transform.localPosition = new Vector3(1.2f, 0f, 1.5f);
+        var outside = Part(place, "Outside panel").AddComponent<CG.Client.Ship.AirlockButtonPanel>();
+        outside.transform.localPosition = new Vector3(1.2f, 0f, -1.8f);
+        var airlock = place.AddComponent<CG.Client.Ship.Airlock>();
+        airlock.airlockDoors.Add(inner);
+        airlock.airlockDoors.Add(outer);
+        airlock.ButtonPanels.Add(inside);
+        airlock.ButtonPanels.Add(outside);
+    }
+
+    // A part with a network view of its own (a room object: the master runs it).
+    private static GameObject Networked(GameObject part)
+    {
+        PhotonView view = part.AddComponent<PhotonView>();
+        int id = 1001;
+        while (PhotonView.Find(id) != null)
+        {
+            id++;
+        }
+        view.ViewID = id;
+        return part;
     }
 
     private static GameObject Part(GameObject parent, string name)
