@@ -93,5 +93,19 @@ namespace CG.Input
     {
         public InputActionReferences InputActionReferences = new InputActionReferences();
         public bool UsingGamepad { get; set; }
+
+        // The game's fire actions: the left and right mouse buttons.
+        private void Awake()
+        {
+            InputActionReferences.Fire1 = Action("Fire1", "<Mouse>/leftButton");
+            InputActionReferences.Fire2 = Action("Fire2", "<Mouse>/rightButton");
+        }
+
+        private static InputActionReference Action(string name, string path)
+        {
+            var action = new InputAction(name, InputActionType.Button, path);
+            action.Enable();
+            return InputActionReference.Create(action);
+        }
     }
 }

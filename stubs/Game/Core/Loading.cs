@@ -31,6 +31,7 @@ namespace CG.Game.Loading
             booted = true;
             UnityEngine.Object.DontDestroyOnLoad(new GameObject("PhotonService").AddComponent<PhotonService>().gameObject);
             UnityEngine.Object.DontDestroyOnLoad(WithView<GameSessionManager>("GameSessionManager", 2).gameObject);
+            UnityEngine.Object.DontDestroyOnLoad(new GameObject("InputService").AddComponent<CG.Input.InputService>().gameObject);
             BuiltInContent.Register();
         }
 

@@ -14,6 +14,8 @@ namespace CG.Game
         public const int SessionManagerView = 2;
         public const int SpawnSystemView = 3;
         public const int SuppliesView = 4;
+        public const int DamageView = 5;
+        public const int ProjectilesView = 6;
 
         // The scene's managers; then, for a mission (not the hub), the master loads the player ship,
         // everyone enters the first sector, and the master hands the session to the others.
@@ -30,6 +32,18 @@ namespace CG.Game
             if (session == null || session.IsHub)
             {
                 return;
+            }
+            // A mission's gunners report their hits through the damage distributor; synced projectiles
+            // are fired for everyone and kept track of; the HUD shows.
+            Ensure(UnityEngine.Object.FindObjectOfType<ProjectileDamageDistributor>(), "ProjectileDamageDistributor", DamageView, go => go.AddComponent<ProjectileDamageDistributor>());
+            Ensure(UnityEngine.Object.FindObjectOfType<PlayerSyncedProjectilesShooter>(), "SyncedProjectiles", ProjectilesView, go =>
+            {
+                go.AddComponent<PlayerSyncedProjectilesShooter>();
+                go.AddComponent<CG.Space.Projectiles.SyncedProjectilesSynchronizer>();
+            });
+            if (UI.MainHUD.MainHUDUI.Instance == null)
+            {
+                new GameObject("MainHUD").AddComponent<UI.MainHUD.MainHUDUI>();
             }
             if (PhotonNetwork.IsMasterClient)
             {

@@ -136,11 +136,40 @@ namespace CG.Game.Player
 
         protected override void Awake()
         {
+            // A character's health is a fraction: 1 is full, 0 dead.
+            HitPoints = MaxHitPoints.BaseValue = 1f;
             base.Awake();
             if (PhotonPlayer == null && photonView != null)
             {
                 PhotonPlayer = photonView.Owner;
             }
+            if (GetComponentInChildren<Animator>(true) == null)
+            {
+                BuildModel();
+            }
+        }
+
+        // The character's humanoid model: the chest and the two arms (upper arm, forearm, hand).
+        private void BuildModel()
+        {
+            var model = new GameObject("model");
+            model.transform.SetParent(transform, false);
+            Transform chest = Bone(model.transform, "Chest", new Vector3(0f, 1.3f, 0f));
+            foreach (string side in new[] { "Left", "Right" })
+            {
+                Transform upper = Bone(chest, side + "UpperArm", new Vector3(side == "Left" ? -0.2f : 0.2f, 0.15f, 0f));
+                Transform lower = Bone(upper, side + "LowerArm", new Vector3(0f, -0.3f, 0f));
+                Bone(lower, side + "Hand", new Vector3(0f, -0.28f, 0f));
+            }
+            model.AddComponent<Animator>().avatar = new Avatar { isHuman = true, isValid = true };
+        }
+
+        private static Transform Bone(Transform parent, string name, Vector3 at)
+        {
+            var bone = new GameObject(name).transform;
+            bone.SetParent(parent, false);
+            bone.localPosition = at;
+            return bone;
         }
 
         protected virtual void OnEnable()
@@ -386,6 +415,12 @@ namespace CG.Game.Player
                 }
                 body.AddComponent<CustomCharacterLocomotion>();
                 body.AddComponent<CharacterAtmosphericDataTracker>();
+                // The first-person camera at eye height, and the interaction raycast along its view.
+                var eye = new GameObject("Camera");
+                eye.transform.SetParent(body.transform, false);
+                eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+                eye.AddComponent<Camera>().tag = "MainCamera";
+                body.AddComponent<global::CG.Client.Player.Interactions.RaycastHandler>().cameraTransform = eye.transform;
                 character = body.AddComponent<LocalPlayer>();
             }
             InitializeCharacter(character, tube.Index);

@@ -512,7 +512,64 @@ public class ShipLoadout
         Part(ship.Hull.gameObject, "Homunculus socket").AddComponent<CG.Ship.Hull.HomunculusAndBiomassSocket>();
         Part(ship.Hull.gameObject, "Lights").AddComponent<CG.Client.Ship.Hull.LightSourceController>();
         Part(shipObject, "Death sequence").AddComponent<PlayerShipDeathSequence>();
+        Fit(ship);
         return ship;
+    }
+
+    // Its fittings, each network part with a view of its own: a gun with the gunner's seat, a shield
+    // generator (the shield, its power and a System Enhancement panel), a door with its button and the
+    // door controller; every part of a player ship is on the players' faction (1).
+    private static void Fit(PlayerControlledShip ship)
+    {
+        GameObject hull = ship.Hull.gameObject;
+        GameObject gun = Part(hull, "Gun");
+        gun.transform.localPosition = new Vector3(6f, 0f, 0f);
+        View(gun, ship.ViewID * 10 + 1);
+        var weapon = gun.AddComponent<Gameplay.CompositeWeapons.CompositeWeaponModule>();
+        weapon.DisplayName = "Gun";
+        GameObject seat = Part(gun, "Gunner seat");
+        seat.transform.localPosition = new Vector3(0f, 0f, -1f);
+        View(seat, ship.ViewID * 10 + 2);
+        seat.AddComponent<TakeoverChair>().ConnectedModule = weapon;
+        Part(seat, "Seat").AddComponent<ClickerInteractable>();
+        GameObject generator = Part(hull, "Shield generator");
+        generator.transform.localPosition = new Vector3(-6f, 0f, 0f);
+        View(generator, ship.ViewID * 10 + 3);
+        generator.AddComponent<CG.Ship.Modules.Shield.ShieldModule>().DisplayName = "Shield generator";
+        var drain = generator.AddComponent<Gameplay.Power.PowerDrain>();
+        drain.AutoPowerOn = true;
+        drain.IsOn.ForceChange(true);
+        GameObject panel = Part(generator, "Enhancement panel");
+        panel.transform.localPosition = new Vector3(0f, 1f, -1f);
+        View(panel, ship.ViewID * 10 + 4);
+        panel.AddComponent<Gameplay.Enhancements.Enhancement>();
+        Part(panel, "Switch").AddComponent<SwitchClicker>();
+        panel.AddComponent<Gameplay.Enhancements.EnhancementSwitchActivator>();
+        GameObject shield = Part(ship.gameObject, "Shield");
+        View(shield, ship.ViewID * 10 + 5);
+        shield.AddComponent<CG.Ship.Shield.ShieldDamagable>();
+        GameObject door = Part(hull, "Door");
+        door.transform.localPosition = new Vector3(0f, 0f, 8f);
+        View(door, ship.ViewID * 10 + 6);
+        var shipDoor = door.AddComponent<CG.Ship.Hull.AbstractDoor>();
+        var actor = door.AddComponent<CG.Client.Ship.Interactions.DoorActor>();
+        GameObject button = Part(door, "Door button");
+        button.transform.localPosition = new Vector3(1f, 1f, 0f);
+        actor.clickers.Add(button.AddComponent<ClickerInteractable>());
+        ship.gameObject.AddComponent<DoorController>()._shipDoors.Add(shipDoor);
+        foreach (OrbitObject part in ship.GetComponentsInChildren<OrbitObject>(true))
+        {
+            part.faction = 1;
+        }
+    }
+
+    private static void View(GameObject part, int id)
+    {
+        while (PhotonView.Find(id) != null)
+        {
+            id++;
+        }
+        part.AddComponent<PhotonView>().ViewID = id;
     }
 
     private static GameObject Part(GameObject parent, string name)

@@ -74,6 +74,13 @@ namespace CG.Space
         protected virtual void Awake()
         {
             Live.Add(this);
+            // A change of the maximum keeps the damage taken: a fresh object is at its new maximum.
+            float max = MaxHitPoints.Value;
+            MaxHitPoints.OnValueChange += () =>
+            {
+                HitPoints += MaxHitPoints.Value - max;
+                max = MaxHitPoints.Value;
+            };
         }
 
         protected virtual void OnDestroy()
@@ -140,22 +147,23 @@ namespace CG.Space
         public AggroFeedback AggroFeedback;
         private readonly HashSet<OrbitObject> aggressiveTowards = new HashSet<OrbitObject>();
 
-        // Hostile when it was made aggressive towards the other, or when both belong to factions
-        // and these differ.
+        // Hostile when it was made aggressive towards the other.
         public bool IsHostile(OrbitObject other)
         {
             if (other == null || other == this)
             {
                 return false;
             }
-            return aggressiveTowards.Contains(other) || (faction != 0 && other.faction != 0 && faction != other.faction);
+            return aggressiveTowards.Contains(other);
         }
 
+        // On the master the others are told too (players who join later are not).
         public void SetAggressiveTowards(OrbitObject other)
         {
-            if (other != null && other != this)
+            if (other != null && other != this && aggressiveTowards.Add(other) && PhotonNetwork.IsMasterClient && PhotonNetwork.InRoom
+                && photonView != null && other.photonView != null)
             {
-                aggressiveTowards.Add(other);
+                photonView.RPC(nameof(NotifyAggressiveTowards), RpcTarget.Others, other.photonView.ViewID);
             }
         }
 
