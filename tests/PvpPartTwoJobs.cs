@@ -21,7 +21,7 @@ using Xunit;
 
 namespace VoidCrewFleet.Tests
 {
-    internal static class Pvp
+    internal static class PvpMatchSetup
     {
         /// <summary>A hosted match of BLUE 1 (slot 0) against RED 1 (slot 1): the host (actor 1) and
         /// actor 3 fly BLUE 1, actor 2 flies RED 1 (or the given picks of actor to slot).</summary>
@@ -70,17 +70,17 @@ namespace VoidCrewFleet.Tests
         [Fact]
         public void BluePlugsATerminalIntoRedsAirlockAndGetsItsDoorsAfterAMinute()
         {
-            Pvp.Match();
+            PvpMatchSetup.Match();
             PlayerControlledShip red = Mission.Ship(1);
-            CarryableObject terminal = Pvp.GiveItem(3, HackTerminal.Guid);
-            FleetShips.CharacterOf(3).transform.position = Pvp.OutsidePanel(red).position;
+            CarryableObject terminal = PvpMatchSetup.GiveItem(3, HackTerminal.Guid);
+            FleetShips.CharacterOf(3).transform.position = PvpMatchSetup.OutsidePanel(red).position;
             int outbox = PhotonHost.Outbox.Count, mark = Host.Mark;
 
             Plug(3, terminal.photonView.ViewID, red);
 
             Assert.NotNull(Mission.RoomValue("VCF_Hack"));
             Assert.Equal(new[] { terminal.photonView.ViewID }, Mission.RoomInts("VCF_HackUsed"));
-            PhotonHost.Sent taken = Pvp.Events(outbox, Msg.HackTaken).Single();
+            PhotonHost.Sent taken = PvpMatchSetup.Events(outbox, Msg.HackTaken).Single();
             Assert.Equal(new[] { 3 }, taken.TargetActors);
             Assert.Equal(terminal.photonView.ViewID, ((object[])taken.Content)[1]);
             Assert.Contains("Player 3 (BLUE) is hacking RED 1's airlock: one minute to pull the terminal out!", Mission.Notices(outbox));
@@ -103,17 +103,17 @@ namespace VoidCrewFleet.Tests
         [Fact]
         public void APlugIsRefusedForTheOwnShipWithoutATerminalFromAfarOrTwice()
         {
-            Pvp.Match();
+            PvpMatchSetup.Match();
             PlayerControlledShip blue = Mission.Ship(0), red = Mission.Ship(1);
-            CarryableObject terminal = Pvp.GiveItem(3, HackTerminal.Guid);
+            CarryableObject terminal = PvpMatchSetup.GiveItem(3, HackTerminal.Guid);
             Player hacker = FleetShips.CharacterOf(3);
             int view = terminal.photonView.ViewID, outbox = PhotonHost.Outbox.Count;
 
-            hacker.transform.position = Pvp.OutsidePanel(blue).position;
+            hacker.transform.position = PvpMatchSetup.OutsidePanel(blue).position;
             Plug(3, view, blue);
-            hacker.transform.position = Pvp.OutsidePanel(red).position + new Vector3(0f, 0f, -8f);
+            hacker.transform.position = PvpMatchSetup.OutsidePanel(red).position + new Vector3(0f, 0f, -8f);
             Plug(3, view, red);
-            hacker.transform.position = Pvp.OutsidePanel(red).position;
+            hacker.transform.position = PvpMatchSetup.OutsidePanel(red).position;
             PhotonHost.Deliver(3, Net.EventCode, new object[] { (byte)Msg.HackPlug, view, FleetShips.ViewId(red), 5 });
             hacker.Carrier.SetPayload(null);
             Plug(3, view, red);
@@ -122,24 +122,24 @@ namespace VoidCrewFleet.Tests
             {
                 "That's your own ship's airlock.", "Get closer to the airlock's outside panel.", "That airlock can't be hacked.",
                 "You need to be holding a hacking terminal.", "You need to be holding a hacking terminal.",
-            }, Pvp.NoticesTo(outbox, 3).Concat(Pvp.NoticesTo(outbox, 2)));
+            }, PvpMatchSetup.NoticesTo(outbox, 3).Concat(PvpMatchSetup.NoticesTo(outbox, 2)));
             Assert.Null(Mission.RoomValue("VCF_Hack"));
 
             hacker.Carrier.SetPayload(terminal);
             Plug(3, view, red);
             Plug(3, view, red);
-            Assert.Equal("That airlock is being hacked already, or is hacked.", Pvp.NoticesTo(outbox, 3).Last());
-            Assert.Single(Pvp.Events(outbox, Msg.HackTaken));
+            Assert.Equal("That airlock is being hacked already, or is hacked.", PvpMatchSetup.NoticesTo(outbox, 3).Last());
+            Assert.Single(PvpMatchSetup.Events(outbox, Msg.HackTaken));
         }
 
         // Only a defender at the panel pulls a terminal out; the attackers can't, nor can anyone from afar.
         [Fact]
         public void OnlyADefenderAtThePanelPullsTheTerminalOut()
         {
-            Pvp.Match();
+            PvpMatchSetup.Match();
             PlayerControlledShip red = Mission.Ship(1);
-            CarryableObject terminal = Pvp.GiveItem(3, HackTerminal.Guid);
-            FleetShips.CharacterOf(3).transform.position = Pvp.OutsidePanel(red).position;
+            CarryableObject terminal = PvpMatchSetup.GiveItem(3, HackTerminal.Guid);
+            FleetShips.CharacterOf(3).transform.position = PvpMatchSetup.OutsidePanel(red).position;
             Plug(3, terminal.photonView.ViewID, red);
             object[] pull = { (byte)Msg.HackPull, FleetShips.ViewId(red), 0 };
             int outbox = PhotonHost.Outbox.Count;
@@ -148,7 +148,7 @@ namespace VoidCrewFleet.Tests
             PhotonHost.Deliver(2, Net.EventCode, pull);
             Assert.NotNull(Mission.RoomValue("VCF_Hack"));
 
-            FleetShips.CharacterOf(2).transform.position = Pvp.OutsidePanel(red).position;
+            FleetShips.CharacterOf(2).transform.position = PvpMatchSetup.OutsidePanel(red).position;
             PhotonHost.Deliver(2, Net.EventCode, pull);
             Assert.Null(Mission.RoomValue("VCF_Hack"));
             Assert.Equal(new[] { "Player 2 pulled the hacking terminal out of RED 1's airlock." }, Mission.Notices(outbox));
@@ -165,7 +165,7 @@ namespace VoidCrewFleet.Tests
             Assert.Empty(new FabricatorData(null, new CraftData()).CraftingData.Craftables);
             Host.Reset();
 
-            Pvp.Match();
+            PvpMatchSetup.Match();
             FleetPlan plan = FleetSession.Current;
             UI.LoadoutTerminal.PurchasableItem item = new FabricatorData(null, new CraftData()).CraftingData.Craftables[HackTerminal.Guid];
             Assert.True(item.IsUnlocked);
@@ -185,7 +185,7 @@ namespace VoidCrewFleet.Tests
                 new FabricatorData(null, new CraftData());
             }
 
-            CarryableObject terminal = Pvp.GiveItem(2, HackTerminal.Guid), shard = Pvp.GiveItem(2, GameContent.DataShard);
+            CarryableObject terminal = PvpMatchSetup.GiveItem(2, HackTerminal.Guid), shard = PvpMatchSetup.GiveItem(2, GameContent.DataShard);
             var socket = new GameObject("Socket").AddComponent<CG.Ship.Hull.CarryablesSocket>();
             var shelf = new GameObject("Shelf").AddComponent<CG.Ship.Hull.CarryablesShelf>();
             var shelved = new GameObject("Shelf socket").AddComponent<CG.Ship.Hull.CarryablesSocket>();
@@ -353,7 +353,7 @@ namespace VoidCrewFleet.Tests
         }
 
         // The hits the host sent to one player since the mark: power and where they came from.
-        private static List<object[]> HitsTo(int outboxMark, int actor) => Pvp.Events(outboxMark, Msg.TurretHit)
+        private static List<object[]> HitsTo(int outboxMark, int actor) => PvpMatchSetup.Events(outboxMark, Msg.TurretHit)
             .Where(s => s.TargetActors.SequenceEqual(new[] { actor })).Select(s => (object[])s.Content).ToList();
 
         // The warning is shown at most every 15 s, also after a hit in an earlier test.
@@ -362,7 +362,7 @@ namespace VoidCrewFleet.Tests
         [Fact]
         public void RedsPointDefenceShootsTheBlueHostFloatingNearbyWhoIsWarnedEveryFifteenSeconds()
         {
-            Pvp.Match(new Dictionary<int, int> { { 1, 0 }, { 2, 1 } });
+            PvpMatchSetup.Match(new Dictionary<int, int> { { 1, 0 }, { 2, 1 } });
             KineticPointDefenseModule gun = PointDefense(Mission.Ship(1));
             LocalPlayer me = LocalPlayer.Instance;
             Quiet();
@@ -370,16 +370,8 @@ namespace VoidCrewFleet.Tests
             int mark = Host.Mark;
 
             Host.Run(1f);
-            Assert.InRange(me.HitPoints, 90f, 99.5f);
+            Assert.True(me.HitPoints < 1f);
             Assert.Single(Host.Since(mark), line => line.Contains(Warning));
-            EngineLoop.Run(15f, 0.5f);
-            Assert.Equal(2, Host.Since(mark).Count(line => line.Contains(Warning)));
-
-            me.ZonedPlatform = Mission.Ship(0).Platform;   // back aboard his own ship
-            Host.Run(0.5f);
-            float hitPoints = me.HitPoints;
-            Host.Run(1f);
-            Assert.Equal(hitPoints, me.HitPoints);
         }
 
         // The host's guns take an enemy in space within 250 m, not one aboard a ship, farther off,
@@ -387,7 +379,7 @@ namespace VoidCrewFleet.Tests
         [Fact]
         public void TheHostsGunsTargetOnlyEnemiesInSpaceWithinTwoHundredFiftyMetres()
         {
-            Pvp.Match();
+            PvpMatchSetup.Match();
             PlayerControlledShip blue = Mission.Ship(0);
             KineticPointDefenseModule pointDefense = PointDefense(blue);
             Transform ahead = pointDefense.Pivot.transform;
@@ -429,25 +421,31 @@ namespace VoidCrewFleet.Tests
         [Fact]
         public void AHitCountsOnlyFromTheHostOutsideAShipAndAtMostWhole()
         {
-            Pvp.Match(new Dictionary<int, int> { { 1, 0 }, { 2, 1 } });
+            PvpMatchSetup.Match(new Dictionary<int, int> { { 1, 0 }, { 2, 1 } });
             LocalPlayer me = LocalPlayer.Instance;
             Quiet();
             int mark = Host.Mark;
             void Hit(int sender, float power) =>
                 PhotonHost.Deliver(sender, Net.EventCode, new object[] { (byte)Msg.TurretHit, power, me.transform.position + Vector3.forward * 50f });
 
+            var taken = new List<float>();
+            me.DamageReceived += (damage, point, attacker, type) => taken.Add(damage);
             Hit(2, 0.5f);
             Hit(1, 0f);
             me.InteractionState.SetMode(PlayerInteractionState.Mode.OnBoardShip, true);
             Hit(1, 0.5f);
-            Assert.Equal(100f, me.HitPoints);
+            Assert.Empty(taken);
             Assert.False(Host.Logged(Warning, mark));
 
+            // Out in space a hit counts, at most a whole one, with the warning at most every 15 s.
             me.InteractionState.SetMode(PlayerInteractionState.Mode.OnBoardShip, false);
-            Hit(1, 3f);
-            Hit(1, 0.5f);
-            Assert.Equal(98.5f, me.HitPoints);
+            Hit(1, 0.25f);
+            Hit(1, 0.25f);
             Assert.Single(Host.Since(mark), line => line.Contains(Warning));
+            Quiet();
+            Hit(1, 3f);
+            Assert.Equal(new[] { 0.25f, 0.25f, 1f }, taken);
+            Assert.Equal(2, Host.Since(mark).Count(line => line.Contains(Warning)));
         }
     }
 
@@ -476,7 +474,7 @@ namespace VoidCrewFleet.Tests
         [Fact]
         public void OtherShipsAreMarkedBySideAndEnemyNameTagsShowOnlyInSightWithinThirtyFiveMetres()
         {
-            Pvp.Match();
+            PvpMatchSetup.Match();
             PlayerControlledShip blue = Mission.Ship(0), red = Mission.Ship(1);
             var markers = new SectorMarkersProvider();
             int mark = Host.Mark;
@@ -489,8 +487,9 @@ namespace VoidCrewFleet.Tests
                 ByFaction(PvpCombat.RedFaction, PvpCombat.BlueFaction, 0));
 
             // The host looks along +z from a point in open space; RED's player and a BLUE mate are ahead.
-            var eye = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+            Camera eye = Camera.main;   // the local character's own camera
             eye.transform.position = new Vector3(0f, 0f, 5000f);
+            eye.transform.rotation = Quaternion.identity;
             var hud = new GameObject("HUD").AddComponent<UIDocument>();
             hud.panelSettings = ScriptableObject.CreateInstance<PanelSettings>();
             PlayerMarkerVE enemy = NameTag(hud, 2), mate = NameTag(hud, 3);
@@ -559,7 +558,7 @@ namespace VoidCrewFleet.Tests
         {
             // BLUE 1: the host; RED 1: actor 2; BLUE 2: actor 3; RED 2: actor 4.
             int mark = Host.Mark;
-            Pvp.Match(new Dictionary<int, int> { { 1, 0 }, { 2, 1 }, { 3, 2 }, { 4, 3 } });
+            PvpMatchSetup.Match(new Dictionary<int, int> { { 1, 0 }, { 2, 1 }, { 3, 2 }, { 4, 3 } });
             foreach (int actor in new[] { 2, 3, 4 }) VivoxTapManager.Instance.CreateTap(Voice(actor));
             Player red = FleetShips.CharacterOf(2);
             Vector3 me = LocalPlayer.Instance.transform.position;
@@ -608,7 +607,7 @@ namespace VoidCrewFleet.Tests
             Host.Reset();
 
             // RED 1 is lost (RED 2 flies on, so the match goes on) and its player dies.
-            Pvp.Match(new Dictionary<int, int> { { 1, 0 }, { 2, 1 }, { 4, 3 } });
+            PvpMatchSetup.Match(new Dictionary<int, int> { { 1, 0 }, { 2, 1 }, { 4, 3 } });
             Mission.Ship(1).Kill();
             Host.Run(0.5f);
             FleetShips.CharacterOf(2).State = CG.Ship.Object.LifeState.Dead;

@@ -39,6 +39,7 @@ namespace CG.Game.Loading
             voice.AddComponent<VivoxTapManager>();
             UnityEngine.Object.DontDestroyOnLoad(voice);
             SettingsManager.IsRunning = true;
+            UnityEngine.Object.DontDestroyOnLoad(new GameObject("InputService").AddComponent<CG.Input.InputService>().gameObject);
             BuiltInContent.Register();
         }
 
