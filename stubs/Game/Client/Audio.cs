@@ -70,54 +70,34 @@ namespace CG.Client.Audio
     // Music that swells while the player ship's jump is in an encounter phase.
     public class EncounterMusicTrigger : MonoBehaviour
     {
-        public PlayerControlledShip LastShip { get; private set; }
-        public int Changes { get; private set; }
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnPlayerShipVoidJumpPhaseChanged(PlayerControlledShip playerShip)
         {
-            LastShip = playerShip;
-            Changes++;
         }
     }
 
     // The jump-state music triggers: each follows the player ship's jump state.
     public class IdleMusicTrigger : MonoBehaviour
     {
-        public PlayerControlledShip LastShip { get; private set; }
-        public int Changes { get; private set; }
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnPlayerShipVoidJumpStateChanged(PlayerControlledShip playerControlledShip)
         {
-            LastShip = playerControlledShip;
-            Changes++;
         }
     }
 
     public class VoidJumpTransitionMusicTrigger : MonoBehaviour
     {
-        public PlayerControlledShip LastShip { get; private set; }
-        public int Changes { get; private set; }
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnPlayerShipVoidJumpStateChanged(PlayerControlledShip playerControlledShip)
         {
-            LastShip = playerControlledShip;
-            Changes++;
         }
     }
 
     public class VoidJumpTravelMusicTrigger : MonoBehaviour
     {
-        public PlayerControlledShip LastShip { get; private set; }
-        public int Changes { get; private set; }
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnPlayerShipVoidJumpStateChanged(PlayerControlledShip playerControlledShip)
         {
-            LastShip = playerControlledShip;
-            Changes++;
         }
     }
 

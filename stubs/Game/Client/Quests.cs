@@ -163,7 +163,13 @@ namespace CG.Client.Quests.SectorTwists
         public readonly List<CellModule> Disabled = new List<CellModule>();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void DeactivateAllModulesOfType()
+        public void DeactivateAllModulesOfType() => SetMalfunction(true);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void OnDisable() => SetMalfunction(false);
+
+        // Turns the malfunction of the target modules on the player ship on or off, and keeps the list of them.
+        private void SetMalfunction(bool on)
         {
             PlayerControlledShip ship = ApplyPlayerShipModifier.PlayerShip();
             if (ship == null || moduleTarget == null)
@@ -175,31 +181,16 @@ namespace CG.Client.Quests.SectorTwists
                 VFX.MalfunctionEffect effect = module != null ? module.GetComponent<VFX.MalfunctionEffect>() : null;
                 if (effect != null)
                 {
-                    effect.ToggleMalfunctionEffect(true);
+                    effect.ToggleMalfunctionEffect(on);
                 }
-                if (module != null && !Disabled.Contains(module))
+                if (!on)
+                {
+                    Disabled.Remove(module);
+                }
+                else if (module != null && !Disabled.Contains(module))
                 {
                     Disabled.Add(module);
                 }
-            }
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        private void OnDisable()
-        {
-            PlayerControlledShip ship = ApplyPlayerShipModifier.PlayerShip();
-            if (ship == null || moduleTarget == null)
-            {
-                return;
-            }
-            foreach (CellModule module in ship.GetModules(moduleTarget))
-            {
-                VFX.MalfunctionEffect effect = module != null ? module.GetComponent<VFX.MalfunctionEffect>() : null;
-                if (effect != null)
-                {
-                    effect.ToggleMalfunctionEffect(false);
-                }
-                Disabled.Remove(module);
             }
         }
     }
