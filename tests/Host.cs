@@ -73,6 +73,8 @@ namespace VoidCrewFleet.Tests
         /// <summary>
         /// Back to a known start for the next test: out of any room, the game at its main menu, the
         /// scene's objects gone (a scene load keeps only what is kept across loads), nothing sent.
+        /// The plug-in keeps the last PvP arena chosen until the next quest is made: one made outside
+        /// a match leaves none for the next test.
         /// </summary>
         public static void Reset()
         {
@@ -81,6 +83,7 @@ namespace VoidCrewFleet.Tests
             if (!(Machine.CurrentState is GSMainMenu)) Machine.ChangeState<GSMainMenu>();
             SceneManager.LoadScene("MainMenu");
             EngineLoop.Run(0.5f);
+            EndlessQuestGenerator.CreateEndlessQuest(0);
             PhotonHost.Outbox.Clear();
         }
 

@@ -211,14 +211,6 @@ namespace VoidCrewFleet.Tests
             return session;
         }
 
-        // The plug-in keeps the last arena chosen until the next quest is made: one made outside
-        // a match leaves none for the tests after this one.
-        private static void NoArena()
-        {
-            Host.Reset();
-            EndlessQuestGenerator.CreateEndlessQuest(0);
-        }
-
         private static List<OrbitObject> Objects(GUIDUnion asset) =>
             GameSessionManager.ActiveSector.OrbitObjects.Where(o => o != null && o.assetGuid == asset).ToList();
 
@@ -259,7 +251,7 @@ namespace VoidCrewFleet.Tests
             }
             finally
             {
-                NoArena();
+                Host.Reset();
             }
         }
 
@@ -308,7 +300,7 @@ namespace VoidCrewFleet.Tests
             }
             finally
             {
-                NoArena();
+                Host.Reset();
             }
         }
     }
