@@ -900,7 +900,8 @@ namespace VoidCrewFleet
         }
 
         /// <summary>
-        /// Asks again a second later, and only if the local player is still dead.
+        /// Asks again a second later, and only if the local player is still dead or has no
+        /// character yet.
         /// </summary>
         private static IEnumerator RequestSpawnLater()
         {
@@ -908,7 +909,7 @@ namespace VoidCrewFleet
             var player = LocalPlayer.Instance;
             // If the player has respawned by other means during the wait, the request is not
             // repeated.
-            if (SpawnSystem.Instance != null && player != null && PlayerLife.IsDead(player))
+            if (SpawnSystem.Instance != null && PlayerLife.IsDead(player))
             {
                 SpawnSystem.Instance.RequestSpawn();
             }

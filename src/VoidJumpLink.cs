@@ -662,6 +662,9 @@ namespace VoidCrewFleet
                     }
                     return false;
                 }
+                // A real request makes the requester's ship the lead before the game changes its
+                // jump state, so that the change is the lead's and the others follow it.
+                if (startFromInstance && self >= 0) SetLead(self);
             }
             catch (System.Exception exc)
             {
@@ -671,7 +674,7 @@ namespace VoidCrewFleet
         }
 
         /// <summary>
-        /// A successful real request makes the requester's ship the lead.
+        /// Logs the game's refusals of a jump; a copy's charge refusal may become Success.
         /// </summary>
         [GamePatch(Feature, "CG.Ship.Modules.VoidDriveModule", "TryStartJumpEngine", PatchKind.Postfix)]
         private static void TryStartJumpPostfix(CG.Ship.Modules.VoidDriveModule __instance, ref CG.Ship.Modules.ImpulseJumpOutcome __result)
@@ -681,12 +684,7 @@ namespace VoidCrewFleet
                 if (!Linked) return;
                 var startFromInstance = _startRequestFrom >= 0;
                 var ship = FleetShips.OwnerOf(__instance);
-                if (__result == CG.Ship.Modules.ImpulseJumpOutcome.Success)
-                {
-                    var slot = FleetShips.Slot(ship);
-                    if (startFromInstance && slot >= 0) SetLead(slot);
-                    return;
-                }
+                if (__result == CG.Ship.Modules.ImpulseJumpOutcome.Success) return;
                 var chargeRefusal = __result == CG.Ship.Modules.ImpulseJumpOutcome.NotFullyCharged || __result == CG.Ship.Modules.ImpulseJumpOutcome.NotCharged;
                 var view = ((Photon.Pun.MonoBehaviourPun)__instance).photonView;
                 // On a local check of a drive run elsewhere, a charge refusal with the copy at

@@ -330,6 +330,28 @@ namespace VoidCrewFleet.Tests
         }
 
         [Fact]
+        public void ClientWithNoCharacterYetAsksAgainUntilItArrives()
+        {
+            Host.JoinMissionAsClient(Host.MissionSession().AsJObject(), 2, 1);
+            Assert.Null(LocalPlayer.Instance);
+            SpawnSystem spawn = SpawnSystem.Instance;
+            int outbox = PhotonHost.Outbox.Count;
+            PhotonHost.DeliverRpc(spawn.photonView, "RespawnPlayer", 1, 999);
+            Assert.True(Host.Logged("The host sent clone tube 999 but this client knows"));
+            Host.Run(1.2f);
+            Assert.Equal(RpcTarget.MasterClient, Mission.Rpcs(outbox, "RequestSpawnRpc").Single().Target);
+
+            // Its character arrives (in a tube of a ship this client came to know) before the
+            // second is up: it doesn't ask again.
+            PhotonHost.DeliverRpc(spawn.photonView, "RespawnPlayer", 1, 999);
+            outbox = PhotonHost.Outbox.Count;
+            spawn.SpawnPlayer(new GameObject("Clone tube").AddComponent<CloneTube>());
+            Host.Run(1.2f);
+            Assert.NotNull(LocalPlayer.Instance);
+            Assert.Empty(Mission.Rpcs(outbox, "RequestSpawnRpc"));
+        }
+
+        [Fact]
         public void NoTubeIsHandedOutWhileTheTeamsAreChosen()
         {
             Host.StartMission(Host.Plan(FleetMode.PvP, 2), 2, 3);

@@ -265,16 +265,18 @@ namespace VoidCrewFleet.Tests
         /// <summary>
         /// The local player joins actor master's room as actor local (with the others) and waits in
         /// the hub; the master's session data arrives through the game's RPC to the session manager,
-        /// and this client enters play with that session. Returns the session it plays.
+        /// and this client loads that session as the game does (GSLoadingGame: the mission's scene
+        /// replaces the hub's, character and all) and asks the master for a clone tube. Returns the
+        /// session it plays.
         /// </summary>
         public static GameSession JoinMissionAsClient(JObject sessionData, int local, int master, params int[] others)
         {
             PhotonHost.JoinRoomAsClient("Fleet test", 24, master, "Host", local);
             foreach (int actor in others) PhotonHost.AddPlayer(actor, "Player " + actor);
-            Machine.GetState<GSIngame>().TransitionTo(GameSessionLoadPromise.LoadLobbyData().Session, null);
-            Run(0.3f);
+            LoadHub();
             PhotonHost.DeliverRpc(GameSessionManager.Instance.photonView, "ReceiveSessionData", master, sessionData.ToString());
-            Machine.GetState<GSIngame>().TransitionTo(GameSessionManager.ActiveSession, null);
+            GameSessionManager.Instance.SetNextGameSession(new GameSessionLoadPromise(GameSessionManager.ActiveSession, null));
+            Machine.ChangeState<GSLoadingGame>();
             Run(0.3f);
             return GameSessionManager.ActiveSession;
         }

@@ -367,9 +367,11 @@ namespace VoidCrewFleet.Tests
 
             Own.Part<VoidDriveModule>(1).JumpCharge = 1f;
             int mark = Host.Mark;
-            PullLever(0, 3);
-            Assert.Equal(0, Mission.RoomValue("VCF_JumpLead"));
-            Assert.True(Host.Logged("Ship 1 leads the void jump.", mark));
+            // One pull on ship 2's lever, though ship 1 led: ship 2 leads and both spin up.
+            PullLever(1, 3);
+            Assert.Equal(1, Mission.RoomValue("VCF_JumpLead"));
+            Assert.True(Host.Logged("Ship 2 leads the void jump.", mark));
+            Assert.IsType<VoidJumpSpinningUp>(Jump(0).ActiveState);
             Assert.IsType<VoidJumpSpinningUp>(Jump(1).ActiveState);
 
             // The destination picked on ship 2's astral map is every ship's; both arrive there.
