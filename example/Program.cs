@@ -1,9 +1,8 @@
 // The host's part, and no more: does what BepInEx and the game do at start, on the stand-ins of
 // stubs/. It lays out a BepInEx folder (config, plugins, log) under the folder given on the
 // command line (or a new temporary one), loads the plug-in as the chainloader does, moves the
-// game from loading to its main menu, runs the frame loop there for a few seconds of game time (or
-// for the seconds given after the folder), and has the game destroy the plug-in's runtime object
-// once, as a scene change can.
+// game from loading to its main menu, and runs the frame loop there for a few seconds of game time
+// (or for the seconds given after the folder).
 using System;
 using System.IO;
 using BepInEx;
@@ -36,14 +35,6 @@ internal static class Program
         // game time given after the folder (3 by default).
         machine.ChangeState<GSMainMenu>();
         EngineLoop.Run(args.Length > 1 ? float.Parse(args[1], System.Globalization.CultureInfo.InvariantCulture) : 3f);
-
-        // The game destroys the plug-in's runtime object; the plug-in makes it again.
-        GameObject runtime = GameObject.Find("VoidCrewFleet");
-        if (runtime != null)
-        {
-            UnityEngine.Object.Destroy(runtime);
-            EngineLoop.Run(1f);
-        }
 
         Console.WriteLine("Settings file: " + Path.Combine(Paths.ConfigPath, VoidCrewFleet.Plugin.Guid + ".cfg"));
         Console.WriteLine("Log file: " + Paths.LogOutputPath);

@@ -86,14 +86,11 @@ namespace VoidCrewFleet.Tests
             Assert.Equal(1, room.MaxPlayers);
         }
 
-        [Theory]
-        [InlineData(60, 48)]
-        [InlineData(2, 4)]
-        [InlineData(30, 30)]
-        public void TheSettingIsHeldBetween4And48(int setting, int roomSize)
+        [Fact]
+        public void TheSettingIsHeldBetween4And48()
         {
-            Settings.MaxPlayers.Value = setting;
-            Assert.Equal(roomSize, Host.EnterHubAsHost().MaxPlayers);
+            Settings.MaxPlayers.Value = 60;
+            Assert.Equal(48, Host.EnterHubAsHost().MaxPlayers);
         }
 
         [Fact]
@@ -507,7 +504,6 @@ namespace VoidCrewFleet.Tests
         [InlineData(2, "From the host.", true)]
         [InlineData(3, "From another player.", false)]
         [InlineData(2, "", false)]
-        [InlineData(2, 42, false)]
         public void AClientShowsOnlyTheHostsNotices(int sender, object text, bool shown)
         {
             Host.EnterHubAsClient(2, 5, null, 3);

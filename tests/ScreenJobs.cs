@@ -411,7 +411,7 @@ namespace VoidCrewFleet.Tests
         }
     }
 
-    // J38: the Fleet Battle ship rules, on the lobby screen's SHIP RULES tab (it lists what Ship Customizer offers).
+    // J38: the Fleet Battle ship rules, on the lobby screen's SHIP RULES tab (it lists what the ship customizer offers).
     public class ShipRulesTests : ScreenTest, IDisposable
     {
         public ShipRulesTests() => Customizer.Install();
@@ -520,7 +520,7 @@ namespace VoidCrewFleet.Tests
             Assert.Equal("LOST", Row.Q<Label>("FleetCrewValue").text);
         }
 
-        // Without a seat of their own the row stays away; so it does while a window is open.
+        // The row shows with a seat of your own and goes without it; so it does while a window is open.
         [Theory]
         [InlineData("no seat")]
         [InlineData("window open")]
@@ -528,11 +528,11 @@ namespace VoidCrewFleet.Tests
         {
             Host.EnterHubAsHost(2);
             HubFleet.RequestVariant(HubVariant.FleetBattle);
-            if (why == "window open")
-            {
-                PvpTeams.Join(0);
-                CG.Game.Player.LocalPlayer.Instance.InteractionState.SetMode(CG.Game.Player.PlayerInteractionState.Mode.WindowOpen, true);
-            }
+            PvpTeams.Join(0);
+            Host.Run(0.5f);
+            Assert.True(Shown(Row));
+            if (why == "window open") CG.Game.Player.LocalPlayer.Instance.InteractionState.SetMode(CG.Game.Player.PlayerInteractionState.Mode.WindowOpen, true);
+            else PvpTeams.Move(1, -1);
             Host.Run(0.5f);
             Assert.False(Shown(Row));
         }
@@ -552,7 +552,7 @@ namespace VoidCrewFleet.Tests
         }
     }
 
-    // J44: the link to Ship Customizer.
+    // J44: the link to the ship customizer.
     public class CustomizerTests : ScreenTest, IDisposable
     {
         void IDisposable.Dispose()

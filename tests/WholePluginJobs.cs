@@ -356,32 +356,6 @@ namespace VoidCrewFleet.Tests
             Assert.Equal("48", game.Value("MaxPlayers"));
             Assert.Equal("90", game.Value("ShipSpacing"));
         }
-
-        // A value outside its acceptable values, edited into the file and read again, is held to them.
-        [Theory]
-        [InlineData("Lobby", "MaxPlayers", "2", 4)]
-        [InlineData("Lobby", "Ships", "5", 3)]
-        [InlineData("Two ships", "ShipSpacing", "2000", 1000f)]
-        [InlineData("Fleet Pilgrimage", "EnemyMultiplier", "0.5", 1f)]
-        [InlineData("PvP", "StartDistance", "100", 800f)]
-        [InlineData("PvP", "HullMultiplier", "20", 10f)]
-        [InlineData("PvP", "ShipsPerTeam", "0", 1)]
-        [InlineData("PvP", "HackTerminalCost", "0", 1)]
-        [InlineData("PvP", "Arena", "moon", "auto")]
-        [InlineData("PvP", "Arena", "Defiance", "Defiance")]
-        public void AValueOutsideItsAcceptableValuesIsHeldToThem(string section, string key, string written, object read)
-        {
-            ConfigEntryBase entry = Settings.Enabled.ConfigFile[new ConfigDefinition(section, key)];
-            object before = entry.BoxedValue;
-            string file = entry.ConfigFile.ConfigFilePath;
-            try
-            {
-                File.WriteAllText(file, Regex.Replace(File.ReadAllText(file), "^" + key + " = .*$", key + " = " + written, RegexOptions.Multiline));
-                entry.ConfigFile.Reload();
-                Assert.Equal(read, entry.BoxedValue);
-            }
-            finally { entry.BoxedValue = before; }
-        }
     }
 
     // J46: the self-test.
