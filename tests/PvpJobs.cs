@@ -10,6 +10,7 @@ using CG.Game.Player;
 using CG.Ship.Shield;
 using CG.Space;
 using ExitGames.Client.Photon;
+using Gameplay.Carryables;
 using Gameplay.CompositeWeapons;
 using Gameplay.Enhancements;
 using Gameplay.Power;
@@ -196,6 +197,9 @@ namespace VoidCrewFleet.Tests
         {
             Pvp.Start();
             Pvp.Stand(2, LocalPlayer.Instance, new Vector3(0f, 0f, 1.2f));
+            // The local character's own pick-up, and an item at hand.
+            CarryableInteract hands = LocalPlayer.Instance.GetComponent<CarryableInteract>();
+            Grabbable item = new GameObject("Item").AddComponent<Grabbable>();
             Host.Run(0.3f);
             Assert.Equal("RAISE YOUR FISTS", Prompt()?.text);
 
@@ -205,6 +209,8 @@ namespace VoidCrewFleet.Tests
                 Host.Run(0.5f);
                 Assert.Equal("PUNCH PLAYER 2", Prompt()?.text);
                 Assert.Equal(true, PhotonNetwork.LocalPlayer.CustomProperties[PvpPunch.KeyStance]);
+                hands.StartInteraction(item, false);   // fists up: nothing is picked up
+                Assert.Null(hands.Held);
 
                 int outbox = PhotonHost.Outbox.Count;
                 Keys.StandInPress("<Mouse>/leftButton");
@@ -227,6 +233,8 @@ namespace VoidCrewFleet.Tests
             Host.Run(0.5f);
             Assert.Null(PhotonNetwork.LocalPlayer.CustomProperties[PvpPunch.KeyStance]);
             Assert.Equal("RAISE YOUR FISTS", Prompt()?.text);
+            hands.StartInteraction(item, false);
+            Assert.Same(item, hands.Held);
         }
 
         [Fact]

@@ -399,7 +399,7 @@ namespace CG.Game.Player
             if (character == null)
             {
                 // The character: a network object of this player (its view in the player's id range),
-                // its locomotion, what it breathes, the player, its hands and its health.
+                // its locomotion, what it breathes, the player, its hands (and their picking up) and its health.
                 var body = new GameObject("Player " + (owner != null ? owner.NickName : "?"));
                 if (owner != null && owner.ActorNumber > 0)
                 {
@@ -422,8 +422,10 @@ namespace CG.Game.Player
                 eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);
                 eye.AddComponent<Camera>().tag = "MainCamera";
                 body.AddComponent<global::CG.Client.Player.Interactions.RaycastHandler>().cameraTransform = eye.transform;
-                character = body.AddComponent<LocalPlayer>();
+                LocalPlayer local = body.AddComponent<LocalPlayer>();
+                character = local;
                 body.AddComponent<Carrier>();
+                body.AddComponent<global::CarryableInteract>().player = local;
                 body.AddComponent<CustomCharacterHealth>();
             }
             InitializeCharacter(character, tube.Index);
