@@ -466,11 +466,14 @@ namespace VoidCrewFleet.Tests
         [Fact]
         public void OtherShipsAreMarkedBySideAndEnemyNameTagsShowOnlyInSightWithinThirtyFiveMetres()
         {
+            int mark = Host.Mark;
             PvpMatchSetup.Match();
             PlayerControlledShip blue = Mission.Ship(0), red = Mission.Ship(1);
-            var markers = new SectorMarkersProvider();
-            int mark = Host.Mark;
-            Host.Run(0.5f);
+            SectorMarkersProvider markers = ObjectMarkerViewer.Instance.SectorMarkers;   // the HUD's
+            Assert.True(Host.Logged("PvP: RED 1 is marked (enemy).", mark));   // by the pass after the teams were set
+            // The fleet enters the next sector: RED is marked as it arrives there, before another frame runs.
+            mark = Host.Mark;
+            GameSessionSectorManager.Instance.TravelTo(new GameSessionSector { Id = 1, Name = "Sector 2" });
             Assert.True(Host.Logged("PvP: RED 1 is marked (enemy).", mark));
             Assert.False(markers.Markers.ContainsKey(blue));
             Assert.Equal(ObjectMarkerData.EMarkerType.Player, markers.Markers[red].MarkerType);
@@ -513,7 +516,7 @@ namespace VoidCrewFleet.Tests
         {
             Host.StartMission(Host.Plan(FleetMode.PvP, 2), 2);
             Assert.Equal(-1, PvpCombat.LocalTeam);
-            var markers = new SectorMarkersProvider();
+            SectorMarkersProvider markers = ObjectMarkerViewer.Instance.SectorMarkers;
             Host.Run(0.5f);
             Assert.Empty(markers.Markers);
             var marker = new OrbitObjectMarker(Mission.Ship(1));

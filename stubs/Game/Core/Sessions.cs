@@ -202,6 +202,10 @@ public class GameSessionSector
     public AtmosphereValues AtmosphereData;
     public readonly List<OrbitObject> OrbitObjects = new List<OrbitObject>();
 
+    // Raised as an orbit object comes into a sector, and as one leaves it (the HUD's sector markers listen).
+    public static event Action<CG.Utils.IBaseObject> ObjectAdded;
+    public static event Action<CG.Utils.IBaseObject> ObjectRemoved;
+
     public void AddOrbitObject(OrbitObject orbitObject, bool expedite = false)
     {
         if (orbitObject == null || OrbitObjects.Contains(orbitObject))
@@ -211,6 +215,7 @@ public class GameSessionSector
         OrbitObjects.Add(orbitObject);
         orbitObject.Sector = this;
         GameSessionManager.ActiveSession?.ApplyGlobalOrbitObjectSpawnProperties(orbitObject);
+        ObjectAdded?.Invoke(orbitObject);
     }
 
     // The objects of one kind in the sector (targetable ships, ...).
@@ -223,10 +228,14 @@ public class GameSessionSector
 
     public void RemoveOrbitObject(OrbitObject orbitObject, bool expedite = false)
     {
-        OrbitObjects.Remove(orbitObject);
+        bool removed = OrbitObjects.Remove(orbitObject);
         if (orbitObject != null && orbitObject.Sector == this)
         {
             orbitObject.Sector = null;
+        }
+        if (removed)
+        {
+            ObjectRemoved?.Invoke(orbitObject);
         }
     }
 

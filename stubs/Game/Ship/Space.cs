@@ -29,7 +29,7 @@ namespace CG.Space
     }
 
     // Anything that exists in a sector: it has a faction, hit points and a spatial parent.
-    public class OrbitObject : AbstractCloneStarObject
+    public class OrbitObject : AbstractCloneStarObject, CG.Utils.IBaseObject
     {
         // Every orbit object alive on this client, in order of waking.
         public static readonly List<OrbitObject> Live = new List<OrbitObject>();

@@ -176,8 +176,9 @@ namespace UI.ObjectMarker
         }
     }
 
-    // Markers for the objects of the current sector.
-    public class SectorMarkersProvider
+    // Markers for the objects of the current sector: told of each object that comes into a sector or
+    // leaves one, until it is disposed.
+    public class SectorMarkersProvider : IDisposable
     {
         public bool CanAddNewMarkers = true;
         public Dictionary<OrbitObject, ObjectMarkerData> Markers = new Dictionary<OrbitObject, ObjectMarkerData>();
@@ -185,6 +186,14 @@ namespace UI.ObjectMarker
         [MethodImpl(MethodImplOptions.NoInlining)]
         public SectorMarkersProvider()
         {
+            GameSessionSector.ObjectAdded += OnSectorObjectAdded;
+            GameSessionSector.ObjectRemoved += OnSectorObjectRemoved;
+        }
+
+        public void Dispose()
+        {
+            GameSessionSector.ObjectAdded -= OnSectorObjectAdded;
+            GameSessionSector.ObjectRemoved -= OnSectorObjectRemoved;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -274,9 +283,13 @@ namespace UI.ObjectMarker
         public List<ObjectMarkerData> Markers = new List<ObjectMarkerData>();
         public int LockDamageChanges { get; private set; }
 
+        // The markers of the sector the game is in.
+        public SectorMarkersProvider SectorMarkers { get; private set; }
+
         private void Awake()
         {
             Instance = this;
+            SectorMarkers = new SectorMarkersProvider();
             ClientGame game = ClientGame.Current;
             PlayerControlledShip ship = game != null ? game.PlayerShip : null;
             if (ship == null)
@@ -286,6 +299,11 @@ namespace UI.ObjectMarker
             shipScanComponent = ship.GetComponentInChildren<ScanComponent>();
             helmModule = ship.GetComponentInChildren<Helm>();
             targetLockComponent = ship.GetComponentInChildren<TargetLockComponent>();
+        }
+
+        private void OnDestroy()
+        {
+            SectorMarkers.Dispose();
         }
 
         public TargetLock LastLock { get; private set; }
