@@ -251,7 +251,8 @@ namespace VoidCrewFleet.Tests
         [Fact]
         public void TheListKeepsToWhatFitsAndTheKeyOpensEveryone()
         {
-            Host.EnterHubAsHost(Enumerable.Range(2, 9).ToArray());
+            Host.EnterHubAsHost(2, 3, 4, 5);
+            foreach (int actor in Enumerable.Range(6, 5)) PhotonHost.AddPlayer(actor, "Player " + actor);   // after the hub loaded
             Host.Run(0.5f);
             Assert.Equal(7, ShownNames(List).Count);
             var prompt = List.Q("FleetPlayersPrompt");
@@ -272,6 +273,14 @@ namespace VoidCrewFleet.Tests
             Assert.False(PlayerListPanel.IsOpen);
             Assert.False(MenuScreenController.IsOpen());
             Assert.False(Shown(panel));
+
+            // Two players leave: the eight left all fit, so the prompt goes.
+            PhotonHost.RemovePlayer(2);
+            PhotonHost.RemovePlayer(3);
+            Host.Run(0.5f);
+            Assert.Equal(8, ShownNames(List).Count);
+            Assert.DoesNotContain("Player 2", ShownNames(List));
+            Assert.False(Shown(prompt));
         }
 
         [Fact]

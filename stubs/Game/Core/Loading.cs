@@ -111,15 +111,7 @@ namespace CG.Game.Loading
             body.AddComponent<CustomCharacterLocomotion>().Abilities = new Ability[] { new SittingInChair() };
             character.AddComponent<LocalPlayer>();
 
-            // The other players' characters, each owned by its player.
-            foreach (Photon.Realtime.Player player in PhotonNetwork.PlayerListOthers)
-            {
-                var other = new GameObject("Player " + player.NickName);
-                var view = other.AddComponent<PhotonView>();
-                view.OwnerActorNr = player.ActorNumber;
-                view.ViewID = player.ActorNumber * 1000 + 1;
-                other.AddComponent<CG.Game.Player.Player>();
-            }
+            new GameObject("Other players").AddComponent<HubCharacters>();
         }
 
         // A scene object with its fixed view id.
@@ -128,6 +120,39 @@ namespace CG.Game.Loading
             var gameObject = new GameObject(name);
             gameObject.AddComponent<PhotonView>().ViewID = viewId;
             return gameObject.AddComponent<T>();
+        }
+    }
+
+    // The other players' characters in the hub, each owned by its player: those in the room when the hub
+    // loads, then each player's as they join; a player's character goes when they leave.
+    internal class HubCharacters : MonoBehaviourPunCallbacks
+    {
+        private void Awake()
+        {
+            foreach (Photon.Realtime.Player player in PhotonNetwork.PlayerListOthers)
+            {
+                OnPlayerEnteredRoom(player);
+            }
+        }
+
+        public override void OnPlayerEnteredRoom(Photon.Realtime.Player newPlayer)
+        {
+            var other = new GameObject("Player " + newPlayer.NickName);
+            var view = other.AddComponent<PhotonView>();
+            view.OwnerActorNr = newPlayer.ActorNumber;
+            view.ViewID = newPlayer.ActorNumber * 1000 + 1;
+            other.AddComponent<CG.Game.Player.Player>();
+        }
+
+        public override void OnPlayerLeftRoom(Photon.Realtime.Player otherPlayer)
+        {
+            foreach (CG.Game.Player.Player other in FindObjectsOfType<CG.Game.Player.Player>())
+            {
+                if (other.photonView != null && other.photonView.OwnerActorNr == otherPlayer.ActorNumber)
+                {
+                    Destroy(other.gameObject);
+                }
+            }
         }
     }
 

@@ -172,12 +172,14 @@ namespace UI.MainHUD
             }
         }
 
+        // The row leaves the list.
         public void Dispose()
         {
             if (data != null)
             {
                 data.Name.OnValueChanged -= ShowName;
             }
+            container?.RemoveFromHierarchy();
             container = null;
         }
     }
@@ -190,7 +192,7 @@ namespace UI.MainHUD
         private Dictionary<GamePlayer, CoopBuddyView> view = new Dictionary<GamePlayer, CoopBuddyView>();
         private readonly Dictionary<GamePlayer, CoopBuddyController> controllers = new Dictionary<GamePlayer, CoopBuddyController>();
 
-        // A row for each character that has come into the game.
+        // A row for each character that has come into the game, and none for one that has gone.
         private void Update()
         {
             ClientGame game = ClientGame.Current;
@@ -203,6 +205,13 @@ namespace UI.MainHUD
                 if (player != null && !view.ContainsKey(player))
                 {
                     PlayerSpawned(player);
+                }
+            }
+            foreach (GamePlayer player in new List<GamePlayer>(view.Keys))
+            {
+                if (!game.Players.Contains(player))
+                {
+                    PlayerDespawned(player);
                 }
             }
         }
@@ -226,7 +235,7 @@ namespace UI.MainHUD
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void PlayerDespawned(GamePlayer player)
         {
-            if (player == null || !view.TryGetValue(player, out CoopBuddyView row))
+            if (player is null || !view.TryGetValue(player, out CoopBuddyView row))
             {
                 return;
             }
