@@ -101,9 +101,12 @@ namespace VoidCrewFleet.Tests
             Assert.Equal(2, FleetApi.ShipCount);
             Assert.DoesNotContain(Host.Since(mark), line => line.Contains(Operation));
 
-            // Play starts again (the hub loads again): it gets another try, and is switched off again.
+            // Play starts again (the hub's ready room launches a mission, and the game loads it): it
+            // gets another try, and is switched off again.
             mark = Host.Mark;
-            PlayAgain();
+            HubQuestManager.Instance.SelectQuest(DataTable<QuestTable>.Instance.EndlessQuest.AssetGuid);
+            Host.LaunchMission();
+            Assert.False(GameSessionManager.InHub);
             Assert.True(Host.Logged("ShipResources.Frame (per-frame work, switched off after failing) runs again now that the game "
                 + "is in play again; it is switched off again if it keeps failing.", mark));
             Host.Run(11f);

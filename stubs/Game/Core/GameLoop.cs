@@ -96,21 +96,28 @@ namespace CG.GameLoopStateMachine.GameStates
         }
     }
 
-    // Loads the next session (GameSessionManager's): its scene is up on the next frame, then play begins.
+    // Loads the next session (GameSessionManager's). As a scene load does, the loading lasts at least one
+    // whole frame after the one it began in; then the session's scene is up and play begins.
     public class GSLoadingGame : GameState
     {
         private GameSession session;
         private PreservedGameSession preserved;
+        private int enteredFrame;
 
         public override void OnEnter()
         {
             GameSessionManager manager = GameSessionManager.Instance;
             session = manager != null ? manager.NextGameSession : null;
             preserved = manager != null ? manager.NextPreservedSession : null;
+            enteredFrame = Time.frameCount;
         }
 
         public override void UpdateState()
         {
+            if (Time.frameCount <= enteredFrame + 1)
+            {
+                return;
+            }
             GameSession loading = session;
             session = null;
             if (loading == null)
