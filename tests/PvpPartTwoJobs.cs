@@ -545,20 +545,29 @@ namespace VoidCrewFleet.Tests
             return Gameplay.Chat.TextChat.Instance.Log.Any(entry => entry.Message == text);
         }
 
+        // The local volume the voice service gives a player's voice in the room's channel (the
+        // voices without an audio tap are turned down there).
+        private static int VoiceServiceVolume(int actor)
+        {
+            string channel = ((VivoxAdapter)VoipService.Instance).AudioChannel;
+            return Unity.Services.Vivox.VivoxService.Instance.ActiveChannels[channel].Single(p => p.PlayerId == Voice(actor)).LocalVolume;
+        }
+
         [Fact]
         public void InAMatchVoicesCarryFiftyMetresInSpaceAndTheDeadHearTheDead()
         {
-            // BLUE 1: the host; RED 1: actor 2; BLUE 2: actor 3; RED 2: actor 4.
+            // BLUE 1: the host; RED 1: actor 2; BLUE 2: actor 3; RED 2: actor 4, whose voice has no audio tap.
             int mark = Host.Mark;
             PvpMatchSetup.Match(new Dictionary<int, int> { { 1, 0 }, { 2, 1 }, { 3, 2 }, { 4, 3 } });
-            foreach (int actor in new[] { 2, 3, 4 }) VivoxTapManager.Instance.CreateTap(Voice(actor));
+            foreach (int actor in new[] { 2, 3 }) VivoxTapManager.Instance.CreateTap(Voice(actor));
             Player red = FleetShips.CharacterOf(2);
             Vector3 me = LocalPlayer.Instance.transform.position;
             red.transform.position = me + new Vector3(40f, 0f, 0f);
             Host.Run(0.5f);
             Assert.True(Host.Logged("PvP: proximity voice is on (same ship, or within 50 m in open space).", mark));
             Assert.True(VivoxTapManager.Instance.enabled);
-            Assert.Equal(new[] { 1f, 0f, 0f }, Volumes(2, 3, 4));
+            Assert.Equal(new[] { 1f, 0f }, Volumes(2, 3));
+            Assert.Equal(-50, VoiceServiceVolume(4));
             var vivox = (VivoxAdapter)VoipService.Instance;
             vivox.SpeechDetected(Voice(2), true);
             vivox.SpeechDetected(Voice(3), true);
@@ -574,13 +583,15 @@ namespace VoidCrewFleet.Tests
             Host.Run(0.5f);
             FleetShips.CharacterOf(4).State = CG.Ship.Object.LifeState.Dead;
             Assert.False(Shown(Voice(4)));
+            Assert.Equal(-50, VoiceServiceVolume(4));
 
             // BLUE 1 is lost and the host dies: he hears the dead and his team, and reads the dead.
             Mission.Ship(0).Kill();
             Host.Run(0.5f);
             LocalPlayer.Instance.Die(DeathCause.Explosion);
             Host.Run(0.5f);
-            Assert.Equal(new[] { 0f, 1f, 1f }, Volumes(2, 3, 4));
+            Assert.Equal(new[] { 0f, 1f }, Volumes(2, 3));
+            Assert.Equal(0, VoiceServiceVolume(4));
             Assert.True(Shown(Voice(4)));
 
             mark = Host.Mark;

@@ -161,11 +161,11 @@ namespace Unity.Services.Vivox
 
     public static class VivoxService
     {
-        // Null until the host's part sets one (the voice service is not logged in here).
+        // Null until the game logs in to the voice service (its voice adapter does, on joining a room's voice).
         public static IVivoxService Instance { get; set; }
     }
 
-    // Stand-in only: a voice service whose channels and participants the host's part fills.
+    // Stand-in only: a voice service whose channels and participants the game's voice adapter fills.
     public class StandInVivoxService : IVivoxService
     {
         private readonly Dictionary<string, List<VivoxParticipant>> _channels = new Dictionary<string, List<VivoxParticipant>>();
@@ -184,6 +184,11 @@ namespace Unity.Services.Vivox
         public void Leave(string channel, string playerId)
         {
             if (_channels.TryGetValue(channel, out var list)) list.RemoveAll(p => p.PlayerId == playerId);
+        }
+
+        public void LeaveChannel(string channel)
+        {
+            _channels.Remove(channel);
         }
     }
 }

@@ -2,12 +2,16 @@
 // written from the plug-in's calls; not the game's code.
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using CG.Client.Quests.SectorTwists;
 using CG.Game;
 using CG.Space;
 using FMOD.Studio;
 using Gameplay.SpacePlatforms;
+using Photon.Pun;
+using Unity.Services.Vivox;
 using UnityEngine;
 
 namespace CG.Client.Audio
@@ -196,6 +200,48 @@ public class VivoxAdapter : CG.Game.VoipService
 {
     public string AudioChannel;
     public readonly Dictionary<string, bool> Speaking = new Dictionary<string, bool>();
+
+    // While this client is in a room, it is in the room's voice channel (logged in to the voice service
+    // the first time), and the room's players are its participants: each joins it as it joins the room
+    // and leaves it with the room (looked at once a frame). Out of a room, the channel is left.
+    private void Update()
+    {
+        string channel = PhotonNetwork.InRoom ? PhotonNetwork.CurrentRoom.Name : null;
+        StandInVivoxService voice = VivoxService.Instance as StandInVivoxService;
+        if (AudioChannel != channel && !string.IsNullOrEmpty(AudioChannel) && voice != null)
+        {
+            voice.LeaveChannel(AudioChannel);
+        }
+        AudioChannel = channel;
+        if (channel == null)
+        {
+            return;
+        }
+        if (voice == null)
+        {
+            VivoxService.Instance = voice = new StandInVivoxService();
+        }
+        var players = new Dictionary<string, Photon.Realtime.Player>();
+        foreach (Photon.Realtime.Player player in PhotonNetwork.PlayerList)
+        {
+            players[PlayerToCloudID(player)] = player;
+        }
+        ReadOnlyCollection<VivoxParticipant> present;
+        if (voice.ActiveChannels.TryGetValue(channel, out present))
+        {
+            foreach (VivoxParticipant participant in present.ToArray())
+            {
+                if (!players.Remove(participant.PlayerId))
+                {
+                    voice.Leave(channel, participant.PlayerId);
+                }
+            }
+        }
+        foreach (KeyValuePair<string, Photon.Realtime.Player> joined in players)
+        {
+            voice.Join(channel, new VivoxParticipant(joined.Key, joined.Value.NickName, joined.Value.IsLocal));
+        }
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsSpeaking(string player)
