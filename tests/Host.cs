@@ -242,8 +242,8 @@ namespace VoidCrewFleet.Tests
         }
 
         /// <summary>Another player's character arrives over the network (its view is owned by that
-        /// player, its hands and health come with it), standing at the given place on the platform
-        /// (ship) there.</summary>
+        /// player, its locomotion with the tracker of the room it stands in, its hands and health come
+        /// with it), standing at the given place on the platform (ship) there.</summary>
         public static CG.Game.Player.Player ArriveCharacter(int actor, Transform at)
         {
             var go = new GameObject("Player " + actor);
@@ -253,6 +253,8 @@ namespace VoidCrewFleet.Tests
             while (PhotonView.Find(view.ViewID) != view) view.ViewID++;
             view.OwnerActorNr = actor;
             view.CreatorActorNr = actor;
+            go.AddComponent<CustomCharacterLocomotion>();
+            go.AddComponent<CharacterAtmosphericDataTracker>();
             var character = go.AddComponent<CG.Game.Player.Player>();
             go.AddComponent<Gameplay.Carryables.Carrier>();
             go.AddComponent<CustomCharacterHealth>();

@@ -554,15 +554,16 @@ namespace VoidCrewFleet.Tests
         }
 
         [Fact]
-        public void InAMatchVoicesCarryFiftyMetresInSpaceAndTheDeadHearTheDead()
+        public void InAMatchVoicesCarryAboardOneShipOrFiftyMetresInSpaceAndTheDeadHearTheDead()
         {
             // BLUE 1: the host; RED 1: actor 2; BLUE 2: actor 3; RED 2: actor 4, whose voice has no audio tap.
             int mark = Host.Mark;
             PvpMatchSetup.Match(new Dictionary<int, int> { { 1, 0 }, { 2, 1 }, { 3, 2 }, { 4, 3 } });
             foreach (int actor in new[] { 2, 3 }) VivoxTapManager.Instance.CreateTap(Voice(actor));
+            // RED 1's player boards BLUE 1 and stands at its gun; the host is in BLUE 1's clone tube.
             Player red = FleetShips.CharacterOf(2);
             Vector3 me = LocalPlayer.Instance.transform.position;
-            red.transform.position = me + new Vector3(40f, 0f, 0f);
+            red.transform.position = Mission.Ship(0).GetComponentInChildren<CompositeWeaponModule>().transform.position;
             Host.Run(0.5f);
             Assert.True(Host.Logged("PvP: proximity voice is on (same ship, or within 50 m in open space).", mark));
             Assert.True(VivoxTapManager.Instance.enabled);
@@ -574,7 +575,15 @@ namespace VoidCrewFleet.Tests
             Assert.Equal(new[] { true, false }, new[] { vivox.IsSpeaking(Voice(2)), vivox.IsSpeaking(Voice(3)) });
             Assert.True(Shown(Voice(2)));
 
-            red.transform.position = me + new Vector3(60f, 0f, 0f);
+            // He goes out into space, 40 m from where the host will be: the host, aboard, doesn't hear
+            // him; out in space too, he does, and not from 60 m.
+            red.transform.position = me + new Vector3(40f, 0f, 20f);
+            Host.Run(0.5f);
+            Assert.Equal(0f, Volumes(2)[0]);
+            LocalPlayer.Instance.transform.position = me + new Vector3(0f, 0f, 20f);
+            Host.Run(0.5f);
+            Assert.Equal(1f, Volumes(2)[0]);
+            red.transform.position = me + new Vector3(60f, 0f, 20f);
             Host.Run(0.5f);
             Assert.Equal(0f, Volumes(2)[0]);
 

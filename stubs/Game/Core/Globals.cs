@@ -132,8 +132,13 @@ public class CharacterAtmosphericDataTracker : MonoBehaviour
     public bool InInertiaZone { get; set; }
     public Gameplay.SpacePlatforms.SpacePlatform ConnectedSpacePlatform { get; set; }
 
-    // The room the character is in, if any.
+    // The room the character is in, if any: the one its collection point (else its feet) is in, kept as it moves.
     public Room Room { get; set; }
+
+    private void Update()
+    {
+        Room = RoomCollection.RoomAt(CollectionPoint != null ? CollectionPoint.transform.position : transform.position);
+    }
 
     private static readonly Collider[] Hits = new Collider[16];
 

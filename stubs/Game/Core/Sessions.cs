@@ -503,8 +503,8 @@ public class ShipLoadout
 
     public const int CloneTubesPerShip = 2;
 
-    // Every ship is built alike: a moving platform, a hull holding a clone tube module of two tubes,
-    // a homunculus socket and the interior lights, and the ship's death sequence.
+    // Every ship is built alike: a moving platform, a hull holding its rooms, a clone tube module of two
+    // tubes, a homunculus socket and the interior lights, and the ship's death sequence.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public PlayerControlledShip InitializeShip(Vector3 Position, Quaternion Rotation)
     {
@@ -522,6 +522,7 @@ public class ShipLoadout
         PlayerControlledShip ship = shipObject.AddComponent<PlayerControlledShip>();
         shipObject.AddComponent<Gameplay.SpacePlatforms.MovingSpacePlatform>();
         ship.Hull = Part(shipObject, "Hull").AddComponent<CG.Ship.Hull.ShipHull>();
+        AddRooms(ship.Hull.gameObject);
         GameObject module = Part(ship.Hull.gameObject, "Clone tubes");
         for (int i = 0; i < CloneTubesPerShip; i++)
         {
@@ -532,14 +533,15 @@ public class ShipLoadout
         Part(ship.Hull.gameObject, "Lights").AddComponent<CG.Client.Ship.Hull.LightSourceController>();
         AddAirlock(ship.Hull.gameObject);
         Part(shipObject, "Death sequence").AddComponent<PlayerShipDeathSequence>();
-        // Its hull's damage; its stations: the core, the helm with its outside camera and pilot HUD,
-        // the void drive and the jump system (each networked by a view of its own), the astral map,
-        // the fabricator; the computer's voice telling of hull damage; and the effects of a hit.
+        // Its hull's damage; its stations: the core, the helm (in the cockpit) with its outside camera
+        // and pilot HUD, the void drive and the jump system (each networked by a view of its own), the
+        // astral map, the fabricator; the computer's voice telling of hull damage; and the effects of a hit.
         ship.Hull.gameObject.AddComponent<HullDamageController>();
         GameObject core = Part(ship.Hull.gameObject, "Core");
         core.AddComponent<CG.Ship.Modules.CentralShipComputerModule>();
         core.AddComponent<UI.ObjectMarker.UrgencyMarkerTarget>().TargetSourceType = UI.ObjectMarker.EUrgencyMarkerTargetSource.ShipCore;
         GameObject helm = Part(shipObject, "Helm");
+        helm.transform.localPosition = new Vector3(0f, 0f, 11f);
         helm.AddComponent<CG.Ship.Modules.Helm>();
         Part(helm, "External camera").AddComponent<Gameplay.Helm.ShipExternalCamera>();
         Part(helm, "Pilot HUD").AddComponent<UI.PilotHUD.PilotHUD>();
@@ -556,6 +558,24 @@ public class ShipLoadout
             .Add(ScriptableObject.CreateInstance<CG.Ship.Status.ShipHullEvent>());
         Fit(ship);
         return ship;
+    }
+
+    // The ship's rooms: the deck (the clone tubes, the stations and the door, 16 m wide and 18 m long),
+    // before it the cockpit with the helm, and behind it the airlock's chamber between its two doors.
+    private static void AddRooms(GameObject hull)
+    {
+        GameObject rooms = Part(hull, "Rooms");
+        AddRoom(rooms, "Deck", new Vector3(0f, 1.5f, 0f), new Vector3(16f, 4f, 18f));
+        AddRoom(rooms, "Cockpit", new Vector3(0f, 1.5f, 11f), new Vector3(6f, 4f, 4f));
+        AddRoom(rooms, "Airlock chamber", new Vector3(0f, 1.5f, -10f), new Vector3(4f, 4f, 2f));
+        rooms.AddComponent<Gameplay.Atmosphere.RoomCollection>();
+    }
+
+    private static void AddRoom(GameObject rooms, string name, Vector3 center, Vector3 size)
+    {
+        var room = Part(rooms, name).AddComponent<Gameplay.Atmosphere.Room>();
+        room.Center = center;
+        room.Size = size;
     }
 
     // The airlock at the back of the hull: its inner door, its outer door 2 m further out, a button

@@ -56,8 +56,33 @@ namespace Gameplay.Atmosphere
     // All rooms of one ship, tied to the platform the ship moves with.
     public class RoomCollection : MonoBehaviour
     {
+        // The collections in the scene, for finding the room a point is in.
+        private static readonly List<RoomCollection> live = new List<RoomCollection>();
+
         public List<Room> Rooms = new List<Room>();
         public SpacePlatform ConnectedSpacePlatform;
+
+        // The room whose box holds a point, of any collection; null in open space.
+        internal static Room RoomAt(Vector3 point)
+        {
+            foreach (RoomCollection collection in live)
+            {
+                foreach (Room room in collection.Rooms)
+                {
+                    if (room == null)
+                    {
+                        continue;
+                    }
+                    Vector3 local = room.transform.InverseTransformPoint(point) - room.Center;
+                    Vector3 half = room.Size * 0.5f;
+                    if (Mathf.Abs(local.x) <= half.x && Mathf.Abs(local.y) <= half.y && Mathf.Abs(local.z) <= half.z)
+                    {
+                        return room;
+                    }
+                }
+            }
+            return null;
+        }
 
         // The rooms' extent, in the collection's local space.
         public Bounds Bounds
@@ -90,6 +115,7 @@ namespace Gameplay.Atmosphere
 
         private void Awake()
         {
+            live.Add(this);
             if (ConnectedSpacePlatform == null)
             {
                 ConnectedSpacePlatform = GetComponentInParent<SpacePlatform>();
@@ -102,6 +128,11 @@ namespace Gameplay.Atmosphere
                 }
                 room.RoomCollection = this;
             }
+        }
+
+        private void OnDestroy()
+        {
+            live.Remove(this);
         }
 
         // Whether a sphere meets the room; hit gets the room's nearest point.
