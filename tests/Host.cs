@@ -109,6 +109,14 @@ namespace VoidCrewFleet.Tests
 
         public static bool Logged(string text, int mark = 0) => Since(mark).Any(line => line.Contains(text));
 
+        /// <summary>A fleet message as another player sends it, delivered to this client.</summary>
+        public static void From(int actor, Msg msg, params object[] args) =>
+            PhotonHost.Deliver(actor, Net.EventCode, new object[] { (byte)msg }.Concat(args).ToArray());
+
+        /// <summary>The fleet messages of one kind this client sent since the outbox mark.</summary>
+        public static List<PhotonHost.Sent> Events(int outboxMark, Msg msg) => PhotonHost.Outbox.Skip(outboxMark)
+            .Where(s => s.Kind == PhotonHost.SentKind.Event && s.Code == Net.EventCode && s.Content is object[] c && (byte)c[0] == (byte)msg).ToList();
+
         #region The hub, entered the game's own way (shared by the hub and mission issues)
 
         /// <summary>

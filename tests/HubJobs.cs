@@ -35,15 +35,6 @@ namespace VoidCrewFleet.Tests
 
         protected static object Prop(string key) => PhotonNetwork.CurrentRoom.CustomProperties[key];
 
-        // A fleet message as another player sends it.
-        private protected static void From(int actor, Msg msg, params object[] args)
-        {
-            var content = new object[args.Length + 1];
-            content[0] = (byte)msg;
-            args.CopyTo(content, 1);
-            PhotonHost.Deliver(actor, Net.EventCode, content);
-        }
-
         // The fleet messages this client sent to one actor, or to all the others (actor 0).
         protected static List<object[]> SentTo(int actor) => PhotonHost.Outbox
             .Where(s => s.Kind == PhotonHost.SentKind.Event && s.Code == Net.EventCode
@@ -212,10 +203,10 @@ namespace VoidCrewFleet.Tests
             HubFleet.RequestShipCount(5);
             Assert.Equal((object)3, Prop("VCF_Count"));
             Assert.Equal(1, Settings.Ships.Value);
-            From(3, Msg.HubShipCount, 2);
+            Host.From(3, Msg.HubShipCount, 2);
             Assert.Equal((object)3, Prop("VCF_Count"));
 
-            From(3, Msg.HubVariant, (byte)HubVariant.FleetPilgrimage);
+            Host.From(3, Msg.HubVariant, (byte)HubVariant.FleetPilgrimage);
             Assert.True(NoticeTo(3, "Only the host can choose the mission."));
             HubFleet.RequestVariant((HubVariant)9);
             Assert.Null(Prop("VCF_Var"));
@@ -238,24 +229,24 @@ namespace VoidCrewFleet.Tests
             Host.EnterHubAsHost(2, 3);
             HubFleet.RequestShipCount(2);
             string warden = Loadout("Warden").AssetGuid.AsHex();
-            From(3, Msg.HubShipLoadout, 0, warden);
-            From(3, Msg.HubShipLoadout, 2, warden);
+            Host.From(3, Msg.HubShipLoadout, 0, warden);
+            Host.From(3, Msg.HubShipLoadout, 2, warden);
             Assert.Null(Prop("VCF_Load1"));
             Assert.Null(Prop("VCF_Load3"));
-            From(3, Msg.HubShipLoadout, 1, "0123456789abcdef0123456789abcdef");
+            Host.From(3, Msg.HubShipLoadout, 1, "0123456789abcdef0123456789abcdef");
             Assert.True(NoticeTo(3, "SHIP 2 can't use that loadout."));
 
-            From(3, Msg.HubShipType, 1, TypeOf("Courier").AsHex());
+            Host.From(3, Msg.HubShipType, 1, TypeOf("Courier").AsHex());
             HubFleet.RequestType(1, new GUIDUnion("0123456789abcdef0123456789abcdef"));
             Assert.Null(Prop("VCF_Type2"));
             HubFleet.RequestType(1, TypeOf("Courier"));
             Assert.Equal(TypeOf("Courier").AsHex(), Prop("VCF_Type2"));
-            From(3, Msg.HubShipLoadout, 1, warden);
+            Host.From(3, Msg.HubShipLoadout, 1, warden);
             Assert.True(NoticeTo(3, "SHIP 2 must be a COURIER (the host's choice)."));
 
             int mark = Host.Mark;
             HubFleet.RequestType(1, GUIDUnion.Empty());
-            From(3, Msg.HubShipLoadout, 1, warden);
+            Host.From(3, Msg.HubShipLoadout, 1, warden);
             Assert.Equal(warden, Prop("VCF_Load2"));
             Assert.Equal("Warden - Standard", Prop("VCF_LoadName2"));
             Assert.True(Host.Logged("SHIP 2 is now Warden - Standard.", mark));
@@ -283,7 +274,7 @@ namespace VoidCrewFleet.Tests
             Assert.Contains(lancer, Settings.PvpShipTypes.Value);
             HubFleet.RequestType(0, GUIDUnion.Empty());
             Assert.Equal(TypeOf("Courier").AsHex(), Prop("VCF_Type1"));
-            From(3, Msg.HubShipLoadout, 1, Loadout("Courier", "Heavy").AssetGuid.AsHex());
+            Host.From(3, Msg.HubShipLoadout, 1, Loadout("Courier", "Heavy").AssetGuid.AsHex());
             Assert.True(NoticeTo(3, "Only RED players can change the RED 1 ship."));
 
             HubFleet.RequestMirror(false);
@@ -438,7 +429,7 @@ namespace VoidCrewFleet.Tests
         {
             Host.EnterHubAsHost(2, 3);
             HubFleet.RequestShipCount(2);
-            From(2, Msg.HubShipLoadout, 1, Loadout("Warden").AssetGuid.AsHex());
+            Host.From(2, Msg.HubShipLoadout, 1, Loadout("Warden").AssetGuid.AsHex());
             Pick("Salvage run");
             int mark = Host.Mark;
             Host.LaunchMission();
@@ -508,7 +499,7 @@ namespace VoidCrewFleet.Tests
         {
             Host.EnterHubAsClient(2, 5, null, 3);
             int before = TextChat.Instance.Log.Count;
-            From(sender, Msg.Notice, text);
+            Host.From(sender, Msg.Notice, text);
             Assert.Equal(shown ? before + 1 : before, TextChat.Instance.Log.Count);
             if (shown) Assert.Equal(text, TextChat.Instance.Log.Last().Message);
         }

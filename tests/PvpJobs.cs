@@ -53,14 +53,6 @@ namespace VoidCrewFleet.Tests
             character.Platform = character.ZonedPlatform = ship != null ? ship.Platform : null;
             return character;
         }
-
-        // The fleet message from another player.
-        public static void Send(int actor, Msg msg, params object[] args) =>
-            PhotonHost.Deliver(actor, Net.EventCode, new object[] { (byte)msg }.Concat(args).ToArray());
-
-        // The fleet messages of one kind this client sent since the outbox mark.
-        public static List<PhotonHost.Sent> Sent(int outboxMark, Msg msg) => PhotonHost.Outbox.Skip(outboxMark)
-            .Where(s => s.Kind == PhotonHost.SentKind.Event && s.Code == Net.EventCode && s.Content is object[] c && (byte)c[0] == (byte)msg).ToList();
     }
 
     // J25: the two teams' ships and crews are enemies; hulls tougher; hits go to the right team.
@@ -188,7 +180,7 @@ namespace VoidCrewFleet.Tests
         {
             Pvp.Start();
             Pvp.Stand(2, LocalPlayer.Instance, new Vector3(0f, 0f, 1.5f));
-            Pvp.Send(2, Msg.FistSwing, (byte)0, 1, PvpPunch.Damage);
+            Host.From(2, Msg.FistSwing, (byte)0, 1, PvpPunch.Damage);
             Assert.Equal(0.8f, LocalPlayer.Instance.HitPoints, 4);
         }
 
@@ -217,14 +209,14 @@ namespace VoidCrewFleet.Tests
                 Host.Run(0.1f);
                 Keys.StandInPress("<Mouse>/leftButton");   // within the cooldown: no second punch
                 Host.Run(0.1f);
-                List<PhotonHost.Sent> punches = Pvp.Sent(outbox, Msg.FistSwing);
+                List<PhotonHost.Sent> punches = Host.Events(outbox, Msg.FistSwing);
                 Assert.Single(punches);
                 Assert.Equal(new object[] { (byte)Msg.FistSwing, (byte)0, 2, PvpPunch.Damage }, (object[])punches[0].Content);
                 Assert.Contains(2, punches[0].TargetActors);
                 Host.Run(0.4f);
                 Keys.StandInPress("<Mouse>/leftButton");
                 Host.Run(0.1f);
-                Assert.Equal((byte)1, ((object[])Pvp.Sent(outbox, Msg.FistSwing).Last().Content)[1]);   // the other arm
+                Assert.Equal((byte)1, ((object[])Host.Events(outbox, Msg.FistSwing).Last().Content)[1]);   // the other arm
             }
             finally
             {
@@ -258,19 +250,19 @@ namespace VoidCrewFleet.Tests
             LocalPlayer me = LocalPlayer.Instance;
             int mark = Host.Mark;
             Pvp.Stand(33, me, new Vector3(0f, 0f, 1f));
-            Pvp.Send(33, Msg.FistSwing, (byte)1, 1, PvpPunch.Damage);
+            Host.From(33, Msg.FistSwing, (byte)1, 1, PvpPunch.Damage);
             Assert.True(Host.Logged("PvP: ignored a punch from player 33, who is not on the other team (further ones are only logged in verbose mode).", mark));
 
             Pvp.Stand(2, me, new Vector3(0f, 0f, 10f));
-            Pvp.Send(2, Msg.FistSwing, (byte)0, 1, PvpPunch.Damage);
+            Host.From(2, Msg.FistSwing, (byte)0, 1, PvpPunch.Damage);
             Assert.True(Host.Logged("PvP: ignored a punch from Player 2, 10.0 m away", mark));
             Assert.Equal(1f, me.HitPoints);
 
             Pvp.Stand(2, me, new Vector3(0f, 0f, 1f));
-            for (int i = 0; i < 3; i++) Pvp.Send(2, Msg.FistSwing, (byte)0, 1, 5f);
+            for (int i = 0; i < 3; i++) Host.From(2, Msg.FistSwing, (byte)0, 1, 5f);
             Assert.Equal(0.6f, me.HitPoints, 4);   // two landed, each capped at 0.2; the third was too fast
             Host.Run(0.5f);
-            Pvp.Send(2, Msg.FistSwing, (byte)0, 1, 5f);
+            Host.From(2, Msg.FistSwing, (byte)0, 1, 5f);
             Assert.Equal(0.4f, me.HitPoints, 4);
         }
     }
@@ -288,7 +280,7 @@ namespace VoidCrewFleet.Tests
             Pvp.Red.Kill();
             Host.Run(0.5f);
             Assert.Equal(1, Mission.RoomValue("VCF_LoserTeam"));
-            Assert.Equal(new object[] { (byte)Msg.MatchResult, 1, false }, (object[])Pvp.Sent(outbox, Msg.MatchResult).Single().Content);
+            Assert.Equal(new object[] { (byte)Msg.MatchResult, 1, false }, (object[])Host.Events(outbox, Msg.MatchResult).Single().Content);
             Assert.True(Host.Logged("The RED team has no ships left: the BLUE team wins!", mark));
 
             Host.Run(12f);
@@ -347,11 +339,11 @@ namespace VoidCrewFleet.Tests
             Host.JoinMissionAsClient(hosted.AsJObject(), 2, 1, 3);
             PhotonHost.SetRoomPropertiesAs(1, new Hashtable { { "VCF_Crew", new[] { 1, 0, 0, 0, 2, 1, 1, 0, 3, 0, 0, 0 } } });
             int mark = Host.Mark;
-            Pvp.Send(3, Msg.MatchResult, 0, false);
-            Pvp.Send(1, Msg.MatchResult, 2, false);
+            Host.From(3, Msg.MatchResult, 0, false);
+            Host.From(1, Msg.MatchResult, 2, false);
             Assert.Equal(-1, PvpMatch.LoserTeam);
-            Pvp.Send(1, Msg.MatchResult, 1, false);
-            Pvp.Send(1, Msg.MatchResult, 1, false);
+            Host.From(1, Msg.MatchResult, 1, false);
+            Host.From(1, Msg.MatchResult, 1, false);
             Assert.Equal(1, PvpMatch.LoserTeam);
             Assert.Single(Host.Since(mark), l => l.Contains("The RED team has no ships left: the BLUE team wins!"));
 
@@ -475,22 +467,22 @@ namespace VoidCrewFleet.Tests
             Enhancement blue = Pvp.Part<Enhancement>(Pvp.Blue);
             int view = blue.photonView.ViewID;
             int mark = Host.Mark, outbox = PhotonHost.Outbox.Count;
-            Pvp.Send(2, Msg.Sabotage, view, 0);   // RED's player is on its own ship
+            Host.From(2, Msg.Sabotage, view, 0);   // RED's player is on its own ship
             Assert.True(Host.Logged("PvP: ignored a sabotage request from player 2, who is not alive at that panel aboard BLUE 1.", mark));
             Pvp.Stand(3, blue, Vector3.zero);
-            Pvp.Send(3, Msg.Sabotage, view, 0);   // a teammate
+            Host.From(3, Msg.Sabotage, view, 0);   // a teammate
             Assert.Null(Mission.RoomValue("VCF_Sab"));
 
             Pvp.Stand(2, blue, new Vector3(0f, 0f, -1f));
-            Pvp.Send(2, Msg.Sabotage, view, 0);
-            Pvp.Send(2, Msg.Sabotage, view, 0);
+            Host.From(2, Msg.Sabotage, view, 0);
+            Host.From(2, Msg.Sabotage, view, 0);
             Assert.Equal(4, Mission.RoomInts("VCF_Sab").Length);
             Assert.Single(Mission.Notices(outbox));
 
             Enhancement red = Pvp.Part<Enhancement>(Pvp.Red);
             red.RequestStateChange(EnhancementState.Fixing);
             Pvp.Stand(1, red, new Vector3(0f, 0f, -1f));
-            Pvp.Send(1, Msg.Sabotage, red.photonView.ViewID, 0);
+            Host.From(1, Msg.Sabotage, red.photonView.ViewID, 0);
             Assert.Equal(4, Mission.RoomInts("VCF_Sab").Length);
         }
     }

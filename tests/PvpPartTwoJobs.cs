@@ -31,11 +31,8 @@ namespace VoidCrewFleet.Tests
             Host.StartMission(Host.Plan(FleetMode.PvP, Mathf.Max(2, picks.Values.Max() + 1)), picks.Keys.Where(a => a != 1).ToArray(), picks);
         }
 
-        public static List<PhotonHost.Sent> Events(int outboxMark, Msg type) => PhotonHost.Outbox.Skip(outboxMark)
-            .Where(s => s.Kind == PhotonHost.SentKind.Event && s.Code == Net.EventCode && s.Content is object[] c && (byte)c[0] == (byte)type).ToList();
-
         /// <summary>The notices the host sent to one actor since the mark.</summary>
-        public static List<string> NoticesTo(int outboxMark, int actor) => Events(outboxMark, Msg.Notice)
+        public static List<string> NoticesTo(int outboxMark, int actor) => Host.Events(outboxMark, Msg.Notice)
             .Where(s => s.TargetActors != null && s.TargetActors.Contains(actor)).Select(s => (string)((object[])s.Content)[1]).ToList();
 
         /// <summary>A copy of a registered item, spawned by the game in the active sector; it is the
@@ -80,7 +77,7 @@ namespace VoidCrewFleet.Tests
 
             Assert.NotNull(Mission.RoomValue("VCF_Hack"));
             Assert.Equal(new[] { terminal.photonView.ViewID }, Mission.RoomInts("VCF_HackUsed"));
-            PhotonHost.Sent taken = PvpMatchSetup.Events(outbox, Msg.HackTaken).Single();
+            PhotonHost.Sent taken = Host.Events(outbox, Msg.HackTaken).Single();
             Assert.Equal(new[] { 3 }, taken.TargetActors);
             Assert.Equal(terminal.photonView.ViewID, ((object[])taken.Content)[1]);
             Assert.Contains("Player 3 (BLUE) is hacking RED 1's airlock: one minute to pull the terminal out!", Mission.Notices(outbox));
@@ -129,7 +126,7 @@ namespace VoidCrewFleet.Tests
             Plug(3, view, red);
             Plug(3, view, red);
             Assert.Equal("That airlock is being hacked already, or is hacked.", PvpMatchSetup.NoticesTo(outbox, 3).Last());
-            Assert.Single(PvpMatchSetup.Events(outbox, Msg.HackTaken));
+            Assert.Single(Host.Events(outbox, Msg.HackTaken));
         }
 
         // Only a defender at the panel pulls a terminal out; the attackers can't, nor can anyone from afar.
@@ -345,7 +342,7 @@ namespace VoidCrewFleet.Tests
         }
 
         // The hits the host sent to one player since the mark: power and where they came from.
-        private static List<object[]> HitsTo(int outboxMark, int actor) => PvpMatchSetup.Events(outboxMark, Msg.TurretHit)
+        private static List<object[]> HitsTo(int outboxMark, int actor) => Host.Events(outboxMark, Msg.TurretHit)
             .Where(s => s.TargetActors.SequenceEqual(new[] { actor })).Select(s => (object[])s.Content).ToList();
 
         // The warning is shown at most every 15 s, also after a hit in an earlier test.

@@ -358,13 +358,13 @@ namespace VoidCrewFleet.Tests
             Host.Run(0.5f);
             Assert.True(Shown(Lobby));
             Assert.Contains("FLEET CREWS", Texts(Lobby));
-            From(3, Msg.CrewRequest, 1);
+            Host.From(3, Msg.CrewRequest, 1);
             Assert.Equal(new[] { 3, 0, 1, 0 }, Seat(3));
             Host.Run(0.5f);
             ButtonOf(Lobby, "JOIN SHIP 1").Click();
             Assert.Equal(new[] { 1, 0, 0, 0 }, Seat(1));
-            From(2, Msg.CrewRequest, 0);
-            From(4, Msg.CrewRequest, 1);
+            Host.From(2, Msg.CrewRequest, 0);
+            Host.From(4, Msg.CrewRequest, 1);
             Host.Run(0.5f);
             Assert.NotNull(ButtonOf(Lobby, "YOU FLY SHIP 1"));
 
@@ -387,14 +387,14 @@ namespace VoidCrewFleet.Tests
         {
             Host.EnterHubAsHost(2, 3, 4);
             HubFleet.RequestShipCount(2);
-            From(3, Msg.CrewRequest, 5);
+            Host.From(3, Msg.CrewRequest, 5);
             Assert.True(NoticeTo(3, "That ship isn't in this mission."));
-            From(2, Msg.CrewRequest, 1);
-            From(4, Msg.CrewRequest, 1);
-            From(3, Msg.CrewRequest, 1);
+            Host.From(2, Msg.CrewRequest, 1);
+            Host.From(4, Msg.CrewRequest, 1);
+            Host.From(3, Msg.CrewRequest, 1);
             Assert.True(NoticeTo(3, "SHIP 2 is full: crews stay even (2 players each). Pick another ship."));
             Assert.Null(Seat(3));
-            From(3, Msg.CrewMove, 3, 0);
+            Host.From(3, Msg.CrewMove, 3, 0);
             Assert.Null(Seat(3));
 
             PvpTeams.Join(0);
@@ -601,7 +601,7 @@ namespace VoidCrewFleet.Tests
             ShipLoadoutDataDef raider = ShipCustomizerApi.MakeCustom(Loadout("Warden"), "Raider", 140);
             Host.EnterHubAsHost(2, 3);
             HubFleet.RequestShipCount(3);
-            From(3, Msg.HubShipLoadout, 2, raider.AssetGuid.AsHex());
+            Host.From(3, Msg.HubShipLoadout, 2, raider.AssetGuid.AsHex());
             Assert.Equal(raider.AssetGuid.AsHex(), Prop("VCF_Load3"));
             int mark = Host.Mark;
             ShipCustomizerApi.SwitchOff(3);
@@ -617,7 +617,7 @@ namespace VoidCrewFleet.Tests
             ShipLoadoutDataDef raider = ShipCustomizerApi.MakeCustom(Loadout("Warden"), "Raider", 140);
             Host.EnterHubAsHost(2, 3);
             HubFleet.RequestShipCount(3);
-            From(3, Msg.HubShipLoadout, 2, raider.AssetGuid.AsHex());
+            Host.From(3, Msg.HubShipLoadout, 2, raider.AssetGuid.AsHex());
             Assert.True(NoticeTo(3, "SHIP 3 can't have a CUSTOM loadout of its own with this version of Ship Customizer: update it."));
             Assert.Null(Prop("VCF_Load3"));
             Assert.True(Host.Logged("Ship Customizer is installed without its API for a second ship", mark));

@@ -52,9 +52,6 @@ namespace VoidCrewFleet.Tests
         // A PvP match of two ships: actors 1 and 3 on BLUE (slot 0), actor 2 on RED (slot 1).
         public static void StartPvp() =>
             Host.StartMission(Host.Plan(FleetMode.PvP, 2), new[] { 2, 3 }, new Dictionary<int, int> { { 1, 0 }, { 2, 1 }, { 3, 0 } });
-
-        public static List<PhotonHost.Sent> EventsTo(int outbox, Msg msg) => PhotonHost.Outbox.Skip(outbox)
-            .Where(s => s.Kind == PhotonHost.SentKind.Event && s.Code == Net.EventCode && s.Content is object[] c && (byte)c[0] == (byte)msg).ToList();
     }
 
     // J18: pings, markers, hints and warnings per ship.
@@ -360,7 +357,7 @@ namespace VoidCrewFleet.Tests
             Own.Part<VoidDriveModule>(1).JumpCharge = 0.5f;
             int outbox = PhotonHost.Outbox.Count;
             PullLever(0, 3);
-            PhotonHost.Sent refusal = Own.EventsTo(outbox, Msg.Notice).Single();
+            PhotonHost.Sent refusal = Host.Events(outbox, Msg.Notice).Single();
             Assert.Equal(new[] { 3 }, refusal.TargetActors);
             Assert.Equal("Void drive not charged on Ship 2: every crewed ship's void drive must be charged to jump.", ((object[])refusal.Content)[1]);
             Assert.IsType<VoidJumpInactive>(Jump(0).ActiveState);
@@ -638,7 +635,7 @@ namespace VoidCrewFleet.Tests
             int outbox = PhotonHost.Outbox.Count;
             PhotonHost.AddPlayer(29, "Player 29", new Hashtable { { "VCF_Pid", "id:player-4" } });
             Host.Run(1f);
-            PhotonHost.Sent told = Own.EventsTo(outbox, Msg.Notice).Single(s => s.TargetActors != null);
+            PhotonHost.Sent told = Host.Events(outbox, Msg.Notice).Single(s => s.TargetActors != null);
             Assert.Equal(new[] { 29 }, told.TargetActors);
             Assert.Equal("You're back. Your ship was destroyed in this mission, so you watch the rest of it.", ((object[])told.Content)[1]);
             Assert.Equal(CrewState.Dead, FleetShips.Crews()[29].State);

@@ -190,7 +190,7 @@ namespace VoidCrewFleet.Tests
             Host.EnterHubAsHost(2);
             HubFleet.RequestVariant(HubVariant.FleetBattle);
             HubFleet.RequestShipsPerTeam(2);
-            From(2, Msg.CrewRequest, 0);
+            Host.From(2, Msg.CrewRequest, 0);
             Host.Run(1f);
             Assert.Equal(6, Prop("VCF_On"));
             Assert.Equal(4, FleetApi.ShipCount);
@@ -236,7 +236,7 @@ namespace VoidCrewFleet.Tests
             {
                 try
                 {
-                    From(3, Msg.CrewRequest, 1);
+                    Host.From(3, Msg.CrewRequest, 1);
                     Host.Run(1f);
                     Assert.Equal((0, 1, 0), (told.Ships, told.Teams, told.Rules));
                     Assert.Equal(1, FleetApi.TeamOf(3));
