@@ -62,20 +62,16 @@ namespace Gameplay.Atmosphere
         public List<Room> Rooms = new List<Room>();
         public SpacePlatform ConnectedSpacePlatform;
 
-        // The room whose box holds a point, of any collection; null in open space.
+        // The room whose box holds a point (its nearest point is the point itself, to a millimetre), of any
+        // collection; null in open space.
         internal static Room RoomAt(Vector3 point)
         {
+            Vector3 nearest = Vector3.zero;
             foreach (RoomCollection collection in live)
             {
                 foreach (Room room in collection.Rooms)
                 {
-                    if (room == null)
-                    {
-                        continue;
-                    }
-                    Vector3 local = room.transform.InverseTransformPoint(point) - room.Center;
-                    Vector3 half = room.Size * 0.5f;
-                    if (Mathf.Abs(local.x) <= half.x && Mathf.Abs(local.y) <= half.y && Mathf.Abs(local.z) <= half.z)
+                    if (collection.RoomSphereIntersect(room, point, 0.001f, ref nearest))
                     {
                         return room;
                     }
