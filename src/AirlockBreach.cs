@@ -311,6 +311,7 @@ namespace VoidCrewFleet
                 }
 
                 Color red = new Color(1f, 0.05f, 0.02f) * 8f;
+                bool settled = false;
                 try
                 {
                     foreach (CG.Space.PlayerControlledShip ship in FleetShips.All)
@@ -325,6 +326,7 @@ namespace VoidCrewFleet
                             }
                         }
 
+                        settled = true;
                         break;
                     }
                 }
@@ -332,7 +334,11 @@ namespace VoidCrewFleet
                 {
                 }
 
-                _red = red;
+                if (settled)
+                {
+                    _red = red;
+                }
+
                 return red;
             }
         }
