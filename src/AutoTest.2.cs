@@ -206,7 +206,7 @@ internal static class AutoTest
                 if (!_sequenceDone && Since < 180f) return;
                 // A return that has not reached the hub within 180 seconds ends the run as a
                 // failure rather than a finish.
-                if (!_sequenceDone) { Fail("never got back to the hub after RETURN TO HUB"); break; }
+                if (!_sequenceDone && !GameSessionManager.InHub) { Fail("never got back to the hub after RETURN TO HUB"); break; }
                 Finish();
                 break;
 

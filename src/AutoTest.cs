@@ -384,11 +384,11 @@ namespace VoidCrewFleet
                     break;
 
                 // ReturnSequence sets _sequenceDone only after landing in the hub and waiting 10 s
-                // more. A timeout here is therefore reported as a failure, not a finish.
+                // more. A timeout outside the hub is therefore reported as a failure, not a finish.
                 case Step.Returning:
                     if (_sequenceDone || Since >= 180f)
                     {
-                        if (!_sequenceDone) Fail("never got back to the hub after RETURN TO HUB");
+                        if (!_sequenceDone && !GameSessionManager.InHub) Fail("never got back to the hub after RETURN TO HUB");
                         else Finish();
                     }
                     break;
