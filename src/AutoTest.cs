@@ -138,6 +138,7 @@ namespace VoidCrewFleet
         /// for it to finish or for its own time limit.
         /// </summary>
         private static bool _hubPreviewStarted;
+        private static Coroutine _deconstructRun;
 
         // The Fleet Battle cruiser spawner's profile and its tag.
         private const string CruiserProfile = "617c51d5b70105d46956fb25c40603f4";
@@ -344,7 +345,11 @@ namespace VoidCrewFleet
                 case Step.Deconstructing:
                     if (_sequenceDone || Since >= 240f)
                     {
-                        if (!_sequenceDone) Log.Warn("[autotest] The deconstruct test didn't finish in 240 s.");
+                        if (!_sequenceDone)
+                        {
+                            Log.Warn("[autotest] The deconstruct test didn't finish in 240 s.");
+                            if (_deconstructRun != null) FleetRuntime.Instance.StopCoroutine(_deconstructRun);
+                        }
                         Go(Step.Destroying);
                     }
                     break;
@@ -745,7 +750,7 @@ namespace VoidCrewFleet
             {
                 Go(Step.Deconstructing);
                 _sequenceDone = false;
-                FleetRuntime.Instance.StartCoroutine(DeconstructSequence());
+                _deconstructRun = FleetRuntime.Instance.StartCoroutine(DeconstructSequence());
             }
             else Go(Step.Destroying);
         }
@@ -1647,7 +1652,7 @@ namespace VoidCrewFleet
             bool arrived = GameSessionManager.ActiveSector != null && EveryShipIn<VoidJumpInactive>();
             Log.Info("[autotest] Arrived: " + arrived + ", in sector "
                      + (GameSessionManager.ActiveSector != null ? GameSessionManager.ActiveSector.Name + " (" + GameSessionManager.ActiveSector.Id + ")" : "none")
-                     + " (picked " + pick.Id + ").");
+                     + " (picked " + (pick != null ? pick.Id.ToString() : "none") + ").");
             Report("arrived");
             Screenshot("arrived");
             _sequenceDone = true;
