@@ -161,8 +161,11 @@ namespace VoidCrewFleet
         private static List<CloneTube> Rebuild()
         {
             var all = new List<CloneTube>();
-            // Ordered by the ship's view number, so every client builds the same list.
-            foreach (var r in Registered.OrderBy(r => r.ShipView))
+            // Ships with a slot come first, then each group by the ship's view number, so every
+            // client builds the same list and slotless tubes are numbered after the slotted ones.
+            foreach (var r in Registered
+                .OrderBy(r => r.Ship == null || FleetShips.Slot(r.Ship) < 0)
+                .ThenBy(r => r.ShipView))
             {
                 // A ship with no slot gets -1, and its tubes fall back to their list position.
                 int slot = r.Ship != null ? FleetShips.Slot(r.Ship) : -1;

@@ -234,9 +234,11 @@ namespace VoidCrewFleet
         private static List<CloneTube> Rebuild()
         {
             var result = new List<CloneTube>();
-            // Ordering by ShipView gives every client the same list order, whatever order the
-            // modules registered in.
-            foreach (var registration in System.Linq.Enumerable.OrderBy(Registered, r => r.ShipView))
+            // Ships with a slot come first, so the tubes numbered by their list position don't take
+            // slot 0's numbers; then ordering by ShipView gives every client the same list order,
+            // whatever order the modules registered in.
+            foreach (var registration in System.Linq.Enumerable.ThenBy(
+                System.Linq.Enumerable.OrderBy(Registered, r => r.Ship == null || FleetShips.Slot(r.Ship) < 0), r => r.ShipView))
             {
                 // Slot -1 marks a registration that has no ship yet.
                 var slot = registration.Ship != null ? FleetShips.Slot(registration.Ship) : -1;
