@@ -220,7 +220,7 @@ namespace VoidCrewFleet
                 int team = teamMatch && picks.TryGetValue(actor, out var pick) && pick.Team >= 0 ? pick.Team : -1;
                 int slot = PlaceFor(result, players, aliveSlots, teamMatch, team);
                 // Their own side has nowhere, but the game still has a ship: someone must go there.
-                if (slot < 0 && team >= 0) slot = PlaceFor(result, players, aliveSlots, true);
+                if (slot < 0 && team >= 0) slot = PlaceFor(result, players, aliveSlots, false);
                 if (slot >= 0) result[actor] = CrewEntry.Play(actor, TeamOf(slot, teamMatch), slot);
             }
             return result;

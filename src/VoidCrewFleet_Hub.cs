@@ -268,9 +268,9 @@ namespace VoidCrewFleet
                 // In team match a pick's team is honoured even when the pick's slot was lost.
                 int want = teamMatch && picks.TryGetValue(actor, out CrewEntry c2) && c2.Team >= 0 ? c2.Team : -1;
                 int slot = PlaceFor(placed, players, aliveSlots, teamMatch, want);
-                // If the wished-for team is full, the actor goes to the smaller team, so nobody is
+                // If the wished-for team is full, the actor goes to any ship with room, so nobody is
                 // left out while any ship on either team has room.
-                if (slot < 0 && want >= 0) slot = PlaceFor(placed, players, aliveSlots, true);
+                if (slot < 0 && want >= 0) slot = PlaceFor(placed, players, aliveSlots, false);
                 // An actor for whom no ship has room is left out of the result, and the launch
                 // checks then count them as unplaced.
                 if (slot >= 0) placed[actor] = CrewEntry.Play(actor, TeamOf(slot, teamMatch), slot);

@@ -209,6 +209,16 @@ namespace VoidCrewFleet.Tests
             Assert.True(Host.Logged("2 ships are in the world (2 ships); crews ", mark));
         }
 
+        // A team match whose RED ship is gone (its spawn failed): RED's player goes to BLUE's ship,
+        // which has room, rather than being left out.
+        [Fact]
+        public void APlayerWhoseSideHasNoShipIsSeatedOnAShipWithRoom()
+        {
+            var picks = new Dictionary<int, CrewEntry> { { 1, CrewEntry.Play(1, 0, 0) }, { 2, CrewEntry.Play(2, 1, 1) } };
+            Dictionary<int, CrewEntry> crews = CrewRules.PlaceEveryone(picks, new[] { 1, 2 }, new[] { 0 }, true);
+            Assert.Equal(0, crews[2].Slot);
+        }
+
         [Fact]
         public void ShipsStandOnTheSpacingLineOrOnTwoTeamLines()
         {
