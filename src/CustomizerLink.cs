@@ -248,7 +248,7 @@ namespace VoidCrewFleet
         /// <summary>The loadout that ship ships as unless the host has chosen another, or null.</summary>
         public static ShipLoadoutDataDef GetDefaultLoadout(GUIDUnion type)
         {
-            if (_getDefaultLoadout == null) return null;
+            if (!Linked || _getDefaultLoadout == null) return null;
             return Call(() => _getDefaultLoadout, type) as ShipLoadoutDataDef;
         }
 
