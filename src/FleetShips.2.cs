@@ -161,6 +161,8 @@ namespace VoidCrewFleet
             // instead of the stale property.
             _hostCrew = new int[0];
             _hostCrewRoom = PhotonNetwork.CurrentRoom.Name;
+            _hostShips = new int[0];
+            _hostShipsRoom = PhotonNetwork.CurrentRoom.Name;
             PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable
             {
                 { KeyShips, null }, { KeyCrew, null }, { "VCF_ResStart", null }
