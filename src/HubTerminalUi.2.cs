@@ -661,7 +661,7 @@ namespace VoidCrewFleet
                 }
 
                 // CUSTOM on this ship needs Ship Customizer 0.9.0.
-                if (_editingSlot > 1 && CustomizerLink.Installed && !CustomizerLink.CanCustomize(_editingSlot + 1))
+                if (_editingSlot > 0 && CustomizerLink.Installed && !CustomizerLink.CanCustomize(_editingSlot + 1))
                 {
                     _hint.text += " CUSTOM here needs Ship Customizer 0.9.0.";
                 }

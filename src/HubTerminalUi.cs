@@ -569,9 +569,9 @@ namespace VoidCrewFleet
                         + " CREWS: who flies which ship.";
                 var forced = HubFleet.ForcedType(_editingSlot);
                 if (!forced.IsNull) _hint.text += " It must be a " + FleetSlots.TypeName(forced, "SHIP TYPE") + ".";
-                // This extra note about CUSTOM appears from the third ship on, and only when the
-                // customizer link reports that it is installed.
-                if (_editingSlot > 1 && CustomizerLink.Installed && !CustomizerLink.CanCustomize(_editingSlot + 1))
+                // This extra note about CUSTOM appears from the second ship on, as the refusal does,
+                // and only when the customizer link reports that it is installed.
+                if (_editingSlot > 0 && CustomizerLink.Installed && !CustomizerLink.CanCustomize(_editingSlot + 1))
                     _hint.text += " CUSTOM here needs Ship Customizer 0.9.0.";
 
                 // In teams the terminal is tinted with the edited ship's team colour; a clear
