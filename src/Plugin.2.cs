@@ -43,7 +43,7 @@ namespace VoidCrewFleet
 			Step("Applying the game patches", () => Patcher.ApplyAll(new Harmony(Guid)));
 			Step("Registering with the game's mod list and marking hosted rooms [mod_session]", ModRegistration.Register);
 			Step("Listening for fleet messages", Features.Listen);
-			Patcher.Report(Features.All);
+			Step("Reporting the patches", () => Patcher.Report(Features.All));
 			// Only a runtime that started is watched by Update; if creation failed here, it is not
 			// retried.
 			_running = Step("Starting the runtime", CreateRuntime);

@@ -53,7 +53,7 @@ namespace VoidCrewFleet
             Step("Applying the game patches", () => Patcher.ApplyAll(new Harmony(Guid)));
             Step("Registering with the game's mod list and marking hosted rooms [mod_session]", ModRegistration.Register);
             Step("Listening for fleet messages", Features.Listen);
-            Patcher.Report(Features.All);
+            Step("Reporting the patches", () => Patcher.Report(Features.All));
 
             // The Update loop below notices when Unity has destroyed the runtime.
             _running = Step("Starting the runtime", CreateRuntime);
