@@ -1299,7 +1299,7 @@ namespace VoidCrewFleet
             // With empty hands, or holding a hacking terminal or anything else that
             // is not usable, an enemy terminal can be pulled out.
             var held = local.Payload;
-            if (held == null || !(held is CG.Ship.Object.InteractiveCarryable) && !HackTerminal.Is(held))
+            if (held == null || !(held is CG.Ship.Object.InteractiveCarryable) || HackTerminal.Is(held))
             {
                 foreach (var pair in Models)
                 {

@@ -1282,9 +1282,9 @@ namespace VoidCrewFleet
             if (team < 0 || Spectator.WatchState(FleetShips.LocalActor) != CrewState.Playing) return Step.None;
             CarryableObject held = player.Payload;
 
-            // A terminal being pulled out of one of the team's own airlocks, with nothing in hand or
-            // anything but an interactive carryable or a terminal.
-            if (held == null || !(held is InteractiveCarryable) && !HackTerminal.Is(held))
+            // A terminal being pulled out of one of the team's own airlocks, with nothing in hand, a
+            // terminal, or anything but an interactive carryable.
+            if (held == null || !(held is InteractiveCarryable) || HackTerminal.Is(held))
             {
                 // The first shown model, in Models order, on one of the local team's ships that is
                 // in sight becomes the pull target.

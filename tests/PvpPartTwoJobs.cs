@@ -153,6 +153,28 @@ namespace VoidCrewFleet.Tests
             Assert.False(PvpHack.HasAccess(0, red));
         }
 
+        // The host defends RED 1 with a terminal of its own in hand: aimed at BLUE's, holding Fire
+        // 3 s pulls it out.
+        [Fact]
+        public void ADefenderHoldingATerminalPullsTheEnemysOut()
+        {
+            PvpMatchSetup.Match(new Dictionary<int, int> { { 1, 1 }, { 2, 0 }, { 3, 1 } });
+            PlayerControlledShip red = Mission.Ship(1);
+            CarryableObject theirs = PvpMatchSetup.GiveItem(2, HackTerminal.Guid);
+            FleetShips.CharacterOf(2).transform.position = PvpMatchSetup.OutsidePanel(red).position;
+            Plug(2, theirs.photonView.ViewID, red);
+            PvpMatchSetup.GiveItem(1, HackTerminal.Guid);
+            FleetShips.CharacterOf(1).transform.position = PvpMatchSetup.OutsidePanel(red).position;
+            Host.Run(0.5f);
+            Vector3 model = GameObject.Find("VCF_HackTerminalModel").transform.position;
+            Camera.main.transform.SetPositionAndRotation(model + new Vector3(0f, 0f, -1.5f), Quaternion.identity);
+
+            UnityEngine.InputSystem.InputSystem.StandInHold("<Mouse>/leftButton", true);
+            try { Host.Run(3.5f); }
+            finally { UnityEngine.InputSystem.InputSystem.StandInHold("<Mouse>/leftButton", false); }
+            Assert.Null(Mission.RoomValue("VCF_Hack"));
+        }
+
         // PvP fabricators sell the terminal at the plan's price (1 to 60 alloys); other shops don't,
         // no socket but a shelf takes it, and it can't be copied.
         [Fact]
