@@ -416,7 +416,8 @@ namespace VoidCrewFleet
             body.Add(_teamsView);
             _rulesView = ShipRulesView.Build();
             _rulesView.style.marginTop = 10f;
-            _rulesView.style.display = DisplayStyle.None;
+            _rulesView.style.display = _showRules ? DisplayStyle.Flex : DisplayStyle.None;
+            _teamsView.style.display = _showRules ? DisplayStyle.None : DisplayStyle.Flex;
             body.Add(_rulesView);
 
             VisualElement bottom = Ui.HorizontalRow();

@@ -652,7 +652,8 @@ namespace VoidCrewFleet
             content.Add(_teamsView);
             _rulesView = ShipRulesView.Build();
             _rulesView.style.marginTop = 10f;
-            _rulesView.style.display = DisplayStyle.None;
+            _rulesView.style.display = _showRules ? DisplayStyle.Flex : DisplayStyle.None;
+            _teamsView.style.display = _showRules ? DisplayStyle.None : DisplayStyle.Flex;
             content.Add(_rulesView);
             // Clearing the cached rules text makes the next RefreshRules rewrite the summary.
             _rulesJson = null;
