@@ -290,7 +290,7 @@ namespace VoidCrewFleet
             FleetShips.PublishCrew(FleetShips.Crews());
             PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { KeyLocked, true } });
             // A null check result means the teams would have passed the normal confirm.
-            Log.Info("[autotest] Teams locked without the checks: " + (CheckTeams() ?? "they would have passed") + ".");
+            Log.Info("[autotest] Teams locked without the checks: " + (CheckPicks() ?? "they would have passed") + ".");
         }
 
         // ----- hub fleets -----

@@ -450,12 +450,12 @@ namespace VoidCrewFleet
         public static void ForceConfirm()
         {
             // Skips CheckPicks but publishes and locks the same way. The log records what
-            // CheckTeams would have said.
+            // CheckPicks would have said.
             if (!PhotonNetwork.IsMasterClient || !PickingTeams)
                 return;
             PublishPicks(FleetShips.Crews(), PlayerActors());
             SetLocked(true);
-            Log.Info("[autotest] Teams locked without the checks: " + (CheckTeams() ?? "they would have passed") + ".");
+            Log.Info("[autotest] Teams locked without the checks: " + (CheckPicks() ?? "they would have passed") + ".");
         }
 
         // ----- late joiners, hosts, and a lock the room doesn't confirm -----
