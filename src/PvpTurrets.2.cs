@@ -578,8 +578,8 @@ namespace VoidCrewFleet
                 // Only hits sent by the host are applied.
                 if (!PvpCombat.Active || !Net.FromHost(sender)) return;
                 CG.Game.Player.LocalPlayer local = CG.Game.Player.LocalPlayer.Instance;
-                // A player marked as spacewalking by the game takes no turret damage here.
-                if (local == null || local.IsDead || (local.InteractionState.ActiveModes & CG.Game.Player.Player.InteractionMode.Spacewalk) != 0) return;
+                // A dead player takes no turret damage here.
+                if (local == null || local.IsDead) return;
                 // Damage is clamped to 0..1 on arrival as well.
                 float damage = Mathf.Clamp(Net.Get<float>(data, 0, 0f), 0f, 1f);
                 if (damage <= 0f) return;
