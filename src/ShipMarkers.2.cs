@@ -202,9 +202,9 @@ namespace VoidCrewFleet
             {
                 return;
             }
-            // playerShip is read as a static field, which is why GetValue takes null. If it
-            // already names this ship, nothing is redone each tick.
-            if ((HudShipField.GetValue(null) as PlayerControlledShip) == ship)
+            // playerShip is read from the HUD instance. If it already names this ship, nothing is
+            // redone each tick.
+            if ((HudShipField.GetValue(_hud) as PlayerControlledShip) == ship)
             {
                 return;
             }

@@ -208,9 +208,9 @@ namespace VoidCrewFleet
                 _hud = UnityEngine.Object.FindObjectOfType<ShipInfoHUD>();
             if (_hud == null || !_hud.isActiveAndEnabled)
                 return;
-            // The playerShip field is read without an instance. When it already holds the viewed
+            // The playerShip field is read from the HUD instance. When it already holds the viewed
             // ship, the method returns early, so the rebuild below runs only after a change.
-            if (HudShipField.GetValue(null) as PlayerControlledShip == view)
+            if (HudShipField.GetValue(_hud) as PlayerControlledShip == view)
                 return;
             try
             {
