@@ -276,9 +276,9 @@ namespace VoidCrewFleet
             if (!__instance.photonView.IsMine) return false;
             var slot = AttributedSlot();
             // The new figure is sent as an absolute value worked from the ship's own last notified
-            // figure, not the manager's shown field. Ship 2 with 40 alloys given 10 sends 50,
-            // whatever ship 1 shows.
-            Send(__instance, slot, true, Alloy[slot] + alloyAddition, true, (byte)resourceChangeAlloy, itemGuid);
+            // figure, or the session's figure while none has been notified. Ship 2 with 40 alloys
+            // given 10 sends 50, whatever ship 1 shows.
+            Send(__instance, slot, true, (HasAlloy[slot] ? Alloy[slot] : __instance.AlloyAmount) + alloyAddition, true, (byte)resourceChangeAlloy, itemGuid);
             return false;
         }
 
@@ -288,7 +288,7 @@ namespace VoidCrewFleet
             if (!Active) return true;
             if (!__instance.photonView.IsMine) return false;
             var slot = AttributedSlot();
-            Send(__instance, slot, false, Biomass[slot] + biomassAddition, true, (byte)resourceChangeBiomass, itemGuid);
+            Send(__instance, slot, false, (HasBiomass[slot] ? Biomass[slot] : __instance.BiomassAmount) + biomassAddition, true, (byte)resourceChangeBiomass, itemGuid);
             return false;
         }
 
@@ -674,8 +674,8 @@ namespace VoidCrewFleet
             if (!Valid(slot)) return;
             // 5 is passed as the change cause, the same cause sent for a Reward through the game's
             // own path.
-            if (alloys != 0) Send(manager, slot, true, Alloy[slot] + alloys, true, 5, GUIDUnion.Empty());
-            if (biomass != 0) Send(manager, slot, false, Biomass[slot] + biomass, true, 5, GUIDUnion.Empty());
+            if (alloys != 0) Send(manager, slot, true, (HasAlloy[slot] ? Alloy[slot] : manager.AlloyAmount) + alloys, true, 5, GUIDUnion.Empty());
+            if (biomass != 0) Send(manager, slot, false, (HasBiomass[slot] ? Biomass[slot] : manager.BiomassAmount) + biomass, true, 5, GUIDUnion.Empty());
         }
     }
 }

@@ -362,9 +362,10 @@ namespace VoidCrewFleet {
             // other client the game's method is skipped, and the level arrives later by RPC.
             if (!__instance.photonView.IsMine) return false;
             // For example, if ship 1 holds 30 alloys and a print costs 12, the value 18 is sent
-            // for slot 1 with voice on.
+            // for slot 1 with voice on. A ship with no level yet starts from the game's own, as
+            // AlloyFor shows it.
             int slot = AttributedSlot();
-            Send(__instance, slot, true, Alloy[slot] + alloyAddition, true, (byte)resourceChangeAlloy, itemGuid);
+            Send(__instance, slot, true, (HasAlloy[slot] ? Alloy[slot] : __instance.AlloyAmount) + alloyAddition, true, (byte)resourceChangeAlloy, itemGuid);
             return false;
         }
 
@@ -376,7 +377,7 @@ namespace VoidCrewFleet {
             // Same ownership rule as for alloys; Send clamps the resulting biomass at zero.
             if (!__instance.photonView.IsMine) return false;
             int slot = AttributedSlot();
-            Send(__instance, slot, false, Biomass[slot] + biomassAddition, true, (byte)resourceChangeBiomass, itemGuid);
+            Send(__instance, slot, false, (HasBiomass[slot] ? Biomass[slot] : __instance.BiomassAmount) + biomassAddition, true, (byte)resourceChangeBiomass, itemGuid);
             return false;
         }
 
