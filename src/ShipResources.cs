@@ -910,7 +910,7 @@ namespace VoidCrewFleet {
                 if (carryable is CompositeWeaponBuildBox crate && data.TryGetByGuid(crate.WeaponDataRef.AssetGuid, ref itemDef)) {
                     total += itemDef.CraftingRules.Recycle.Amount;
                 } else if (carryable == null) {
-                    total += 2;
+                    continue;
                 } else if ((itemDef = data.GetAssetDefById(carryable.assetGuid, false)) != null) {
                     total += itemDef.CraftingRules.Recycle.Amount;
                 } else {
