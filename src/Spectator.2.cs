@@ -172,6 +172,15 @@ namespace VoidCrewFleet
             // Cleared so nothing keeps treating a ship as watched once the view ends.
             FleetShips.Watched = null;
             ShowLabel(false);
+            try
+            {
+                var layout = UnityEngine.Object.FindObjectOfType<HUD_LayoutContainer>();
+                var hudCanvas = layout != null ? layout.GetComponentInParent<Canvas>() : null;
+                if (hudCanvas != null) hudCanvas.enabled = true;
+                var viewEvents = ViewEventBus.Instance;
+                if (viewEvents != null) viewEvents.OnUIToggle.Publish(true);
+            }
+            catch (Exception exception) { Log.Failure("Restoring the game's screens after the spectator view", exception); }
             Log.Info("Spectating ended.");
         }
 
