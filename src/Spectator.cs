@@ -409,6 +409,7 @@ namespace VoidCrewFleet
             _targetShip = null;
             ClearNotices();
             ShowLabel(false);
+            OutlineObject.ForceAllDisabled = false;
             // Put the game's screens back once they have a character again.
             _restoreHud = CrewsSet && !GameSessionManager.InHub;
             Log.Info("Spectating ended.");
@@ -797,10 +798,9 @@ namespace VoidCrewFleet
                 Vector3 middle;
                 if (!FleetMiddle(out middle))
                     return;
-                // The pitch sign is dropped, so _pitch values of 12 and -12 both give a pitch of
-                // -12.
+                // The camera looks straight down on the fleet, turned by _yaw.
                 _rig.transform.SetPositionAndRotation(
-                    middle + Vector3.up * NeutralHeight, Quaternion.Euler(-Mathf.Abs(_pitch), _yaw, 0f));
+                    middle + Vector3.up * NeutralHeight, Quaternion.Euler(90f, _yaw, 0f));
             }
             // Passes -1 when no ship is shown, so the label shows the waiting text.
             UpdateLabel(entry, watched != null ? _watching : -1);

@@ -515,6 +515,13 @@ namespace VoidCrewFleet.Tests
             Host.Run(0.1f);
             Assert.Same(FleetShips.BySlot(2), FleetShips.Watched);
             Assert.Equal("WATCHING SHIP 3", Text("_title").text);
+
+            // The host seats the player on ship 3: the view ends, and outlines are drawn again.
+            Assert.True(Knife.HDRPOutline.Core.OutlineObject.ForceAllDisabled);
+            FleetShips.PublishCrew(new Dictionary<int, CrewEntry>(FleetShips.Crews()) { [1] = CrewEntry.Play(1, 0, 2) });
+            Host.Run(0.2f);
+            Assert.False(Spectator.Active);
+            Assert.False(Knife.HDRPOutline.Core.OutlineObject.ForceAllDisabled);
         }
 
         [Fact]
