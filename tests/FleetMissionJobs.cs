@@ -1,4 +1,4 @@
-// Issue 6: a fleet of player ships in a mission (J05 J06 J13 J14 J15 J16 J17), each job started
+// A fleet of player ships in a mission (J05 J06 J13 J14 J15 J16 J17), each job started
 // the way the game reaches it: the host's mission (Host.StartMission), the game's own methods that
 // the plug-in patched, and the messages and RPCs the other players send.
 using System;

@@ -117,7 +117,7 @@ namespace VoidCrewFleet.Tests
         public static List<PhotonHost.Sent> Events(int outboxMark, Msg msg) => PhotonHost.Outbox.Skip(outboxMark)
             .Where(s => s.Kind == PhotonHost.SentKind.Event && s.Code == Net.EventCode && s.Content is object[] c && (byte)c[0] == (byte)msg).ToList();
 
-        #region The hub, entered the game's own way (shared by the hub and mission issues)
+        #region The hub, entered the game's own way (shared by the hub and mission tests)
 
         /// <summary>
         /// The local player hosts a room through the game's PhotonService (a room of the game's six,
@@ -176,7 +176,7 @@ namespace VoidCrewFleet.Tests
 
         #endregion
 
-        #region Missions (issue 6): the stand-in game in a (fleet) mission, as the host or as a client
+        #region Missions: the stand-in game in a (fleet) mission, as the host or as a client
 
         /// <summary>A co-op plan of the given ships, or a PvP plan (slot i on team i % 2); every ship
         /// flies the game's default loadout.</summary>

@@ -1,4 +1,4 @@
-// Issue 4: the room and the hub, the host's choices (J03 J04 J07 J08 J09 J10 J41 J42). Each test enters the
+// The room and the hub, the host's choices (J03 J04 J07 J08 J09 J10 J41 J42). Each test enters the
 // stand-in game's hub the game's own way (Host.EnterHubAsHost / EnterHubAsClient) and drives it as a
 // player or the host would.
 using System;

@@ -1,4 +1,4 @@
-// Issue 8: Fleet Battle (PvP), part one (J25 J26 J27 J28 J29). Each match is hosted by the local
+// Fleet Battle (PvP), part one (J25 J26 J27 J28 J29). Each match is hosted by the local
 // player (actor 1, BLUE 1) through Host.StartMission; the other players' shots, punches, requests
 // and messages arrive as the game's RPCs and the fleet's event 173, and the local player's own
 // actions go through the game's methods that the plug-in patched.

@@ -1,4 +1,4 @@
-// Issue 9: Fleet Battle (PvP), part two (J30 J31 J32 J35 J36), each job started the way the game
+// Fleet Battle (PvP), part two (J30 J31 J32 J35 J36), each job started the way the game
 // reaches it: a hosted match (Host.StartMission with team picks), the game's own methods that the
 // plug-in patched, and the messages the other players send.
 using System.Collections.Generic;

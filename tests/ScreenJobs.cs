@@ -1,4 +1,4 @@
-// Issue 5: the screens (J11 J12 J24 J37 J38 J40 J44). Each test enters the stand-in game's hub the game's own way
+// The screens (J11 J12 J24 J37 J38 J40 J44). Each test enters the stand-in game's hub the game's own way
 // and reads what the plug-in put on the stand-in UIElements trees (the loadout terminal, the hub's mission panel, the
 // HUD, the lobby and player-list overlays), clicking their buttons as a player would.
 using System;

@@ -1,4 +1,4 @@
-// Issue 7: what each ship keeps for itself (J18 J19 J20 J21 J22 J23 J33 J34 J39), each job started
+// What each ship keeps for itself (J18 J19 J20 J21 J22 J23 J33 J34 J39), each job started
 // the way the game reaches it: the host's mission (Host.StartMission), the game's own methods that
 // the plug-in patched (some of them private handlers, called here as their events would), and the
 // messages and RPCs the other players send.

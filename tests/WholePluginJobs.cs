@@ -1,4 +1,4 @@
-// Issue 10: the plug-in as a whole (J02 J43 J45 J46 J47). The runtime, the public API, the settings
+// The plug-in as a whole (J02 J43 J45 J46 J47). The runtime, the public API, the settings
 // file, the self-test and the profiler, each started as the host starts the plug-in: in this test
 // run (Host), or, where only the program's start shows it, by the example program on a fresh
 // game folder with a settings file written before it runs.
