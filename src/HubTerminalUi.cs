@@ -719,10 +719,10 @@ namespace VoidCrewFleet
                     MarkOther();
                     return;
                 }
-                var bar = HubShipManager.Instance != null ? HubShipManager.Instance.CurrentShipSelected : null;
+                var selected = HubShipManager.Instance != null ? HubShipManager.Instance.CurrentShipSelected : null;
                 // For SHIP 1 the mark follows the game's own selected ship, compared by asset GUID
                 // with the loadout on show.
-                layout.Selected(bar != null && bar.AssetGuid == layout.CurrentLoadout.AssetGuid);
+                layout.Selected(selected != null && selected.AssetGuid == layout.CurrentLoadout.AssetGuid);
             }
             catch (Exception e) { Log.Failure("Marking the chosen loadout", e); }
         }
